@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.EventHandlers.PlugIns.OctopusDeploy
+{
+    public enum Actions
+    {
+        Create,
+        Deploy,
+        Promote
+    }
+}

@@ -1,0 +1,9 @@
+namespace Continua.Modules.Builds.EventHandlers.PlugIns
+{
+    public enum OctopusDeployOverwriteMode
+    {
+        FailIfExists,
+        OverwriteExisting,
+        IgnoreIfExists
+    }
+}
