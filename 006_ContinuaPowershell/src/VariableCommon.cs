@@ -30,7 +30,7 @@ namespace Continua.Powershell
             {
                 // Re-reads the configuration from the service so the name check sees the variables
                 // the server holds now, not the caller's copy.
-                config = service.GetConfigurationById(config.Id);
+                config = service.GetConfigurationById(config.Id, false, false, false);
                 // Ordinal, case-sensitive comparison, so "Foo" and "foo" count as different names
                 // here.
                 if (config.Variables.FirstOrDefault(x => x.Name == configVar.Name) != null)

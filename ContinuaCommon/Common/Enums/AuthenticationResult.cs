@@ -1,0 +1,12 @@
+namespace Continua.Common.Enums
+{
+    /// <summary>
+    /// Outcome of IMembershipService.Authenticate.
+    /// </summary>
+    public enum AuthenticationResult
+    {
+        Success,
+        InvalidCredentials,
+        UserDisabled
+    }
+}

@@ -1,0 +1,12 @@
+namespace Continua.Common.Expressions
+{
+    /// <summary>
+    /// The kind of value a variable holds; Expression is the default.
+    /// </summary>
+    public enum ElementType
+    {
+        Expression,
+        Text,
+        Numeric
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using Continua.DTO;
+
+namespace Continua.Common.Services.DataTransferObjects
+{
+    /// <summary>
+    /// A reference to a securable entity (user, group, role, project). Two references are equal
+    /// when their ids are equal, whichever call returned them.
+    /// </summary>
+    public class EntityDTO : DataTransferObject
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            return obj is EntityDTO other && other.Id == Id;
+        }
+
+        public override int GetHashCode()
+        {
+            return Id.GetHashCode();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using Continua.DTO;
+using Continua.Variables.Common.DataTransferObjects;
+
+namespace Continua.Common.Services.DataTransferObjects
+{
+    public class ProjectDTO : DataTransferObject
+    {
+        public ProjectDTO()
+        {
+            Variables = new List<VariableDTO>();
+        }
+
+        public ProjectDTO(string name, string description)
+            : this()
+        {
+            Name = name;
+            Description = description;
+        }
+
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Slug { get; set; }
+        public string Description { get; set; }
+        public List<VariableDTO> Variables { get; set; }
+
+        public override object Clone()
+        {
+            var clone = (ProjectDTO)base.Clone();
+            clone.Variables = new List<VariableDTO>(Variables);
+            return clone;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using Continua.Common.Services.DataTransferObjects;
+
+namespace Continua.Modules.Builds.Common.Services.Contracts
+{
+    public interface IProjectService
+    {
+        IEnumerable<ProjectDTO> GetProjects();
+
+        /// <summary>
+        /// The projects with the given names; with no name given, every project.
+        /// </summary>
+        IEnumerable<ProjectDTO> GetProjects(string[] names);
+
+        ProjectDTO AddProject(ProjectDTO project);
+        ProjectDTO UpdateProject(ProjectDTO project);
+        void DeleteProject(Guid id);
+    }
+}

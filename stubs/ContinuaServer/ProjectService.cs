@@ -1,0 +1,70 @@
+// Stand-in server (see Program.cs): the operations of IProjectService that the parts call.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Continua.Common.Services.DataTransferObjects;
+
+namespace ContinuaServer
+{
+    public class ProjectService
+    {
+        private readonly ServerState _state;
+
+        public ProjectService(ServerState state)
+        {
+            _state = state;
+        }
+
+        public IEnumerable<ProjectDTO> GetProjects()
+        {
+            _state.RequireUser();
+            return _state.Projects;
+        }
+
+        public IEnumerable<ProjectDTO> GetProjects(string[] names)
+        {
+            _state.RequireUser();
+            return names.Length == 0 ? _state.Projects : _state.Projects.Where(p => names.Contains(p.Name, StringComparer.OrdinalIgnoreCase));
+        }
+
+        public ProjectDTO AddProject(ProjectDTO project)
+        {
+            _state.RequireUser();
+            CheckName(project);
+            project.Id = Guid.NewGuid();
+            project.Variables.Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+            _state.Projects.Add(project);
+            return project;
+        }
+
+        public ProjectDTO UpdateProject(ProjectDTO project)
+        {
+            _state.RequireUser();
+            var index = _state.Projects.FindIndex(p => p.Id == project.Id);
+            if (index < 0)
+                throw new InvalidOperationException($"Project '{project.Name}' does not exist.");
+            CheckName(project);
+            var duplicate = project.Variables.GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
+            if (duplicate != null)
+                throw new InvalidOperationException($"Project '{project.Name}' has more than one variable named '{duplicate.Key}'.");
+            project.Variables.Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+            _state.Projects[index] = project;
+            return project;
+        }
+
+        public void DeleteProject(Guid id)
+        {
+            _state.RequireUser();
+            if (_state.Projects.RemoveAll(p => p.Id == id) == 0)
+                throw new InvalidOperationException("The project does not exist.");
+        }
+
+        private void CheckName(ProjectDTO project)
+        {
+            if (string.IsNullOrWhiteSpace(project.Name))
+                throw new ArgumentException("A project name is required.");
+            if (_state.Projects.Any(p => p.Id != project.Id && string.Equals(p.Name, project.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"A project named '{project.Name}' already exists.");
+        }
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in server (see Program.cs): its whole state, the stand-in's database. --data loads it
+// from JSON in this shape: {"Users":[…], "Administrators":["name"], "Projects":[…]}.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Continua.Common.Services.DataTransferObjects;
+using Newtonsoft.Json;
+
+namespace ContinuaServer
+{
+    public class ServerState
+    {
+        public const string SystemIdentity = "System";
+
+        public List<UserDTO> Users { get; set; } = new List<UserDTO>();
+        public List<string> Administrators { get; set; } = new List<string>();
+        public List<ProjectDTO> Projects { get; set; } = new List<ProjectDTO>();
+
+        /// <summary>
+        /// The identity name the current call was made under.
+        /// </summary>
+        [JsonIgnore]
+        public string Caller { get; set; }
+
+        public void Prepare()
+        {
+            Users.Where(u => u.Id == Guid.Empty).ToList().ForEach(u => u.Id = Guid.NewGuid());
+            Projects.Where(p => p.Id == Guid.Empty).ToList().ForEach(p => p.Id = Guid.NewGuid());
+            Projects.SelectMany(p => p.Variables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+        }
+
+        public UserDTO FindUser(string userName)
+        {
+            return Users.FirstOrDefault(u => string.Equals(u.UserName, userName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public void RequireUser()
+        {
+            if (Caller != SystemIdentity && FindUser(Caller) == null)
+                throw new UnauthorizedAccessException("Access is denied.");
+        }
+
+        public void RequireAdministrator()
+        {
+            if (Caller != SystemIdentity && !Administrators.Contains(FindUser(Caller)?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+                throw new UnauthorizedAccessException("Only an administrator may do this.");
+        }
+
+        /// <summary>
+        /// A detached copy, so that callers never hold the stored object.
+        /// </summary>
+        public static T Copy<T>(T value)
+        {
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value));
+        }
+    }
+}
