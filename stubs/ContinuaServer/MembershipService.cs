@@ -45,6 +45,13 @@ namespace ContinuaServer
             return WithoutPassword(user);
         }
 
+        public UserDTO GetUserByUserName(string userName)
+        {
+            _state.RequireUser();
+            var user = _state.FindUser(userName);
+            return user == null ? null : WithoutPassword(user);
+        }
+
         private static UserDTO WithoutPassword(UserDTO user)
         {
             var copy = ServerState.Copy(user);

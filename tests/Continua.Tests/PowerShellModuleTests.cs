@@ -47,9 +47,12 @@ namespace Continua.Tests
                 Assert.Empty(second.Output);
                 Assert.Contains("only be run when there are no users", Assert.Single(second.Errors));
 
-                // The installed user can log in, and is an administrator.
-                var login = _session.Run("Connect-Service localhost (New-Object System.Net.NetworkCredential('ROOT', 'pa55word')) | Get-Project");
-                Assert.Empty(login.Errors);
+                // The installed user can log in, and is an administrator who may add users.
+                var added = _session.Run("Connect-Service localhost (New-Object System.Net.NetworkCredential('ROOT', 'pa55word')) | New-User otto otto Otto Other otto@example.com -Password 'pa55word' | ForEach-Object UserName");
+                Assert.Empty(added.Errors);
+                Assert.Equal(new object[] { "otto" }, added.Output);
+                var refused = _session.Run("Connect-Service localhost (New-Object System.Net.NetworkCredential('otto', 'pa55word')) | New-User ida ida Ida I ida@example.com -Password 'pa55word'");
+                Assert.Equal("Only an administrator may do this.", Assert.Single(refused.Errors));
             }
         }
 

@@ -1,4 +1,7 @@
+using System.Collections;
+using System.Collections.Generic;
 using System.Management.Automation;
+using Continua.Plugins.DTO;
 
 namespace Continua.Powershell.Cmdlets
 {
@@ -8,5 +11,22 @@ namespace Continua.Powershell.Cmdlets
     public abstract class ContinuaCmdlet : PSCmdlet
     {
         public abstract string CmdletName { get; }
+
+        /// <summary>
+        /// Turns a hashtable given on the command line (@{ Name = 'value' }) into plug-in
+        /// properties; a null hashtable gives none.
+        /// </summary>
+        public static IList<PlugInPropertyDTO> ConvertHashTable(Hashtable table)
+        {
+            var properties = new List<PlugInPropertyDTO>();
+            if (table != null)
+            {
+                foreach (DictionaryEntry entry in table)
+                {
+                    properties.Add(new PlugInPropertyDTO(entry.Key.ToString(), entry.Value?.ToString()));
+                }
+            }
+            return properties;
+        }
     }
 }
