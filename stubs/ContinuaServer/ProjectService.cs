@@ -27,16 +27,6 @@ namespace ContinuaServer
             return names.Length == 0 ? _state.Projects : _state.Projects.Where(p => names.Contains(p.Name, StringComparer.OrdinalIgnoreCase));
         }
 
-        public ProjectDTO AddProject(ProjectDTO project)
-        {
-            _state.RequireUser();
-            CheckName(project);
-            project.Id = Guid.NewGuid();
-            project.Variables.Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
-            _state.Projects.Add(project);
-            return project;
-        }
-
         public ProjectDTO UpdateProject(ProjectDTO project)
         {
             _state.RequireUser();
@@ -44,9 +34,6 @@ namespace ContinuaServer
             if (index < 0)
                 throw new InvalidOperationException($"Project '{project.Name}' does not exist.");
             CheckName(project);
-            var duplicate = project.Variables.GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase).FirstOrDefault(g => g.Count() > 1);
-            if (duplicate != null)
-                throw new InvalidOperationException($"Project '{project.Name}' has more than one variable named '{duplicate.Key}'.");
             project.Variables.Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
             _state.Projects[index] = project;
             return project;
