@@ -8,3 +8,11 @@ export DEBIAN_FRONTEND=noninteractive
 if [ ! -x .tools/pwsh ]; then
     dotnet tool install --tool-path .tools PowerShell --version 7.6.10 >/dev/null
 fi
+
+# Debian packages the parts need: mercurial (hg, for the RevisionInfo example and its test).
+apt_packages="mercurial"
+missing=$(for p in $apt_packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
+if [ -n "$missing" ]; then
+    apt-get update -qq >/dev/null
+    apt-get install -y -qq $missing >/dev/null
+fi
