@@ -1,0 +1,8 @@
+namespace Continua.TFS.Common
+{
+    public enum MessageType
+    {
+        Info,
+        Warning
+    }
+}
