@@ -49,7 +49,7 @@ namespace ImportFBS
 
                     // Loads existing roles first so SaveRole can detect name clashes before
                     // calling CreateRole.
-                    With<IMembershipService>(x => roles = x.GetRoles(Paging.None).Items);
+                    With<IMembershipService>(x => roles = x.GetRoles().ToList());
 
                     var rIterator = Common.GetXmlIterator(XmlDoc, "/ArrayOfRole/Role");
 

@@ -59,9 +59,9 @@ namespace ImportFBS
                     // paging, so that later lookups run against these lists.
                     With<IMembershipService>(x =>
                     {
-                        _users = x.GetUsers(Paging.None).Items;
-                        _groups = x.GetGroups(Paging.None).Items;
-                        _roles = x.GetRoles(Paging.None).Items;
+                        _users = x.GetUsers().ToList();
+                        _groups = x.GetGroups().ToList();
+                        _roles = x.GetRoles().ToList();
                         _acls = x.GetAclEntriesForSecurable(WellKnownID.Application.Securable).ToList();
                     });
 

@@ -1,5 +1,6 @@
 // Stand-in server (see Program.cs): its whole state, the stand-in's database. --data loads it
-// from JSON in this shape: {"Users":[…], "Administrators":["name"], "Projects":[…]}.
+// from JSON in this shape: {"Users":[…], "Administrators":["name"], "Groups":[…], "Roles":[…],
+// "Projects":[…]}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,8 @@ namespace ContinuaServer
 
         public List<UserDTO> Users { get; set; } = new List<UserDTO>();
         public List<string> Administrators { get; set; } = new List<string>();
+        public List<GroupDTO> Groups { get; set; } = new List<GroupDTO>();
+        public List<RoleDTO> Roles { get; set; } = new List<RoleDTO>();
         public List<ProjectDTO> Projects { get; set; } = new List<ProjectDTO>();
 
         /// <summary>
@@ -25,6 +28,8 @@ namespace ContinuaServer
         public void Prepare()
         {
             Users.Where(u => u.Id == Guid.Empty).ToList().ForEach(u => u.Id = Guid.NewGuid());
+            Groups.Where(g => g.Id == Guid.Empty).ToList().ForEach(g => g.Id = Guid.NewGuid());
+            Roles.Where(r => r.Id == Guid.Empty).ToList().ForEach(r => r.Id = Guid.NewGuid());
             Projects.Where(p => p.Id == Guid.Empty).ToList().ForEach(p => p.Id = Guid.NewGuid());
             Projects.SelectMany(p => p.Variables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
         }

@@ -9,7 +9,8 @@ using Continua.Shared.Extensions;
 namespace Continua.Powershell.Cmdlets.Membership
 {
     /// <summary>
-    /// Adds users and groups to destination groups, which are picked by ToGroupName or ToGroupList.
+    /// Adds users and groups to destination groups, which are picked by ToGroup, ToGroupName or
+    /// ToGroupList.
     /// </summary>
     [Cmdlet(VerbsCommon.Add, "Group")]
     public class AddGroup : ServiceCmdlet<IMembershipService>
@@ -123,7 +124,7 @@ namespace Continua.Powershell.Cmdlets.Membership
             {
                 // All three lookups run before anything changes, so missing names are warned about
                 // or thrown before any update.
-                IEnumerable<EntityDTO> destGroups = MembershipCommon.GetGroupsAsEntities(this, service, null, ToGroupName, ToGroupList, _ignoreFailures);
+                IEnumerable<EntityDTO> destGroups = MembershipCommon.GetGroupsAsEntities(this, service, ToGroup, ToGroupName, ToGroupList, _ignoreFailures);
                 IEnumerable<UserDTO> users = MembershipCommon.GetUsers(this, service, User, UserName, UserList, _ignoreFailures);
                 IList<GroupDTO> groups = MembershipCommon.GetGroups(this, service, Group, GroupName, GroupList, _ignoreFailures);
                 // Nothing is updated when there is no destination or nothing to add.

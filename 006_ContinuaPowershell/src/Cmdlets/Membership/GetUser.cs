@@ -80,12 +80,10 @@ namespace Continua.Powershell.Cmdlets.Membership
         {
             try
             {
-                // Only a UserList given without a UserName still takes the branch that fetches
-                // every user, since the test checks UserName alone.
                 IEnumerable<UserDTO> users = null;
 
-                // When no user name is provided
-                if (UserName == null)
+                // When neither a user name nor a list is provided
+                if (UserName == null && UserList == null)
                     users = service.GetUsers();
                 // When a user name and|or a list is provided
                 else

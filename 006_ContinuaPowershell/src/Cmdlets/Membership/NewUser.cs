@@ -128,6 +128,7 @@ namespace Continua.Powershell.Cmdlets.Membership
 
             // Create the new user on the Console server
             user.HtmlEmail = HtmlEmail;
+            user.IsLdapUser = _useActiveDirectory;
             // The service's return value is overwritten below by a fresh lookup.
             user = service.CreateUser(user);
 

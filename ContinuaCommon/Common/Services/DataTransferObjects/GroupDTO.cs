@@ -11,5 +11,6 @@ namespace Continua.Common.Services.DataTransferObjects
         public string Description { get; set; }
         public List<EntityDTO> Members { get; set; } = new List<EntityDTO>();
         public List<EntityDTO> MemberOf { get; set; } = new List<EntityDTO>();
+        public List<RoleDTO> Roles { get; set; } = new List<RoleDTO>();
     }
 }

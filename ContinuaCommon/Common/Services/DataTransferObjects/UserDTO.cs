@@ -28,6 +28,8 @@ namespace Continua.Common.Services.DataTransferObjects
         public string LastName { get; set; }
         public string Email { get; set; }
         public bool HtmlEmail { get; set; }
+        public bool IsLdapUser { get; set; }
+        public bool Enabled { get; set; } = true;
         public List<EntityDTO> Groups { get; set; }
 
         public string FullName => $"{FirstName} {LastName}".Trim();
