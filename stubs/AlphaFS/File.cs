@@ -10,5 +10,15 @@ namespace Alphaleonis.Win32.Filesystem
         {
             return System.IO.File.Open(path.Replace('\\', Path.DirectorySeparatorChar), mode, access);
         }
+
+        public static bool Exists(string path)
+        {
+            return System.IO.File.Exists(path.Replace('\\', Path.DirectorySeparatorChar));
+        }
+
+        public static StreamWriter AppendText(string path)
+        {
+            return System.IO.File.AppendText(path.Replace('\\', Path.DirectorySeparatorChar));
+        }
     }
 }

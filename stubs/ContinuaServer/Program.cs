@@ -26,7 +26,10 @@ namespace ContinuaServer
             var services = new Dictionary<string, object>
             {
                 [typeof(IMembershipService).FullName] = new MembershipService(state),
-                [typeof(IProjectService).FullName] = new ProjectService(state)
+                [typeof(IProjectService).FullName] = new ProjectService(state),
+                [typeof(IConfigurationService).FullName] = new ConfigurationService(state),
+                [typeof(IBuildService).FullName] = new BuildService(state),
+                [typeof(IAgentRegistrationService).FullName] = new AgentRegistrationService(state)
             };
 
             var listener = new HttpListener();

@@ -27,6 +27,15 @@ namespace ContinuaServer
             return names.Length == 0 ? _state.Projects : _state.Projects.Where(p => names.Contains(p.Name, StringComparer.OrdinalIgnoreCase));
         }
 
+        public ProjectDTO GetProjectByName(string name)
+        {
+            _state.RequireUser();
+            var project = _state.Projects.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (project == null)
+                throw new InvalidOperationException($"Project '{name}' does not exist.");
+            return project;
+        }
+
         public ProjectDTO UpdateProject(ProjectDTO project)
         {
             _state.RequireUser();

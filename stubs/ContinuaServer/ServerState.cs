@@ -1,10 +1,12 @@
 // Stand-in server (see Program.cs): its whole state, the stand-in's database. --data loads it
 // from JSON in this shape: {"Users":[…], "Administrators":["name"], "Groups":[…], "Roles":[…],
-// "Projects":[…]}.
+// "Projects":[…], "Configurations":[…], "Builds":[…],
+// "Agents":[{"Hostname":"…","Status":"Online, Authorized"}]}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Newtonsoft.Json;
 
 namespace ContinuaServer
@@ -18,6 +20,9 @@ namespace ContinuaServer
         public List<GroupDTO> Groups { get; set; } = new List<GroupDTO>();
         public List<RoleDTO> Roles { get; set; } = new List<RoleDTO>();
         public List<ProjectDTO> Projects { get; set; } = new List<ProjectDTO>();
+        public List<ConfigurationDTO> Configurations { get; set; } = new List<ConfigurationDTO>();
+        public List<BuildDTO> Builds { get; set; } = new List<BuildDTO>();
+        public List<RegisteredAgentDTO> Agents { get; set; } = new List<RegisteredAgentDTO>();
 
         /// <summary>
         /// The identity name the current call was made under.
@@ -32,6 +37,7 @@ namespace ContinuaServer
             Roles.Where(r => r.Id == Guid.Empty).ToList().ForEach(r => r.Id = Guid.NewGuid());
             Projects.Where(p => p.Id == Guid.Empty).ToList().ForEach(p => p.Id = Guid.NewGuid());
             Projects.SelectMany(p => p.Variables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+            Agents.Where(a => a.AgentId == Guid.Empty).ToList().ForEach(a => a.AgentId = Guid.NewGuid());
         }
 
         public UserDTO FindUser(string userName)

@@ -7,17 +7,19 @@ using System.Management.Automation.Runspaces;
 namespace Continua.Tests
 {
     /// <summary>
-    /// A PowerShell runspace with the built module imported, as a user's session has it.
+    /// A PowerShell runspace with the built modules imported, as a user's session has it: the 006
+    /// module, and with importBuildModule the 008 build module beside it.
     /// </summary>
     public sealed class PowerShellSession : IDisposable
     {
         private readonly Runspace _runspace;
 
-        public PowerShellSession()
+        public PowerShellSession(bool importBuildModule = false)
         {
             _runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault2());
             _runspace.Open();
-            var import = Run($"Import-Module '{Paths.Output("006_ContinuaPowershell", "Continua.Powershell.dll")}'");
+            var import = Run($"Import-Module '{Paths.Output("006_ContinuaPowershell", "Continua.Powershell.dll")}'"
+                + (importBuildModule ? $"; Import-Module '{Paths.Output("008_Continua", "Continua.Powershell.Build.dll")}'" : ""));
             if (import.Errors.Count > 0)
                 throw new InvalidOperationException(string.Join(Environment.NewLine, import.Errors));
         }

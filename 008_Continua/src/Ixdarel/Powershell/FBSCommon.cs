@@ -2,11 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.XPath;
-using Ixdarel.Modules.Builds.Common.Services.DataTransferObjects;
-using Ixdarel.Plugins.DTO;
-using Ixdarel.Powershell.Build.FBSImport;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Plugins.DTO;
 
-namespace Ixdarel.Powershell
+namespace Continua.Powershell.Build.Common.Cmdlets.Shared.FBSUtils
 {
     /// <summary>
     /// Converts trigger definitions exported as XML by the older build server into repository

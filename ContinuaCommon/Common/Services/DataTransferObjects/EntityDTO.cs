@@ -9,8 +9,25 @@ namespace Continua.Common.Services.DataTransferObjects
     /// </summary>
     public class EntityDTO : DataTransferObject
     {
+        public EntityDTO()
+        {
+        }
+
+        public EntityDTO(Guid id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
+        public EntityDTO(Guid id, string name, string slug)
+            : this(id, name)
+        {
+            Slug = slug;
+        }
+
         public Guid Id { get; set; }
         public string Name { get; set; }
+        public string Slug { get; set; }
 
         public override bool Equals(object obj)
         {

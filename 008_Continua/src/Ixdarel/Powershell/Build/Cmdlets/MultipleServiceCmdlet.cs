@@ -1,19 +1,19 @@
-using Ixdarel.Powershell.Cmdlets;
+using Continua.Powershell.Cmdlets;
 using System.Management.Automation;
 
-namespace Ixdarel.Powershell.Build.Cmdlets
+namespace Continua.Powershell.Build.Cmdlets
 {
     /// <summary>
     /// Base for cmdlets that need two services from one connection; ProcessRecord runs once per
     /// piped connection.
     /// </summary>
-    public abstract class MultipleServiceCmdlet<TService1, TService2> : IxdarelCmdlet
+    public abstract class MultipleServiceCmdlet<TService1, TService2> : ContinuaCmdlet
         where TService1 : class
         where TService2 : class
     {
         [Parameter(Mandatory = true, ValueFromPipeline = true)]
         [ValidateNotNullOrEmpty]
-        public IxdarelConnection Connection { get; set; }
+        public ContinuaConnection Connection { get; set; }
 
         protected override void ProcessRecord()
         {
@@ -22,6 +22,6 @@ namespace Ixdarel.Powershell.Build.Cmdlets
         }
 
         protected abstract void ExecuteService(TService1 service1, TService2 service2);
-        public abstract string CmdletName { get; }
+        public abstract override string CmdletName { get; }
     }
 }

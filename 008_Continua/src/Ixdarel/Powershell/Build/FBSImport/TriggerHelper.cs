@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.XPath;
-using Ixdarel.Modules.Builds.Common.Services.DataTransferObjects;
-using Ixdarel.Plugins.DTO;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Plugins.DTO;
 
-namespace Ixdarel.Powershell.Build.FBSImport
+namespace Continua.Powershell.Build.Common.Cmdlets.Shared.FBSUtils
 {
     /// <summary>
     /// Builds schedule triggers from the older server's TimeTrigger definitions.

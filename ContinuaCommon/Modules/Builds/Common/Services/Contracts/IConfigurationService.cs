@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 
 namespace Continua.Modules.Builds.Common.Services.Contracts
@@ -7,5 +9,25 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
     {
         ConfigurationDTO GetConfigurationById(Guid id, bool includeStages, bool includeTriggers, bool includeRepositories);
         ConfigurationVariableDTO AddConfigurationVariable(ConfigurationVariableDTO variable, Guid configurationId, string configurationName);
+        ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages, bool includeTriggers, bool includeRepositories);
+        IEnumerable<ConfigurationDTO> GetConfigurationsForProject(Guid projectId, bool includeDetails);
+        IEnumerable<ConfigurationDTO> GetConfigurations();
+        ConfigurationDTO AddConfiguration(ConfigurationDTO configuration);
+        ConfigurationDTO SaveConfiguration(ConfigurationDTO configuration);
+        void DeleteConfiguration(Guid configurationId);
+        void AssignRepositoriesToConfig(Guid configurationId, IList<EntityDTO> repositories);
+
+        /// <summary>
+        /// Replaces the configuration's whole stage list.
+        /// </summary>
+        void UpdateStagesForConfig(Guid configurationId, StageDefinitionDTO[] stages);
+
+        /// <summary>
+        /// Creates the trigger on the named configuration of the project, or updates it when its
+        /// Id is known.
+        /// </summary>
+        TriggerDTO SaveTrigger(Guid projectId, string configurationName, TriggerDTO trigger);
+
+        void DeleteTrigger(Guid triggerId);
     }
 }

@@ -13,6 +13,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         /// </summary>
         IEnumerable<ProjectDTO> GetProjects(string[] names);
 
+        ProjectDTO GetProjectByName(string name);
         ProjectDTO AddProject(ProjectDTO project);
         ProjectDTO UpdateProject(ProjectDTO project);
         void DeleteProject(Guid id);

@@ -1,3 +1,5 @@
+using Continua.API.PlugIns;
+using Continua.Common.Expressions;
 using Continua.DTO;
 
 namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
@@ -5,5 +7,14 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     public class ConfigurationVariableDTO : DataTransferObject
     {
         public string Name { get; set; }
+        public string Value { get; set; }
+        public ElementType ElementType { get; set; }
+
+        /// <summary>
+        /// How the variable is prompted for when a build is started; OptionListLabels holds the
+        /// choices of a list prompt.
+        /// </summary>
+        public PlugInPropertyType PromptType { get; set; }
+        public string[] OptionListLabels { get; set; }
     }
 }

@@ -341,7 +341,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     return configVar;
 
                 case "Text":
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.String;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.Text;
                     return configVar;
 
                 case "Memo":
@@ -356,7 +356,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     return configVar;
 
                 case "CheckBox":
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.YesNo;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.Boolean;
                     return configVar;
 
                 case "CheckBoxList":

@@ -94,7 +94,7 @@ namespace Continua.Powershell.Build.Cmdlets.Stages
         newStageDto.GateConditions = new List<ExpressionDTO>();
         ExpressionDTO exp = new ExpressionDTO();
         exp.Left = "$Stage.Metrics.UnitTests.Failed$";
-        exp.Operator = Operator.Equals;
+        exp.Operator = Operator.Equal;
         exp.Right = "0";
         newStageDto.GateConditions.Add(exp);
 

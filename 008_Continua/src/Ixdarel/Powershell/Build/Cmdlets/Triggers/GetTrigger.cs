@@ -1,13 +1,13 @@
-using Ixdarel.Modules.Builds.Common.Services.Contracts;
-using Ixdarel.Modules.Builds.Common.Services.DataTransferObjects;
-using Ixdarel.Powershell.Cmdlets;
-using Ixdarel.Powershell.Build.Cmdlets;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Powershell.Cmdlets;
+using Continua.Powershell.Build.Cmdlets;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 
-namespace Ixdarel.Powershell.Build.Cmdlets.Triggers
+namespace Continua.Powershell.Build.Cmdlets.Triggers
 {
     /// <summary>
     /// Lists a configuration's non-deleted triggers, optionally filtered by wildcard on name or
@@ -48,16 +48,15 @@ namespace Ixdarel.Powershell.Build.Cmdlets.Triggers
                 if (ParameterSetName == ParamSet_Configuration)
                 {
                     // Reloads the configuration by Id instead of using the passed object, so the
-                    // triggers reflect the server's current state; this relies on the object being
-                    // a ConfigurationDetailsDTO.
-                    cfg = service.GetConfigurationById(((ConfigurationDetailsDTO)Configuration).Id, false, false, false);
+                    // triggers reflect the server's current state.
+                    cfg = service.GetConfigurationById(Configuration.Id, false, false, false);
                 }
                 else
                 {
                     cfg = service.GetConfigurationById(ConfigurationId, false, false, false);
                 }
 
-                WriteVerbose(string.Format("Retrieving triggers for '{0}' configuration...", ((ConfigurationDetailsDTO)cfg).Name));
+                WriteVerbose(string.Format("Retrieving triggers for '{0}' configuration...", cfg.Name));
                 // Triggers marked deleted are always excluded, even without filters.
                 IEnumerable<TriggerDTO> triggers = cfg.Triggers.Where(t => !t.Deleted);
 

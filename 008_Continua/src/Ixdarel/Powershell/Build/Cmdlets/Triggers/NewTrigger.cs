@@ -1,16 +1,16 @@
-using Ixdarel.Common.Services.DataTransferObjects;
-using Ixdarel.Modules.Builds.Common.Services.Contracts;
-using Ixdarel.Modules.Builds.Common.Services.DataTransferObjects;
-using Ixdarel.Plugins.DTO;
-using Ixdarel.Powershell.Cmdlets;
-using Ixdarel.Powershell.Build.Cmdlets;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.Contracts;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Plugins.DTO;
+using Continua.Powershell.Cmdlets;
+using Continua.Powershell.Build.Cmdlets;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 
-namespace Ixdarel.Powershell.Build.Cmdlets.Triggers
+namespace Continua.Powershell.Build.Cmdlets.Triggers
 {
     [Cmdlet(VerbsCommon.New, "Trigger", DefaultParameterSetName = PARAMSET_CONFIGURATION)]
     public class NewTrigger : ServiceCmdlet<IConfigurationService>
@@ -74,7 +74,7 @@ namespace Ixdarel.Powershell.Build.Cmdlets.Triggers
                 ConfigurationDTO existingConfig = null;
                 if(ParameterSetName == PARAMSET_CONFIGURATION)
                 {
-                    existingConfig = service.GetConfigurationById(((ConfigurationDetailsDTO)Configuration).Id, false, false, false);
+                    existingConfig = service.GetConfigurationById(Configuration.Id, false, false, false);
                 }
                 else
                 {
@@ -89,8 +89,8 @@ namespace Ixdarel.Powershell.Build.Cmdlets.Triggers
 
                 // Writes the object returned by the service, which may differ from the local
                 // trigger object.
-                TriggerDTO newTrigger = service.SaveTrigger(((ConfigurationDetailsDTO)existingConfig).Project.Id, ((ConfigurationDetailsDTO)existingConfig).Name, trigger);
-                WriteVerbose(string.Format("Added new '{0}' trigger to '{1}' configuration", trigger.Name, ((ConfigurationDetailsDTO)existingConfig).Name));
+                TriggerDTO newTrigger = service.SaveTrigger(existingConfig.Project.Id, existingConfig.Name, trigger);
+                WriteVerbose(string.Format("Added new '{0}' trigger to '{1}' configuration", trigger.Name, existingConfig.Name));
                 WriteObject(newTrigger);
             }
             catch (Exception ex)

@@ -1,0 +1,7 @@
+namespace Continua.Common.Expressions
+{
+    public enum Operator
+    {
+        Equal
+    }
+}

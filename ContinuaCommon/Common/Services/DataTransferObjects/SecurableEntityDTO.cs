@@ -1,0 +1,19 @@
+using System;
+
+namespace Continua.Common.Services.DataTransferObjects
+{
+    /// <summary>
+    /// A reference to a securable entity that has a slug, such as a project.
+    /// </summary>
+    public class SecurableEntityDTO : EntityDTO
+    {
+        public SecurableEntityDTO()
+        {
+        }
+
+        public SecurableEntityDTO(Guid id, string name, string slug)
+            : base(id, name, slug)
+        {
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.DTO;
+using Continua.Plugins.DTO;
+
+namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
+{
+    /// <summary>
+    /// A source repository: the repository plug-in (Git, Subversion, …) with its properties, and
+    /// its scope (global, one project, or one configuration).
+    /// </summary>
+    public class RepositoryDTO : DataTransferObject
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public PlugInDTO PlugIn { get; set; }
+        public string IssueTrackerName { get; set; }
+        public EntityDTO Project { get; set; }
+        public EntityDTO Configuration { get; set; }
+
+        public EntityDTO ToEntityDTO()
+        {
+            return new EntityDTO(Id, Name);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using Continua.DTO;
+using Continua.Plugins.DTO;
+
+namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
+{
+    /// <summary>
+    /// A trigger of a configuration: the trigger plug-in (its name is the trigger type) with its
+    /// properties. A deleted trigger stays marked Deleted.
+    /// </summary>
+    public class TriggerDTO : DataTransferObject
+    {
+        public TriggerDTO()
+        {
+        }
+
+        public TriggerDTO(string name, string description, PlugInDTO plugIn)
+        {
+            Name = name;
+            Description = description;
+            PlugIn = plugIn;
+        }
+
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public bool Enabled { get; set; }
+        public bool Deleted { get; set; }
+        public PlugInDTO PlugIn { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Continua.Modules.Builds.Enums
+{
+    public enum BuildState
+    {
+        Queued,
+        Stopped
+    }
+}

@@ -1,0 +1,141 @@
+// Stand-in server (see Program.cs): the operations of IConfigurationService that the parts call.
+// Configurations keep their stages, triggers, repositories and variables inside them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+
+namespace ContinuaServer
+{
+    public class ConfigurationService
+    {
+        private readonly ServerState _state;
+
+        public ConfigurationService(ServerState state)
+        {
+            _state = state;
+        }
+
+        public ConfigurationDTO GetConfigurationById(Guid id, bool includeStages, bool includeTriggers, bool includeRepositories)
+        {
+            _state.RequireUser();
+            return ServerState.Copy(Find(id));
+        }
+
+        public ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages, bool includeTriggers, bool includeRepositories)
+        {
+            _state.RequireUser();
+            var configuration = _state.Configurations.FirstOrDefault(c => c.Project.Id == projectId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (configuration == null)
+                throw new InvalidOperationException($"Configuration '{name}' does not exist.");
+            return ServerState.Copy(configuration);
+        }
+
+        public IEnumerable<ConfigurationDTO> GetConfigurationsForProject(Guid projectId, bool includeDetails)
+        {
+            _state.RequireUser();
+            return _state.Configurations.Where(c => c.Project.Id == projectId);
+        }
+
+        public IEnumerable<ConfigurationDTO> GetConfigurations()
+        {
+            _state.RequireUser();
+            return _state.Configurations;
+        }
+
+        public ConfigurationDTO AddConfiguration(ConfigurationDTO configuration)
+        {
+            _state.RequireUser();
+            configuration.Id = Guid.NewGuid();
+            Check(configuration);
+            _state.Configurations.Add(configuration);
+            return configuration;
+        }
+
+        public ConfigurationDTO SaveConfiguration(ConfigurationDTO configuration)
+        {
+            _state.RequireUser();
+            var index = _state.Configurations.IndexOf(Find(configuration.Id));
+            Check(configuration);
+            _state.Configurations[index] = configuration;
+            return configuration;
+        }
+
+        public void DeleteConfiguration(Guid configurationId)
+        {
+            _state.RequireUser();
+            _state.Configurations.Remove(Find(configurationId));
+        }
+
+        public void AssignRepositoriesToConfig(Guid configurationId, IList<EntityDTO> repositories)
+        {
+            _state.RequireUser();
+            Find(configurationId).Repositories = repositories;
+        }
+
+        public void UpdateStagesForConfig(Guid configurationId, StageDefinitionDTO[] stages)
+        {
+            _state.RequireUser();
+            Find(configurationId).Stages = stages.ToList();
+        }
+
+        public TriggerDTO SaveTrigger(Guid projectId, string configurationName, TriggerDTO trigger)
+        {
+            _state.RequireUser();
+            var configuration = _state.Configurations.FirstOrDefault(c => c.Project.Id == projectId && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase));
+            if (configuration == null)
+                throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            if (string.IsNullOrWhiteSpace(trigger.Name))
+                throw new ArgumentException("A trigger name is required.");
+            var index = configuration.Triggers.ToList().FindIndex(t => t.Id == trigger.Id);
+            if (configuration.Triggers.Any(t => !t.Deleted && t.Id != trigger.Id && string.Equals(t.Name, trigger.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"A trigger named '{trigger.Name}' already exists.");
+            if (index < 0)
+            {
+                trigger.Id = Guid.NewGuid();
+                configuration.Triggers.Add(trigger);
+            }
+            else
+                configuration.Triggers[index] = trigger;
+            return trigger;
+        }
+
+        /// <summary>
+        /// A deleted trigger stays in its configuration, marked Deleted.
+        /// </summary>
+        public void DeleteTrigger(Guid triggerId)
+        {
+            _state.RequireUser();
+            var trigger = _state.Configurations.SelectMany(c => c.Triggers).FirstOrDefault(t => t.Id == triggerId && !t.Deleted);
+            if (trigger == null)
+                throw new InvalidOperationException("The trigger does not exist.");
+            trigger.Deleted = true;
+        }
+
+        public ConfigurationVariableDTO AddConfigurationVariable(ConfigurationVariableDTO variable, Guid configurationId, string configurationName)
+        {
+            _state.RequireUser();
+            Find(configurationId).Variables.Add(variable);
+            return variable;
+        }
+
+        private ConfigurationDTO Find(Guid id)
+        {
+            var configuration = _state.Configurations.FirstOrDefault(c => c.Id == id);
+            if (configuration == null)
+                throw new InvalidOperationException("The configuration does not exist.");
+            return configuration;
+        }
+
+        private void Check(ConfigurationDTO configuration)
+        {
+            if (string.IsNullOrWhiteSpace(configuration.Name))
+                throw new ArgumentException("A configuration name is required.");
+            if (configuration.Project == null || _state.Projects.All(p => p.Id != configuration.Project.Id))
+                throw new InvalidOperationException("The configuration's project does not exist.");
+            if (_state.Configurations.Any(c => c.Id != configuration.Id && c.Project.Id == configuration.Project.Id && string.Equals(c.Name, configuration.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException($"A configuration named '{configuration.Name}' already exists in this project.");
+        }
+    }
+}
