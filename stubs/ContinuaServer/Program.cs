@@ -29,7 +29,9 @@ namespace ContinuaServer
                 [typeof(IProjectService).FullName] = new ProjectService(state),
                 [typeof(IConfigurationService).FullName] = new ConfigurationService(state),
                 [typeof(IBuildService).FullName] = new BuildService(state),
-                [typeof(IAgentRegistrationService).FullName] = new AgentRegistrationService(state)
+                [typeof(IAgentRegistrationService).FullName] = new AgentRegistrationService(state),
+                [typeof(IRepositoryService).FullName] = new RepositoryService(state),
+                [typeof(IIssueService).FullName] = new IssueService(state)
             };
 
             var listener = new HttpListener();

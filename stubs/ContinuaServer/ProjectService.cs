@@ -36,6 +36,15 @@ namespace ContinuaServer
             return project;
         }
 
+        public ProjectDTO AddProject(ProjectDTO project)
+        {
+            _state.RequireUser();
+            project.Id = Guid.NewGuid();
+            CheckName(project);
+            _state.Projects.Add(project);
+            return project;
+        }
+
         public ProjectDTO UpdateProject(ProjectDTO project)
         {
             _state.RequireUser();

@@ -1,10 +1,13 @@
 // Stand-in server (see Program.cs): its whole state, the stand-in's database. --data loads it
 // from JSON in this shape: {"Users":[…], "Administrators":["name"], "Groups":[…], "Roles":[…],
 // "Projects":[…], "Configurations":[…], "Builds":[…],
-// "Agents":[{"Hostname":"…","Status":"Online, Authorized"}]}.
+// "Agents":[{"Hostname":"…","Status":"Online, Authorized"}], "RepositoryPlugIns":[{"Name":"Git",
+// "Category":"…","Properties":["RepositoryURL",…]}], "Repositories":[…], "RepositoryUserMaps":[…],
+// "Changesets":[{"RepositoryId":"…","UserId":"…","Revision":"…","Comment":"…"}], "IssueConnectors":[…]}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Continua.API.PlugIns;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Newtonsoft.Json;
@@ -23,6 +26,11 @@ namespace ContinuaServer
         public List<ConfigurationDTO> Configurations { get; set; } = new List<ConfigurationDTO>();
         public List<BuildDTO> Builds { get; set; } = new List<BuildDTO>();
         public List<RegisteredAgentDTO> Agents { get; set; } = new List<RegisteredAgentDTO>();
+        public List<PlugInDescription> RepositoryPlugIns { get; set; } = new List<PlugInDescription>();
+        public List<RepositoryDTO> Repositories { get; set; } = new List<RepositoryDTO>();
+        public List<RepositoryUserMapDTO> RepositoryUserMaps { get; set; } = new List<RepositoryUserMapDTO>();
+        public List<ChangesetDTO> Changesets { get; set; } = new List<ChangesetDTO>();
+        public List<IssueConnectorDTO> IssueConnectors { get; set; } = new List<IssueConnectorDTO>();
 
         /// <summary>
         /// The identity name the current call was made under.
@@ -38,6 +46,8 @@ namespace ContinuaServer
             Projects.Where(p => p.Id == Guid.Empty).ToList().ForEach(p => p.Id = Guid.NewGuid());
             Projects.SelectMany(p => p.Variables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
             Agents.Where(a => a.AgentId == Guid.Empty).ToList().ForEach(a => a.AgentId = Guid.NewGuid());
+            Repositories.Where(r => r.Id == Guid.Empty).ToList().ForEach(r => r.Id = Guid.NewGuid());
+            Changesets.Where(c => c.Id == Guid.Empty).ToList().ForEach(c => c.Id = Guid.NewGuid());
         }
 
         public UserDTO FindUser(string userName)
