@@ -9,10 +9,11 @@ if [ ! -x .tools/pwsh ]; then
     dotnet tool install --tool-path .tools PowerShell --version 7.6.10 >/dev/null
 fi
 
-# Debian packages the parts need: mercurial (hg, for the RevisionInfo example and its test).
-apt_packages="mercurial"
+# Debian packages the parts need: mercurial (hg, for the RevisionInfo example and its test);
+# Mono, its ASP.NET MVC 3, fastcgi-mono-server4 and nginx (the web UI's host).
+apt_packages="mercurial mono-devel libmono-system-web-mvc3.0-cil mono-fastcgi-server4 nginx"
 missing=$(for p in $apt_packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -qq >/dev/null
-    apt-get install -y -qq $missing >/dev/null
+    apt-get install -y -qq --no-install-recommends $missing >/dev/null
 fi

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Shared;
 
 namespace ContinuaServer
 {
@@ -111,6 +112,45 @@ namespace ContinuaServer
             if (trigger == null)
                 throw new InvalidOperationException("The trigger does not exist.");
             trigger.Deleted = true;
+        }
+
+        /// <summary>
+        /// One page of the triggers of a project (or of all projects), filtered by name and
+        /// enabled state, sorted by a trigger property ("Name", "Enabled", "LastExecuted", ...;
+        /// " desc" for descending).
+        /// </summary>
+        public PageableEnumeration<TriggerDTO> GetTriggersPaged(Guid? projectId, Paging paging, bool? enabledOnly)
+        {
+            _state.RequireUser();
+            var triggers = _state.Configurations
+                .Where(c => projectId == null || c.Project.Id == projectId)
+                .SelectMany(c => c.Triggers.Where(t => !t.Deleted).Select(t =>
+                {
+                    var trigger = ServerState.Copy(t);
+                    trigger.Configuration = new EntityDTO(c.Id, c.Name);
+                    trigger.Project = ServerState.Copy(c.Project);
+                    return trigger;
+                }))
+                .Where(t => enabledOnly == null || t.Enabled == enabledOnly)
+                .Where(t => string.IsNullOrEmpty(paging.Filter) || (t.Name ?? "").IndexOf(paging.Filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                .ToList();
+            var sort = (paging.Sort ?? "Name").Split(' ');
+            var property = typeof(TriggerDTO).GetProperty(sort[0]) ?? typeof(TriggerDTO).GetProperty("Name");
+            var sorted = sort.Length > 1 && sort[1].Equals("desc", StringComparison.OrdinalIgnoreCase)
+                ? triggers.OrderByDescending(t => property.GetValue(t))
+                : triggers.OrderBy(t => property.GetValue(t));
+            var pageSize = Math.Max(1, paging.PageSize);
+            return new PageableEnumeration<TriggerDTO>(sorted.Skip((Math.Max(1, paging.Page) - 1) * pageSize).Take(pageSize), triggers.Count);
+        }
+
+        public void SetTriggerEnabled(Guid triggerId, bool enabled)
+        {
+            var configuration = _state.Configurations.FirstOrDefault(c => c.Triggers.Any(t => t.Id == triggerId && !t.Deleted))
+                ?? throw new InvalidOperationException("The trigger does not exist.");
+            _state.RequirePermission(configuration.Project.Id, "Projects.Edit");
+            var trigger = configuration.Triggers.First(t => t.Id == triggerId);
+            trigger.Enabled = enabled;
+            trigger.LastModified = DateTime.UtcNow;
         }
 
         public ConfigurationVariableDTO AddConfigurationVariable(ConfigurationVariableDTO variable, Guid configurationId, string configurationName)

@@ -15,7 +15,7 @@ namespace ContinuaServer
         /// <summary>
         /// The permissions the product's code names; the category is the part before the dot.
         /// </summary>
-        private static readonly PermissionDTO[] Permissions =
+        internal static readonly PermissionDTO[] Permissions =
         {
             Permission("Administration.Administrator", "Administer the server"),
             Permission("Administration.ManageCIServer", "Manage the CI server"),
@@ -173,6 +173,12 @@ namespace ContinuaServer
         {
             _state.RequireUser();
             return _state.Roles.Select(r => new EntityDTO { Id = r.Id, Name = r.Name }).ToList();
+        }
+
+        public IEnumerable<PermissionDTO> GetPermissionsForCurrentUser()
+        {
+            _state.RequireUser();
+            return _state.PermissionsOf(Guid.Empty);
         }
 
         public IEnumerable<PermissionDTO> GetPermissions()

@@ -33,6 +33,7 @@ namespace ContinuaServer
                 [typeof(IRepositoryService).FullName] = new RepositoryService(state),
                 [typeof(IIssueService).FullName] = new IssueService(state)
             };
+            services[typeof(ICoreService).FullName] = new CoreService(state, services);
 
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -70,7 +71,7 @@ namespace ContinuaServer
             var parameterTypes = call["parameterTypes"].Select(t => (string)t).ToArray();
             services.TryGetValue(contract, out var service);
             var method = service?.GetType().GetMethods().FirstOrDefault(m => m.Name == operation
-                && m.GetParameters().Select(p => p.ParameterType.FullName).SequenceEqual(parameterTypes));
+                && m.GetParameters().Select(p => p.ParameterType.ToString()).SequenceEqual(parameterTypes));
             if (method == null)
                 throw new InvalidOperationException($"The operation {contract}.{operation} is not available on this server.");
 

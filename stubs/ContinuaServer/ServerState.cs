@@ -3,13 +3,15 @@
 // "Projects":[…], "Configurations":[…], "Builds":[…],
 // "Agents":[{"Hostname":"…","Status":"Online, Authorized"}], "RepositoryPlugIns":[{"Name":"Git",
 // "Category":"…","Properties":["RepositoryURL",…]}], "Repositories":[…], "RepositoryUserMaps":[…],
-// "Changesets":[{"RepositoryId":"…","UserId":"…","Revision":"…","Comment":"…"}], "IssueConnectors":[…]}.
+// "Changesets":[{"RepositoryId":"…","UserId":"…","Revision":"…","Comment":"…"}], "IssueConnectors":[…],
+// "Acls":{"<securable id>":[…]}, "ApplicationVariables":[…], "EnvironmentVariables":[…]}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.API.PlugIns;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Variables.Common.DataTransferObjects;
 using Newtonsoft.Json;
 
 namespace ContinuaServer
@@ -33,6 +35,14 @@ namespace ContinuaServer
         public List<IssueConnectorDTO> IssueConnectors { get; set; } = new List<IssueConnectorDTO>();
 
         /// <summary>
+        /// The access control list of each securable by its id; Guid.Empty is the server itself.
+        /// </summary>
+        public Dictionary<Guid, List<AccessControlListEntryDTO>> Acls { get; set; } = new Dictionary<Guid, List<AccessControlListEntryDTO>>();
+
+        public List<VariableDTO> ApplicationVariables { get; set; } = new List<VariableDTO>();
+        public List<VariableDTO> EnvironmentVariables { get; set; } = new List<VariableDTO>();
+
+        /// <summary>
         /// The identity name the current call was made under.
         /// </summary>
         [JsonIgnore]
@@ -48,6 +58,8 @@ namespace ContinuaServer
             Agents.Where(a => a.AgentId == Guid.Empty).ToList().ForEach(a => a.AgentId = Guid.NewGuid());
             Repositories.Where(r => r.Id == Guid.Empty).ToList().ForEach(r => r.Id = Guid.NewGuid());
             Changesets.Where(c => c.Id == Guid.Empty).ToList().ForEach(c => c.Id = Guid.NewGuid());
+            ApplicationVariables.Concat(EnvironmentVariables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+            Configurations.SelectMany(c => c.Triggers).Where(t => t.Id == Guid.Empty).ToList().ForEach(t => t.Id = Guid.NewGuid());
         }
 
         public UserDTO FindUser(string userName)
@@ -65,6 +77,33 @@ namespace ContinuaServer
         {
             if (Caller != SystemIdentity && !Administrators.Contains(FindUser(Caller)?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
                 throw new UnauthorizedAccessException("Only an administrator may do this.");
+        }
+
+        /// <summary>
+        /// The caller's permissions on a securable: all of them for an administrator, otherwise
+        /// those of the roles that the server's and the securable's access control lists give the
+        /// caller or a group the caller is a member of.
+        /// </summary>
+        public List<PermissionDTO> PermissionsOf(Guid securableId)
+        {
+            var user = FindUser(Caller);
+            if (Caller == SystemIdentity || Administrators.Contains(user?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+                return MembershipService.Permissions.ToList();
+            if (user == null)
+                return new List<PermissionDTO>();
+            var entities = Groups.Where(g => g.Members.Any(m => m.Id == user.Id)).Select(g => g.Id).Append(user.Id).ToList();
+            var roleIds = new[] { Guid.Empty, securableId }.Distinct()
+                .SelectMany(id => Acls.TryGetValue(id, out var entries) ? entries : new List<AccessControlListEntryDTO>())
+                .Where(e => e.SecurityEntity != null && entities.Contains(e.SecurityEntity.Id))
+                .SelectMany(e => e.Roles.Select(r => r.Id)).ToList();
+            var names = Roles.Where(r => roleIds.Contains(r.Id)).SelectMany(r => r.Permissions).ToList();
+            return MembershipService.Permissions.Where(p => names.Contains(p.Name)).ToList();
+        }
+
+        public void RequirePermission(Guid securableId, string permission)
+        {
+            if (PermissionsOf(securableId).All(p => p.Name != permission))
+                throw new UnauthorizedAccessException($"You do not have the '{permission}' permission.");
         }
 
         /// <summary>

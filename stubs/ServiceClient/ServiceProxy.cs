@@ -35,7 +35,7 @@ namespace Continua.Shared.WCF.Client
             {
                 ["contract"] = _contract.FullName,
                 ["operation"] = targetMethod.Name,
-                ["parameterTypes"] = new JArray(targetMethod.GetParameters().Select(p => p.ParameterType.FullName)),
+                ["parameterTypes"] = new JArray(targetMethod.GetParameters().Select(p => p.ParameterType.ToString())),
                 ["arguments"] = JArray.FromObject(args ?? new object[0])
             };
             var request = (HttpWebRequest)WebRequest.Create(new Uri(_address, _contract.Name));

@@ -1,3 +1,4 @@
+using System;
 using System.Text.RegularExpressions;
 
 namespace Continua.Shared.Extensions
@@ -11,6 +12,22 @@ namespace Continua.Shared.Extensions
         public static string Slugify(this string text)
         {
             return Regex.Replace(text.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        }
+
+        /// <summary>
+        /// "NotStarted" gives "Not Started".
+        /// </summary>
+        public static string DeCamelCase(this string value)
+        {
+            return value == null ? null : Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])", " ");
+        }
+
+        /// <summary>
+        /// The id as text, or the empty string when there is none.
+        /// </summary>
+        public static string StringOrDefault(this Guid? value)
+        {
+            return value.HasValue ? value.Value.ToString() : string.Empty;
         }
     }
 }

@@ -578,7 +578,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 With<IConfigurationService>(x =>
                 {
-                    configs = x.GetConfigurationsForProject(CurrentProjectId, true);
+                    configs = x.GetConfigurationsForProject(CurrentProjectId, true).ToList();
                 });
             }
             catch (Exception ex)

@@ -32,5 +32,13 @@ namespace Continua.Common.Services.Contracts
 
         IEnumerable<PermissionDTO> GetPermissions();
         IEnumerable<EntityDTO> GetSecurityEntities(bool includeGroups, bool includeUsers, bool includeDisabled);
+
+        IEnumerable<AccessControlListEntryDTO> GetAclEntriesForSecurable(Guid securableId);
+        IEnumerable<PermissionDTO> GetPermissionsForProjects();
+
+        /// <summary>
+        /// The server-wide permissions of the caller.
+        /// </summary>
+        IEnumerable<PermissionDTO> GetPermissionsForCurrentUser();
     }
 }

@@ -25,9 +25,16 @@ namespace Continua.Common.Services.DataTransferObjects
             Slug = slug;
         }
 
+        public EntityDTO(Guid id, string name, int securableType)
+            : this(id, name)
+        {
+            SecurableType = securableType;
+        }
+
         public Guid Id { get; set; }
         public string Name { get; set; }
         public string Slug { get; set; }
+        public int SecurableType { get; set; }
 
         public override bool Equals(object obj)
         {

@@ -24,6 +24,13 @@ namespace Continua.Common.Services.DataTransferObjects
         public string Slug { get; set; }
         public string Description { get; set; }
         public List<VariableDTO> Variables { get; set; }
+        public Guid VariableNamespaceId { get; set; }
+        public List<string> OverridingConfigurationNames { get; set; } = new List<string>();
+
+        /// <summary>
+        /// The permissions the caller holds on this project.
+        /// </summary>
+        public List<PermissionDTO> Permissions { get; set; } = new List<PermissionDTO>();
 
         public override object Clone()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Continua.Common.Services.DataTransferObjects
 {
@@ -15,5 +16,10 @@ namespace Continua.Common.Services.DataTransferObjects
             : base(id, name, slug)
         {
         }
+
+        /// <summary>
+        /// The permissions the caller holds on the entity.
+        /// </summary>
+        public List<PermissionDTO> Permissions { get; set; } = new List<PermissionDTO>();
     }
 }

@@ -32,7 +32,6 @@ namespace Continua.Web.Areas.Administration.Controllers
             catch (Exception e)
             {
                 HandleException(e);
-                return RedirectToAction("index");
             }
 
             List<VariablesModel> variableLists = new List<VariablesModel>();

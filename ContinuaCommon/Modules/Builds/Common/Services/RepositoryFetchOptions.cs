@@ -12,7 +12,11 @@ namespace Continua.Modules.Builds.Common.Services
             All,
             OnlyActive,
             Global,
-            ProjectAndGlobal
+            ProjectAndGlobal,
+            /// <summary>The project's repositories, its configurations' and the global ones.</summary>
+            AllForProject,
+            /// <summary>The project's repositories and its configurations'.</summary>
+            AssociatedWithProject
         }
 
         public FetchType Type { get; set; }

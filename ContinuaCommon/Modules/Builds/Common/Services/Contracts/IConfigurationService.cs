@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Shared;
 
 namespace Continua.Modules.Builds.Common.Services.Contracts
 {
@@ -29,5 +30,23 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         TriggerDTO SaveTrigger(Guid projectId, string configurationName, TriggerDTO trigger);
 
         void DeleteTrigger(Guid triggerId);
+
+        IEnumerable<EntityDTO> GetOverridingConfigurationsForProject(Guid projectId);
+
+        /// <summary>
+        /// Clears the versioning overrides of the project's configurations and returns those cleared.
+        /// </summary>
+        IEnumerable<EntityDTO> ClearVersioningOverridesForProject(Guid projectId);
+
+        ConfigurationDTO CloneConfiguration(string projectSlug, string configurationName, string newConfigurationName, Guid projectId, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions);
+        IEnumerable<PermissionDTO> GetPermissionsForConfigurations(bool includeInherited);
+
+        /// <summary>
+        /// The triggers of one project, or of every project when projectId is null.
+        /// </summary>
+        PageableEnumeration<TriggerDTO> GetTriggersPaged(Guid? projectId, Paging paging, bool? enabledOnly = null);
+        void SetTriggerEnabled(Guid triggerId, bool enabled);
+
+        IEnumerable<Suggestion> GetQuerySuggestions(Guid projectId, Guid? configurationId, QuerySuggestionFor suggestionsFor, string current);
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
+using Continua.Shared;
 
 namespace Continua.Modules.Builds.Common.Services.Contracts
 {
@@ -17,5 +19,11 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         ProjectDTO AddProject(ProjectDTO project);
         ProjectDTO UpdateProject(ProjectDTO project);
         void DeleteProject(Guid id);
+
+        PageableEnumeration<ProjectDTO> GetProjectsPaged(Paging paging);
+        ProjectDTO GetProjectBySlug(string slug, bool includeVariables, bool? includeArchived);
+        ProjectDTO UpdateProjectAndConfigurations(ProjectDTO project);
+        IEnumerable<SecurableEntityDTO> GetAllNotArchivedProjectsAsSecurableEntities();
+        ProjectDTO CloneProject(Guid projectId, string newProjectName, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions);
     }
 }

@@ -22,5 +22,15 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         IEnumerable<ChangesetDTO> GetChangesetsForRepository(Guid repositoryId);
         IEnumerable<ChangesetDTO> GetChangesetsForUser(Guid userId);
         ChangesetDTO GetChangesetById(Guid changesetId);
+
+        PlugInDescription GetPlugInByName(string name);
+        RepositoryDTO GetRepositoryById(Guid id, bool detailed);
+        IEnumerable<RepositoryDTO> GetAssociatedRepositoriesByConfigurationName(string projectSlug, string configurationName);
+
+        /// <summary>
+        /// Moves a repository to a configuration, to a project (no configuration) or to the server
+        /// (neither).
+        /// </summary>
+        RepositoryDTO UpdateRepositoryScope(Guid id, Guid? projectId, Guid? configurationId);
     }
 }

@@ -13,5 +13,11 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public int BuildNumber { get; set; }
         public EntityDTO Configuration { get; set; }
         public BuildState State { get; set; }
+        public string Version { get; set; }
+
+        /// <summary>
+        /// The state in one word for the page: "queued", "stopped", ...
+        /// </summary>
+        public string SummaryState => State.ToString().ToLowerInvariant();
     }
 }

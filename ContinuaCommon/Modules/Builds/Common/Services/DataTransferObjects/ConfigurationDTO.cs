@@ -17,6 +17,13 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
             Description = description;
         }
 
+        public ConfigurationDTO(Guid id, string name, IList<PermissionDTO> permissions)
+        {
+            Id = id;
+            Name = name;
+            Permissions = new List<PermissionDTO>(permissions ?? new PermissionDTO[0]);
+        }
+
         public Guid Id { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
@@ -27,5 +34,10 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public IList<EntityDTO> Repositories { get; set; } = new List<EntityDTO>();
         public IList<StageDefinitionDTO> Stages { get; set; } = new List<StageDefinitionDTO>();
         public IList<TriggerDTO> Triggers { get; set; } = new List<TriggerDTO>();
+
+        /// <summary>
+        /// The permissions the caller holds on this configuration.
+        /// </summary>
+        public List<PermissionDTO> Permissions { get; set; } = new List<PermissionDTO>();
     }
 }

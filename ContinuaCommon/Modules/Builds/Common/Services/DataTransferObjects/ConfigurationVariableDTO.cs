@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Continua.API.PlugIns;
 using Continua.Common.Expressions;
 using Continua.DTO;
@@ -16,5 +17,6 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         /// </summary>
         public PlugInPropertyType PromptType { get; set; }
         public string[] OptionListLabels { get; set; }
+        public List<ValidationExpressionDTO> ValidationExpressions { get; set; } = new List<ValidationExpressionDTO>();
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.DTO;
 using Continua.Plugins.DTO;
@@ -18,6 +19,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public string IssueTrackerName { get; set; }
         public EntityDTO Project { get; set; }
         public EntityDTO Configuration { get; set; }
+        public List<DisabledTimeDTO> DisabledTimes { get; set; } = new List<DisabledTimeDTO>();
 
         public EntityDTO ToEntityDTO()
         {

@@ -1,4 +1,5 @@
 using System;
+using Continua.Common.Services.DataTransferObjects;
 using Continua.DTO;
 using Continua.Plugins.DTO;
 
@@ -27,5 +28,9 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public bool Enabled { get; set; }
         public bool Deleted { get; set; }
         public PlugInDTO PlugIn { get; set; }
+        public DateTime? LastExecuted { get; set; }
+        public DateTime? LastModified { get; set; }
+        public EntityDTO Configuration { get; set; }
+        public SecurableEntityDTO Project { get; set; }
     }
 }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Continua.Web.MvcApplication" Language="C#" %>

@@ -1,0 +1,7 @@
+namespace Continua.Web.PlugIn
+{
+    public enum RenderStyle
+    {
+        Table
+    }
+}

@@ -1,0 +1,7 @@
+namespace Continua.Common.Enums
+{
+    public enum SecurableType
+    {
+        RepositoryConnector
+    }
+}

@@ -1,0 +1,8 @@
+namespace Continua.Common.Expressions
+{
+    public enum RegexOperator
+    {
+        IsMatch,
+        IsNotMatch
+    }
+}

@@ -1,0 +1,8 @@
+using Continua.DTO;
+
+namespace Continua.Common.Services.DataTransferObjects
+{
+    public class ActivityDTO : DataTransferObject
+    {
+    }
+}

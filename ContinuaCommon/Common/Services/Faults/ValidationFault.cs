@@ -1,0 +1,9 @@
+namespace Continua.Common.Services.Faults
+{
+    /// <summary>
+    /// The detail of a fault raised for invalid input.
+    /// </summary>
+    public class ValidationFault
+    {
+    }
+}
