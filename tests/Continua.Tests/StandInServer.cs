@@ -39,7 +39,7 @@ namespace Continua.Tests
             File.Delete(_dataFile);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

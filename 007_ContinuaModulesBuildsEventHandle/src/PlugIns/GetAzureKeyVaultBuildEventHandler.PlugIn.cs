@@ -96,7 +96,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             return BuildStatus switch
             {
                 BuildEventStatusType.Any => "Any build status",
-                BuildEventStatusType.BuildFailure => "Runs when build status indicates failure",
+                BuildEventStatusType.Failed => "Runs when build status indicates failure",
                 _ => "Runs when build status indicates success"
             };
         }
@@ -109,7 +109,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "Key Vault",
             "Vault URL",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 1,
             Expandable = true,
             Validation = PluginValidationType.Expression,
@@ -122,7 +122,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "Key Vault",
             "Secret Name",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 2,
             Expandable = true,
             Validation = PluginValidationType.Expression,
@@ -135,7 +135,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
         [PlugInProperty(
             "Key Vault",
             "Secret Version",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 3,
             Expandable = true,
             Description = "Leave blank to retrieve the latest version of the secret.",
@@ -190,12 +190,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Authentication",
             "Tenant ID",
             Group = "Authentication",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 11,
             Expandable = true,
             PlaceHolderText = "00000000-0000-0000-0000-000000000000",
             HoverInformation = "Found in Azure Portal &gt; Microsoft Entra ID &gt; Overview &gt; Tenant ID. Also known as the Directory ID.")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Match, "ClientCredentials,ClientCertificate")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "ClientCredentials,ClientCertificate")]
         public string TenantId { get; set; }
 
         [DataMember(Order = 12)]
@@ -203,13 +203,13 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Authentication",
             "Client ID",
             Group = "Authentication",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 12,
             IsUserNameField = true,
             Expandable = true,
             PlaceHolderText = "00000000-0000-0000-0000-000000000000",
             HoverInformation = "Found in Azure Portal &gt; App Registrations &gt; {your app} &gt; Overview &gt; Application (client) ID.")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Match, "ClientCredentials,ClientCertificate")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "ClientCredentials,ClientCertificate")]
         public string ClientId { get; set; }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Authentication",
             "Certificate Path",
             Group = "Authentication",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 15,
             Expandable = true,
             UseFileSpecs = true,
@@ -322,7 +322,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Authentication",
             "Certificate Thumbprint",
             Group = "Authentication",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 20,
             Expandable = true,
             PlaceHolderText = "A1B2C3D4E5F6...",
@@ -338,7 +338,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             "Authentication",
             "Certificate Subject",
             Group = "Authentication",
-            Type = PlugInPropertyType.String,
+            Type = PlugInPropertyType.Text,
             Order = 21,
             Expandable = true,
             PlaceHolderText = "CN=MyCertificate",
@@ -604,11 +604,11 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 // Set the build variable
                 if (!context.SetBuildVariableValue(VariableName, secretValue, out bool hidden))
                 {
-                    context.SendLogMessage(new Message(MessageStatusType.Error,
+                    context.SendLogMessage(new Message(MessageStatusType.Failed,
                         $"Failed to set build variable '{VariableName}'. Ensure the variable exists and is not an expression variable.", true));
                     // Every failure path applies the same rule: with FailBuildOnError off, an
                     // error is logged but the handler still reports Success.
-                    return FailBuildOnError ? Result.Failure : Result.Success;
+                    return FailBuildOnError ? Result.Failed : Result.Successful;
                 }
 
                 // Both branches log a fixed placeholder, so the secret value is never written to
@@ -617,7 +617,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 context.SendLogMessage(new Message(MessageStatusType.Information,
                     $"Variable '{VariableName}' was set to secret value {secretMessage}", true));
 
-                return Result.Success;
+                return Result.Successful;
             }
             catch (RequestFailedException ex)
             {
@@ -625,9 +625,9 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 // HTTP status and message, for example "HTTP 403" for a denied access policy or
                 // "HTTP 404" for an unknown secret name.
                 Log.Write.Debug("Azure Key Vault", "Request failed: " + ex.ToDetailedString());
-                context.SendLogMessage(new Message(MessageStatusType.Error,
+                context.SendLogMessage(new Message(MessageStatusType.Failed,
                     $"Azure Key Vault request failed (HTTP {ex.Status}): {ex.Message}", true));
-                return FailBuildOnError ? Result.Failure : Result.Success;
+                return FailBuildOnError ? Result.Failed : Result.Successful;
             }
             catch (Exception ex)
             {
@@ -635,8 +635,8 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 // here as well. Its message is written to the build log as it stands, so those
                 // messages must not contain secret values.
                 Log.Write.Debug("Azure Key Vault", "Error: " + ex.ToDetailedString());
-                context.SendLogMessage(new Message(MessageStatusType.Error, ex.Message, true));
-                return FailBuildOnError ? Result.Failure : Result.Success;
+                context.SendLogMessage(new Message(MessageStatusType.Failed, ex.Message, true));
+                return FailBuildOnError ? Result.Failed : Result.Successful;
             }
         }
 

@@ -1,6 +1,5 @@
 using Continua.API.PlugIns;
 using Continua.Modules.Builds.API.EventHandlers;
-using Continua.Modules.Builds.API.Common;
 using Continua.Modules.Builds.API.EventHandlers.Arguments;
 using Continua.Modules.Builds.API.EventHandlers.Context;
 using Continua.Modules.Builds.API.EventHandlers.GetterTypes;
@@ -61,7 +60,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
             Description = "The full KV v2 API path. Format: /v1/[namespace/]mount/data/path",
             HoverInformation = "The full HTTP API path for a KV v2 secret. Copy from the Vault UI by selecting a secret and looking at the API path, or construct from the CLI: <code>/v1/[namespace/]mount/data/path</code>.<br/><br/>Examples:<br/><code>/v1/secret/data/myapp</code> (no namespace)<br/><code>/v1/admin/secret/data/myapp</code> (namespace: admin)",
             PlaceHolderText = "/v1/admin/secret/data/sample-secret")]
-        [VisibilityRule("UseFullApiPath", PlugInRuleOperator.Equals, "true")]
+        [VisibilityRule("UseFullApiPath", PlugInRuleOperator.Matches, "true")]
         [DataMember(Order = 3)]
         public string FullApiPath { get; set; }
 
@@ -98,7 +97,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
         [DataMember(Order = 7)]
         public string SecretKey { get; set; }
 
-        [PlugInProperty("Variable", "Secure Variable Name", Type = PlugInPropertyType.Multiple, Order = 8,
+        [PlugInProperty("Variable", "Secure Variable Name", Type = PlugInPropertyType.NameValue, Order = 8,
             Description = "Select the secure build variable to set with the retrieved secret value. Only variables with Password type or Mask Value enabled are listed.",
             ValueOptionsGetterType = typeof(VariableNameValueOptionsGetter),
             ValueOptionsGetterTagFilter = "Secure",
@@ -112,17 +111,17 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
 
         #region Authentication
 
-        [PlugInProperty("Authentication", "Authentication Type", Group = "Authentication", Default = "AppRole", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.Multiple, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+        [PlugInProperty("Authentication", "Authentication Type", Group = "Authentication", Default = "AppRole", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.NameValue, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Select the method used to authenticate with HashiCorp Vault.",
             HoverInformation = "<strong>Token</strong> — Authenticates with a Vault token.<br/><br/><strong>AppRole</strong> — Authenticates with Role ID and Secret ID. Recommended for automated systems and CI/CD pipelines.<br/><br/><strong>Username and Password</strong> — Authenticates with the Vault <code>userpass</code> backend.<br/><br/><strong>LDAP</strong> — Authenticates with LDAP or Active Directory credentials via Vault's LDAP backend.")]
         [DataMember(Order = 10)]
         public HashiCorpVaultAuthenticationType AuthenticationType { get; set; }
 
-        [PlugInProperty("Authentication", "Token", Group = "Authentication", Type = PlugInPropertyType.EncryptedText, Order = 11, Expandable = true,
+        [PlugInProperty("Authentication", "Token", Group = "Authentication", Type = PlugInPropertyType.Password, Order = 11, Expandable = true,
             Description = "The Vault authentication token.",
             PlaceHolderText = "hvs.CAESIJx...",
             HoverInformation = "A Vault authentication token. Generate with <code>vault token create</code> or use the root token for testing. Tokens start with <code>hvs.</code> in newer Vault versions.")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Equals, "Token")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "Token")]
         [DataMember(Order = 11)]
         public string Token { get; set; }
 
@@ -130,25 +129,25 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
             Description = "The AppRole Role ID.",
             PlaceHolderText = "db02de05-fa39-4855-059b-67221c5c2f63",
             HoverInformation = "The AppRole Role ID. Retrieve with <code>vault read auth/approle/role/{role-name}/role-id</code>.")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Equals, "AppRole")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "AppRole")]
         [DataMember(Order = 12)]
         public string RoleId { get; set; }
 
-        [PlugInProperty("Authentication", "Secret ID", Group = "Authentication", Type = PlugInPropertyType.EncryptedText, Order = 13, Expandable = true,
+        [PlugInProperty("Authentication", "Secret ID", Group = "Authentication", Type = PlugInPropertyType.Password, Order = 13, Expandable = true,
             Description = "The AppRole Secret ID.",
             PlaceHolderText = "6a174c20-f6de-a53c-74d2-6018fcceff64",
             HoverInformation = "The AppRole Secret ID. Generate with <code>vault write -f auth/approle/role/{role-name}/secret-id</code>. Secret IDs can be configured to expire.")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Equals, "AppRole")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "AppRole")]
         [DataMember(Order = 13)]
         public string AppRoleSecretId { get; set; }
 
         [PlugInProperty("Authentication", "Username", Group = "Authentication", Type = PlugInPropertyType.Text, Order = 14, IsUserNameField = true, Expandable = true, PlaceHolderText = "vaultuser")]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.In, "UserPass,LDAP")]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "UserPass,LDAP")]
         [DataMember(Order = 14)]
         public string Username { get; set; }
 
-        [PlugInProperty("Authentication", "Password", Group = "Authentication", Type = PlugInPropertyType.EncryptedText, Order = 15, HasAssociatedUserNameField = true, Expandable = true)]
-        [VisibilityRule("AuthenticationType", PlugInRuleOperator.In, "UserPass,LDAP")]
+        [PlugInProperty("Authentication", "Password", Group = "Authentication", Type = PlugInPropertyType.Password, Order = 15, HasAssociatedUserNameField = true, Expandable = true)]
+        [VisibilityRule("AuthenticationType", PlugInRuleOperator.Matches, "UserPass,LDAP")]
         [DataMember(Order = 15)]
         public string Password { get; set; }
 
@@ -156,16 +155,16 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
 
         #region When To Run
 
-        [PlugInProperty("When To Run", "Build Event", Group = "Options", Type = PlugInPropertyType.Multiple, Default = "0", UseSmallInputBox = true, Order = 30, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
+        [PlugInProperty("When To Run", "Build Event", Group = "Options", Type = PlugInPropertyType.NameValue, Default = "0", UseSmallInputBox = true, Order = 30, ValueOptionsGetterType = typeof(BuildEventsPropertyValueOptionsGetterType))]
         [DataMember(Order = 30)]
         public override BuildEventType BuildEvent { get; set; }
 
-        [PlugInProperty("When To Run", "Stage", Group = "Options", Type = PlugInPropertyType.Multiple, UseSmallInputBox = true, Order = 31, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)", IsRequired = true)]
+        [PlugInProperty("When To Run", "Stage", Group = "Options", Type = PlugInPropertyType.NameValue, UseSmallInputBox = true, Order = 31, ValueOptionsGetterType = typeof(StagePropertyValueOptionsGetterType), ValueOptionsGetterBlankSelectionText = "(all stages)", IsRequired = true)]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.Has, "StageEvent", UseTag = true)]
         [DataMember(Order = 31)]
         public override Guid StageDefinitionId { get; set; }
 
-        [PlugInProperty("When To Run", "Build Status", Group ="Options", Type = PlugInPropertyType.Multiple, Default = "Any", UseSmallInputBox = true, Order = 32, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
+        [PlugInProperty("When To Run", "Build Status", Group ="Options", Type = PlugInPropertyType.NameValue, Default = "Any", UseSmallInputBox = true, Order = 32, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter))]
         [VisibilityRule("BuildEvent", PlugInRuleOperator.Has, "HasStatus", UseTag = true)]
         [DataMember(Order = 32)]
         public override BuildEventStatusType BuildStatus { get; set; }
@@ -358,12 +357,12 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
                 // Stop requests are checked between the expansion, authentication and read phases,
                 // so a cancelled build ends before the next network call.
                 if (context.IsStopRequested) {
-                    return Result.Terminated;
+                    return Result.Canceled;
                 }
 
                 IAuthMethodInfo authMethod = CreateAuthMethod(buildManager, buildId);
                 if (context.IsStopRequested) {
-                    return Result.Terminated;
+                    return Result.Canceled;
                 }
 
                 // VaultClient authenticates lazily through the auth method on first use.
@@ -375,7 +374,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
                 }
                 IVaultClient vaultClient = new VaultClient(clientSettings);
 
-                context.SendLogMessage(new Message(MessageStatusType.Working, $"Retrieving secret '{secretPath}' key '{secretKey}' from Vault '{vaultUrl}' (mount: {mountPoint}{(string.IsNullOrWhiteSpace(vaultNamespace) ? "" : $", namespace: {vaultNamespace}")})...", forceLogMessage: true));
+                context.SendLogMessage(new Message(MessageStatusType.Information, $"Retrieving secret '{secretPath}' key '{secretKey}' from Vault '{vaultUrl}' (mount: {mountPoint}{(string.IsNullOrWhiteSpace(vaultNamespace) ? "" : $", namespace: {vaultNamespace}")})...", forceLogMessage: true));
 
                 // Blocking on .Result wraps any failure in an AggregateException. That is why the
                 // catch blocks below unwrap VaultApiException from InnerException as well as
@@ -401,7 +400,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
                 string secretValue = secretValueObj?.ToString();
 
                 if (context.IsStopRequested) {
-                    return Result.Terminated;
+                    return Result.Canceled;
                 }
 
                 // Setting the variable fails when it does not exist or is an expression variable.
@@ -415,7 +414,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
                 // The secret itself is never written to the log. Even a non-secure variable only
                 // reports "(value set)".
                 string logValue = isSecure ? "**********" : "(value set)";
-                context.SendLogMessage(new Message(MessageStatusType.Working, $"Variable '{VariableName}' was set to secret value {logValue}", forceLogMessage: true));
+                context.SendLogMessage(new Message(MessageStatusType.Information, $"Variable '{VariableName}' was set to secret value {logValue}", forceLogMessage: true));
 
                 return Result.Successful;
             }

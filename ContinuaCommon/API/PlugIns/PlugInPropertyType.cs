@@ -9,7 +9,21 @@ namespace Continua.API.PlugIns
         Password,
         Memo,
         Boolean,
-        OptionList,
+        NameValue,
         MultipleChoice
+    }
+
+    public enum PlugInRuleOperator
+    {
+        Matches,
+        NotEquals,
+        Has
+    }
+
+    public enum PluginValidationType
+    {
+        None,
+        Required,
+        Expression
     }
 }

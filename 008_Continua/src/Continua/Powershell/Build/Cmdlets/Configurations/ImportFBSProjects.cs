@@ -349,7 +349,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     return configVar;
 
                 case "DropDownList":
-                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.OptionList;
+                    configVar.PromptType = Continua.API.PlugIns.PlugInPropertyType.NameValue;
                     // Labels are split on '\n' only. With CRLF line endings, every label but the
                     // last keeps a trailing '\r'.
                     configVar.OptionListLabels = curr.SelectSingleNode("Prompt").SelectSingleNode("Values").Value.Split('\n');
