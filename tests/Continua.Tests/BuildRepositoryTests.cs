@@ -170,7 +170,7 @@ namespace Continua.Tests
         [InlineData("Password", "", "Password:")]
         [InlineData("Text", "", "Text:")]
         [InlineData("Memo", "", "Memo:")]
-        [InlineData("DropDownList", "Debug\nRelease", "OptionList:Debug,Release")]
+        [InlineData("DropDownList", "Debug\nRelease", "NameValue:Debug,Release")]
         [InlineData("CheckBox", "", "Boolean:")]
         [InlineData("CheckBoxList", "x86\nx64", "MultipleChoice:x86,x64")]
         public void ImportFBSProjects_MapsEachPromptType(string promptType, string values, string expected)
