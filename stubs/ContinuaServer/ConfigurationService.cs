@@ -153,6 +153,34 @@ namespace ContinuaServer
             trigger.LastModified = DateTime.UtcNow;
         }
 
+        /// <summary>
+        /// The project's configurations that set their own version format instead of the project's.
+        /// </summary>
+        public IEnumerable<EntityDTO> GetOverridingConfigurationsForProject(Guid projectId)
+        {
+            _state.RequireUser();
+            return _state.Configurations.Where(c => c.Project.Id == projectId && !string.IsNullOrEmpty(c.VersionFormat))
+                .Select(c => new EntityDTO(c.Id, c.Name)).ToList();
+        }
+
+        public IEnumerable<EntityDTO> ClearVersioningOverridesForProject(Guid projectId)
+        {
+            _state.RequirePermission(projectId, "Projects.Edit");
+            var cleared = GetOverridingConfigurationsForProject(projectId);
+            foreach (var configuration in _state.Configurations.Where(c => cleared.Contains(new EntityDTO(c.Id, c.Name))))
+                configuration.VersionFormat = null;
+            return cleared;
+        }
+
+        /// <summary>
+        /// The permissions that can be granted on configurations.
+        /// </summary>
+        public IEnumerable<PermissionDTO> GetPermissionsForConfigurations(bool includeInherited)
+        {
+            _state.RequireUser();
+            return MembershipService.Permissions.Where(p => p.Name.StartsWith("Configurations."));
+        }
+
         public ConfigurationVariableDTO AddConfigurationVariable(ConfigurationVariableDTO variable, Guid configurationId, string configurationName)
         {
             _state.RequireUser();

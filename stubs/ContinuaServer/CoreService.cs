@@ -87,6 +87,12 @@ namespace ContinuaServer
             _state.ApplicationVariables.Remove(Find(id));
         }
 
+        public ServerPropertyDTO GetServerPropertyByName(string name, string scope)
+        {
+            _state.RequireUser();
+            return _state.ServerProperties.FirstOrDefault(p => p.Name == name && p.Scope == scope);
+        }
+
         private VariableDTO Find(Guid id)
         {
             return _state.ApplicationVariables.FirstOrDefault(v => v.Id == id)

@@ -175,6 +175,21 @@ namespace ContinuaServer
             return _state.Roles.Select(r => new EntityDTO { Id = r.Id, Name = r.Name }).ToList();
         }
 
+        public IEnumerable<AccessControlListEntryDTO> GetAclEntriesForSecurable(Guid securableId)
+        {
+            _state.RequireUser();
+            return _state.Acls.TryGetValue(securableId, out var entries) ? entries : new List<AccessControlListEntryDTO>();
+        }
+
+        /// <summary>
+        /// The permissions that can be granted on projects.
+        /// </summary>
+        public IEnumerable<PermissionDTO> GetPermissionsForProjects()
+        {
+            _state.RequireUser();
+            return Permissions.Where(p => p.Name.StartsWith("Projects."));
+        }
+
         public IEnumerable<PermissionDTO> GetPermissionsForCurrentUser()
         {
             _state.RequireUser();

@@ -33,6 +33,8 @@ namespace ContinuaServer
                 [typeof(IRepositoryService).FullName] = new RepositoryService(state),
                 [typeof(IIssueService).FullName] = new IssueService(state)
             };
+            services[typeof(IVariablesService).FullName] = new VariablesService(state);
+            services[typeof(IBuildExpirationPolicyService).FullName] = new BuildExpirationPolicyService(state);
             services[typeof(ICoreService).FullName] = new CoreService(state, services);
 
             var listener = new HttpListener();

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Shared;
 
 namespace ContinuaServer
 {
@@ -62,6 +63,49 @@ namespace ContinuaServer
             _state.RequireUser();
             if (_state.Projects.RemoveAll(p => p.Id == id) == 0)
                 throw new InvalidOperationException("The project does not exist.");
+        }
+
+        public PageableEnumeration<ProjectDTO> GetProjectsPaged(Paging paging)
+        {
+            _state.RequireUser();
+            var projects = _state.Projects
+                .Where(p => string.IsNullOrEmpty(paging.Filter) || p.Name.IndexOf(paging.Filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var pageSize = Math.Max(1, paging.PageSize);
+            return new PageableEnumeration<ProjectDTO>(projects.Skip((Math.Max(1, paging.Page) - 1) * pageSize).Take(pageSize), projects.Count);
+        }
+
+        /// <summary>
+        /// The project with the caller's permissions on it, or null when no project has the slug.
+        /// </summary>
+        public ProjectDTO GetProjectBySlug(string slug, bool includeVariables, bool? includeArchived)
+        {
+            _state.RequireUser();
+            var project = _state.Projects.FirstOrDefault(p => string.Equals(p.Slug, slug, StringComparison.OrdinalIgnoreCase));
+            if (project == null)
+                return null;
+            var copy = ServerState.Copy(project);
+            if (!includeVariables)
+                copy.Variables.Clear();
+            copy.Permissions = _state.PermissionsOf(project.Id);
+            return copy;
+        }
+
+        /// <summary>
+        /// Renames the project (name, slug, description) and the references its configurations hold.
+        /// </summary>
+        public ProjectDTO UpdateProjectAndConfigurations(ProjectDTO project)
+        {
+            var stored = _state.Projects.FirstOrDefault(p => p.Id == project.Id)
+                ?? throw new InvalidOperationException($"Project '{project.Name}' does not exist.");
+            _state.RequirePermission(stored.Id, "Projects.Edit");
+            CheckName(project);
+            stored.Name = project.Name;
+            stored.Slug = project.Slug;
+            stored.Description = project.Description;
+            foreach (var configuration in _state.Configurations.Where(c => c.Project?.Id == stored.Id))
+                configuration.Project = new SecurableEntityDTO(stored.Id, stored.Name, stored.Slug);
+            return stored;
         }
 
         private void CheckName(ProjectDTO project)

@@ -4,7 +4,8 @@
 // "Agents":[{"Hostname":"…","Status":"Online, Authorized"}], "RepositoryPlugIns":[{"Name":"Git",
 // "Category":"…","Properties":["RepositoryURL",…]}], "Repositories":[…], "RepositoryUserMaps":[…],
 // "Changesets":[{"RepositoryId":"…","UserId":"…","Revision":"…","Comment":"…"}], "IssueConnectors":[…],
-// "Acls":{"<securable id>":[…]}, "ApplicationVariables":[…], "EnvironmentVariables":[…]}.
+// "Acls":{"<securable id>":[…]}, "ApplicationVariables":[…], "EnvironmentVariables":[…],
+// "ServerProperties":[{"Name":"…","Scope":"Default","Value":"…"}], "CleanupPolicies":[…]}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,6 +42,12 @@ namespace ContinuaServer
 
         public List<VariableDTO> ApplicationVariables { get; set; } = new List<VariableDTO>();
         public List<VariableDTO> EnvironmentVariables { get; set; } = new List<VariableDTO>();
+        public List<ServerPropertyDTO> ServerProperties { get; set; } = new List<ServerPropertyDTO>();
+
+        /// <summary>
+        /// The server's cleanup policy (no ProjectId) and the projects' overriding ones.
+        /// </summary>
+        public List<BuildCleanupPolicyDTO> CleanupPolicies { get; set; } = new List<BuildCleanupPolicyDTO>();
 
         /// <summary>
         /// The identity name the current call was made under.

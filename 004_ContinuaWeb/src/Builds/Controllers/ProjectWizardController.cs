@@ -448,7 +448,7 @@ namespace Continua.Web.Builds.Controllers
             ViewBag.Roles = roles;
             ViewBag.PermissionSets = permissionSets;
             ViewBag.ACLS = entries;
-            ViewBag.SecurableEntityId = project.Id;
+            ViewBag.SecurableEntityId = project?.Id;
 
             var serializer = new JsonSerializer();
             var sb = new StringBuilder();
@@ -613,7 +613,7 @@ namespace Continua.Web.Builds.Controllers
             catch (Exception ex)
             {
                 HandleException(ex);
-                return RedirectToAction("index");
+                return View(new List<VariablesModel>());
             }
 
             var sorter = new NaturalComparer();

@@ -4,7 +4,8 @@ using Continua.DTO;
 namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
 {
     /// <summary>
-    /// How many builds to keep; a project's policy overrides the server's when Override is set.
+    /// How many builds of a project to keep (0: all); a project's policy overrides the server's
+    /// when Override is set.
     /// </summary>
     public class BuildCleanupPolicyDTO : DataTransferObject
     {
@@ -12,7 +13,6 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public Guid ProjectId { get; set; }
         public bool? Override { get; set; }
         public int KeepBuilds { get; set; }
-        public int KeepDays { get; set; }
         public DateTime? LastRun { get; set; }
     }
 }
