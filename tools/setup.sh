@@ -11,7 +11,8 @@ fi
 
 # Debian packages the parts need: mercurial (hg, for the RevisionInfo example and its test);
 # Mono, its ASP.NET MVC 3, fastcgi-mono-server4 and nginx (the web UI's host).
-apt_packages="mercurial mono-devel libmono-system-web-mvc3.0-cil mono-fastcgi-server4 nginx"
+# openssl (the Azure Key Vault stand-in makes its certificates with it).
+apt_packages="mercurial mono-devel libmono-system-web-mvc3.0-cil mono-fastcgi-server4 nginx openssl"
 missing=$(for p in $apt_packages; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
     apt-get update -qq >/dev/null
