@@ -181,6 +181,48 @@ namespace ContinuaServer
             return MembershipService.Permissions.Where(p => p.Name.StartsWith("Configurations."));
         }
 
+        /// <summary>
+        /// Copies a configuration, with its triggers, under a new name into a project. The
+        /// repositories the actions name are copied for the clone (the others are shared), and
+        /// with clonePermissions so is the configuration's access control list.
+        /// </summary>
+        public ConfigurationDTO CloneConfiguration(string projectSlug, string configurationName, string newConfigurationName, Guid projectId, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
+        {
+            _state.RequirePermission(projectId, "Configurations.Create");
+            var source = _state.Configurations.FirstOrDefault(c => string.Equals(c.Project.Slug, projectSlug, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            var project = _state.Projects.FirstOrDefault(p => p.Id == projectId) ?? throw new InvalidOperationException("The project does not exist.");
+            var clone = ServerState.Copy(source);
+            clone.Id = Guid.NewGuid();
+            clone.Name = newConfigurationName;
+            clone.Project = new SecurableEntityDTO(project.Id, project.Name, project.Slug);
+            clone.Triggers.ToList().ForEach(t => t.Id = Guid.NewGuid());
+            Check(clone);
+            _state.Configurations.Add(clone);
+            _state.CloneRepositories(repositoryCloneActions, project, clone);
+            if (clonePermissions && _state.Acls.TryGetValue(source.Id, out var entries))
+                _state.Acls[clone.Id] = ServerState.Copy(entries);
+            return clone;
+        }
+
+        /// <summary>
+        /// The names of the project's configurations, triggers or repositories that start with the
+        /// text typed so far.
+        /// </summary>
+        public IEnumerable<Suggestion> GetQuerySuggestions(Guid projectId, Guid? configurationId, QuerySuggestionFor suggestionsFor, string current)
+        {
+            _state.RequireUser();
+            if (_state.Projects.All(p => p.Id != projectId))
+                throw new InvalidOperationException("The project does not exist.");
+            var configurations = _state.Configurations.Where(c => c.Project.Id == projectId && (configurationId == null || c.Id == configurationId)).ToList();
+            var names = suggestionsFor == QuerySuggestionFor.Configurations ? configurations.Select(c => c.Name)
+                : suggestionsFor == QuerySuggestionFor.Triggers ? configurations.SelectMany(c => c.Triggers.Where(t => !t.Deleted).Select(t => t.Name))
+                : _state.Repositories.Where(r => r.Project?.Id == projectId).Select(r => r.Name);
+            return names.Where(n => n.StartsWith(current ?? "", StringComparison.OrdinalIgnoreCase)).Distinct().OrderBy(n => n)
+                .Select(n => new Suggestion { Text = n, Description = suggestionsFor.ToString() }).ToList();
+        }
+
         public ConfigurationVariableDTO AddConfigurationVariable(ConfigurationVariableDTO variable, Guid configurationId, string configurationName)
         {
             _state.RequireUser();

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.Common.Services.DataTransferObjects;
+using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Shared;
+using Continua.Shared.Extensions;
 
 namespace ContinuaServer
 {
@@ -106,6 +108,42 @@ namespace ContinuaServer
             foreach (var configuration in _state.Configurations.Where(c => c.Project?.Id == stored.Id))
                 configuration.Project = new SecurableEntityDTO(stored.Id, stored.Name, stored.Slug);
             return stored;
+        }
+
+        public IEnumerable<SecurableEntityDTO> GetAllNotArchivedProjectsAsSecurableEntities()
+        {
+            _state.RequireUser();
+            return _state.Projects.Select(p => new SecurableEntityDTO(p.Id, p.Name, p.Slug) { Permissions = _state.PermissionsOf(p.Id) }).ToList();
+        }
+
+        /// <summary>
+        /// Copies a project with its variables and configurations under a new name. The
+        /// repositories the actions name are copied for the clone, and with clonePermissions so is
+        /// the project's access control list.
+        /// </summary>
+        public ProjectDTO CloneProject(Guid projectId, string newProjectName, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
+        {
+            _state.RequirePermission(projectId, "Projects.Create");
+            var source = _state.Projects.FirstOrDefault(p => p.Id == projectId) ?? throw new InvalidOperationException("The project does not exist.");
+            var clone = ServerState.Copy(source);
+            clone.Id = Guid.NewGuid();
+            clone.Name = newProjectName;
+            clone.Slug = newProjectName.Slugify();
+            clone.Variables.ForEach(v => v.Id = Guid.NewGuid());
+            CheckName(clone);
+            _state.Projects.Add(clone);
+            foreach (var configuration in _state.Configurations.Where(c => c.Project.Id == projectId).ToList())
+            {
+                var copy = ServerState.Copy(configuration);
+                copy.Id = Guid.NewGuid();
+                copy.Project = new SecurableEntityDTO(clone.Id, clone.Name, clone.Slug);
+                copy.Triggers.ToList().ForEach(t => t.Id = Guid.NewGuid());
+                _state.Configurations.Add(copy);
+            }
+            _state.CloneRepositories(repositoryCloneActions, clone, null);
+            if (clonePermissions && _state.Acls.TryGetValue(projectId, out var entries))
+                _state.Acls[clone.Id] = ServerState.Copy(entries);
+            return clone;
         }
 
         private void CheckName(ProjectDTO project)

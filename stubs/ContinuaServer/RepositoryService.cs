@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.API.PlugIns;
+using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 
@@ -36,8 +37,11 @@ namespace ContinuaServer
                 case RepositoryFetchOptions.FetchType.Global:
                     return _state.Repositories.Where(r => r.Project == null && r.Configuration == null);
                 case RepositoryFetchOptions.FetchType.ProjectAndGlobal:
+                case RepositoryFetchOptions.FetchType.AllForProject:
                     return _state.Repositories.Where(r => (r.Project == null && r.Configuration == null) || r.Project?.Id == options.ProjectId
                         || _state.Configurations.Any(c => c.Id == r.Configuration?.Id && c.Project.Id == options.ProjectId));
+                case RepositoryFetchOptions.FetchType.AssociatedWithProject:
+                    return _state.Repositories.Where(r => r.Project?.Id == options.ProjectId);
                 default:
                     return _state.Repositories;
             }
@@ -101,6 +105,51 @@ namespace ContinuaServer
         {
             _state.RequireUser();
             return _state.Changesets.FirstOrDefault(c => c.Id == changesetId);
+        }
+
+        public PlugInDescription GetPlugInByName(string name)
+        {
+            _state.RequireUser();
+            return _state.RepositoryPlugIns.FirstOrDefault(p => p.Name == name)
+                ?? throw new InvalidOperationException($"There is no repository type '{name}'.");
+        }
+
+        public RepositoryDTO GetRepositoryById(Guid id, bool detailed)
+        {
+            _state.RequireUser();
+            return ServerState.Copy(Find(id));
+        }
+
+        /// <summary>
+        /// The project's repositories that the named configuration may use: the project-wide ones
+        /// and the configuration's own.
+        /// </summary>
+        public IEnumerable<RepositoryDTO> GetAssociatedRepositoriesByConfigurationName(string projectSlug, string configurationName)
+        {
+            _state.RequireUser();
+            var configuration = _state.Configurations.FirstOrDefault(c => string.Equals(c.Project.Slug, projectSlug, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            return _state.Repositories.Where(r => r.Project?.Id == configuration.Project.Id && (r.Configuration == null || r.Configuration.Id == configuration.Id));
+        }
+
+        /// <summary>
+        /// Moves a repository to a configuration (and its project), to a project, or to the server.
+        /// </summary>
+        public RepositoryDTO UpdateRepositoryScope(Guid id, Guid? projectId, Guid? configurationId)
+        {
+            var repository = Find(id);
+            var configuration = configurationId == null ? null : _state.Configurations.FirstOrDefault(c => c.Id == configurationId)
+                ?? throw new InvalidOperationException("The configuration does not exist.");
+            var project = configuration != null ? _state.Projects.FirstOrDefault(p => p.Id == configuration.Project.Id)
+                : projectId == null ? null : _state.Projects.FirstOrDefault(p => p.Id == projectId) ?? throw new InvalidOperationException("The project does not exist.");
+            if (project == null)
+                _state.RequirePermission(Guid.Empty, "Administration.ManageCIServer");
+            else
+                _state.RequirePermission(project.Id, "Projects.Edit");
+            repository.Project = project == null ? null : new EntityDTO(project.Id, project.Name, project.Slug);
+            repository.Configuration = configuration == null ? null : new EntityDTO(configuration.Id, configuration.Name);
+            return repository;
         }
 
         private RepositoryDTO Find(Guid id)

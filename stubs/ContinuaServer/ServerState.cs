@@ -107,6 +107,23 @@ namespace ContinuaServer
             return MembershipService.Permissions.Where(p => names.Contains(p.Name)).ToList();
         }
 
+        /// <summary>
+        /// Copies the repositories that the clone actions mark, into the cloned project (and
+        /// configuration).
+        /// </summary>
+        public void CloneRepositories(IEnumerable<RepositoryCloneActionDTO> actions, ProjectDTO project, ConfigurationDTO configuration)
+        {
+            foreach (var action in (actions ?? new RepositoryCloneActionDTO[0]).Where(a => a.Copy))
+            {
+                var copy = Copy(Repositories.FirstOrDefault(r => r.Id == action.RepositoryId) ?? throw new InvalidOperationException("The repository does not exist."));
+                copy.Id = Guid.NewGuid();
+                copy.Name = $"{copy.Name} ({configuration?.Name ?? project.Name})";
+                copy.Project = new EntityDTO(project.Id, project.Name, project.Slug);
+                copy.Configuration = configuration == null ? null : new EntityDTO(configuration.Id, configuration.Name);
+                Repositories.Add(copy);
+            }
+        }
+
         public void RequirePermission(Guid securableId, string permission)
         {
             if (PermissionsOf(securableId).All(p => p.Name != permission))

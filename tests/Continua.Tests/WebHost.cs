@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 namespace Continua.Tests
 {
@@ -77,6 +78,14 @@ namespace Continua.Tests
                 pairs.Add(new KeyValuePair<string, string>(field.Name, field.Value));
             return new FormUrlEncodedContent(pairs);
         }
+
+        public static string Text(HttpResponseMessage reply) => reply.Content.ReadAsStringAsync().Result;
+
+        /// <summary>
+        /// Posts the form fields and reads the JSON reply.
+        /// </summary>
+        public static JToken Post(HttpClient client, string url, params (string, string)[] fields) =>
+            JToken.Parse(Text(client.PostAsync(url, Form(fields)).Result));
 
         public void Dispose()
         {

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Continua.Tests.WebHost;
 
 namespace Continua.Tests
 {
@@ -49,11 +50,6 @@ namespace Continua.Tests
         {
             _host = host;
         }
-
-        private static string Text(HttpResponseMessage reply) => reply.Content.ReadAsStringAsync().Result;
-
-        private static JToken Post(HttpClient client, string url, params (string, string)[] fields) =>
-            JToken.Parse(Text(client.PostAsync(url, WebHost.Form(fields)).Result));
 
         [Fact]
         public void FirstInstall_ShowsItsPageWithoutProjectsAndGoesToStartWithProjects()

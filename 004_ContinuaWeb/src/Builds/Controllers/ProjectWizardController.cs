@@ -471,6 +471,7 @@ namespace Continua.Web.Builds.Controllers
                 if (scopeChangeType != ScopeChangeType.Global)
                 {
                     newProjectId = projectId;
+                    newConfigId = scopeChangeType == ScopeChangeType.Configuration ? configurationId : null;
                 }
 
                 With<IRepositoryService>(x => repositoryDto = x.UpdateRepositoryScope(id, newProjectId, newConfigId));
