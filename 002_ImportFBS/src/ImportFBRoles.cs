@@ -62,7 +62,7 @@ namespace ImportFBS
                         ImportRole(rIterator.Current);
                     }
 
-                    Log.WriteLine("Project Import End: {0}", DateTime.Now);
+                    Log.WriteLine("Role Import End: {0}", DateTime.Now);
                 }
             }
             catch (Exception exception)

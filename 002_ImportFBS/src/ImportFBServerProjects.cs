@@ -37,12 +37,12 @@ namespace ImportFBS {
                 if(!base.Import(fbsProjectFolder)) return;
                 
                 _defaultPassword = defaultPassword;
-                var fetchOptions = new RepositoryFetchOptions(){ Type = RepositoryFetchOptions.FetchType.ALL};
+                var fetchOptions = new RepositoryFetchOptions(){ Type = RepositoryFetchOptions.FetchType.All};
 
                 // The existing repositories are loaded once. ImportRepository appends every
                 // repository it creates, so later triggers that describe the same source reuse it
                 // instead of creating a copy.
-                With<IRepositoryService>(x => _repos = x.GetRepositories(fetchOptions, Continua.Shared.Paging.None).ToList());
+                With<IRepositoryService>(x => _repos = x.GetRepositories(fetchOptions, false).ToList());
 
                 // base.Import is expected to have loaded XmlDoc; without it there is nothing to
                 // import.
@@ -104,7 +104,7 @@ namespace ImportFBS {
                     // configuration exists. ImportTrigger tags those with "ParentConfigId"; saved
                     // triggers lack it, so only unsaved cross-project triggers reach the delayed
                     // list.
-                    if(currentTrigger != null && !currentTrigger.PlugIn.Properties.Any(x => x.Name == "ParentConfigId")) _triggersDelayedImport.Add(currentTrigger);
+                    if(currentTrigger != null && currentTrigger.PlugIn.Properties.Any(x => x.Name == "ParentConfigId")) _triggersDelayedImport.Add(currentTrigger);
                 }
             }
             With<IConfigurationService>(x => x.AssignRepositoriesToConfig(config.Id, config.Repositories));
@@ -182,7 +182,7 @@ namespace ImportFBS {
             try {
                 var name = xml.SelectSingleNode("Name").Value;
                 var description = xml.SelectSingleNode("Description").Value;
-                var config = _configHelper.InitialiseConfiguration(name, description, VERSIONFORMAT, new EntityDTO(project.Id, project.Name, project.Slug), true);
+                var config = _configHelper.InitialiseConfiguration(name, description, VERSIONFORMAT, new SecurableEntityDTO(project.Id, project.Name, project.Slug), true);
 
                 if (config != null) config = _configHelper.CreateConfiguration(config);
 
@@ -405,7 +405,7 @@ namespace ImportFBS {
                 var val = xml.SelectSingleNode("Value");
                 // A missing Value element gives a null value rather than an empty string.
                 variable.Value = val == null ? null : val.Value;
-                variable.ElementType = Continua.Common.Expressions.ElementType.Variable;
+                variable.ElementType = Continua.Common.Expressions.ElementType.Text;
 
                 var prompt = xml.SelectSingleNode("Prompt");
 

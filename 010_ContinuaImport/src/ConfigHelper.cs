@@ -125,25 +125,25 @@ namespace Continua.Import
             switch (promptType)
             {
                 case "Password":
-                    configVar.PromptType = PlugInPropertyType.SinglePasswordLine;
+                    configVar.PromptType = PlugInPropertyType.Password;
                     break;
                 case "Text":
-                    configVar.PromptType = PlugInPropertyType.SingleLine;
+                    configVar.PromptType = PlugInPropertyType.Text;
                     break;
                 case "Memo":
-                    configVar.PromptType = PlugInPropertyType.Multiline;
+                    configVar.PromptType = PlugInPropertyType.Memo;
                     break;
                 case "DropDownList":
-                    configVar.PromptType = PlugInPropertyType.DropDownList;
+                    configVar.PromptType = PlugInPropertyType.NameValue;
                     // Option labels are one per line of the prompt values; an empty string leaves
                     // the labels untouched.
                     if (promptValues != string.Empty) configVar.OptionListLabels = promptValues.Split('\n');
                     break;
                 case "CheckBox":
-                    configVar.PromptType = PlugInPropertyType.BooleanCheckbox;
+                    configVar.PromptType = PlugInPropertyType.Boolean;
                     break;
                 case "CheckBoxList":
-                    configVar.PromptType = PlugInPropertyType.CheckBoxList;
+                    configVar.PromptType = PlugInPropertyType.MultipleChoice;
                     if (promptValues != string.Empty) configVar.OptionListLabels = promptValues.Split('\n');
                     break;
                 default:
@@ -179,7 +179,7 @@ namespace Continua.Import
                     // tests and a successful stage.
                     stage.GateConditions.Add(new ExpressionDTO { Left = "$Stage.Metrics.UnitTests.Failed$", Operator = Operator.Equal, Right = "0" });
                     stage.GateConditions.Add(new ExpressionDTO { Left = "$Stage.Metrics.UnitTests.Error$", Operator = Operator.Equal, Right = "0" });
-                    stage.GateConditions.Add(new ExpressionDTO { Left = "$Stage.IsSuccessful$$", Operator = Operator.Equal, Right = "True" });
+                    stage.GateConditions.Add(new ExpressionDTO { Left = "$Stage.IsSuccessful$", Operator = Operator.Equal, Right = "True" });
 
                     stage.LogArtifactFiles = false;
                     stage.LogRepositoryFiles = false;
@@ -234,7 +234,7 @@ namespace Continua.Import
                 // A trigger with no plug-in properties is not saved.
                 if (trigger.PlugIn.Properties == null || trigger.PlugIn.Properties.Count == 0)
                 {
-                    Log.WriteLine("Unable to create new trigger '{0}' as some properties on the trigger are unable to be transferred to Continua CI", trigger.PlugIn);
+                    Log.WriteLine("Unable to create new trigger '{0}' as some properties on the trigger are unable to be transferred to Continua CI", trigger.Name);
                     return null;
                 }
 

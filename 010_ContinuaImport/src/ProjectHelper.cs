@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Continua.Common.Extensions;
 using Continua.Common.Services.Contracts;
 using Continua.Modules.Builds.Common.Services.Contracts;
 using Continua.Shared.Extensions;
@@ -21,7 +20,7 @@ namespace Continua.Import
 
             // The name is normalised, then cut to 128 characters; the slug is built from this
             // final name, not the input.
-            var newProjectName = Continua.Common.Common.EnsureValidNameWithSpaces(projectName).SafeSubstring(0, 128); //Max length of project name
+            var newProjectName = Common.EnsureValidNameWithSpaces(projectName).SafeSubstring(0, 128); //Max length of project name
             var slug = newProjectName.Slugify();
 
             if (newProjectName != projectName)

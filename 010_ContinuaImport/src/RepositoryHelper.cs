@@ -36,7 +36,7 @@ namespace Continua.Import
             {
                 // The old repo object is replaced by the service's result; a null projectId is
                 // passed through unchanged.
-                this.With<IRepositoryService>(x => repo = x.UpdateRepositoryScope(repo.Id, projectId));
+                this.With<IRepositoryService>(x => repo = x.UpdateRepositoryScope(repo.Id, projectId, null));
                 Log.WriteLine("Updated scope of source repository '{0}' of repository type '{1}'", repo.Name, repo.PlugIn.Name);
                 return repo;
             }

@@ -83,6 +83,70 @@ namespace ContinuaServer
             return Present(user);
         }
 
+        public bool IsAdministrator()
+        {
+            _state.RequireUser();
+            return _state.CallerIsAdministrator();
+        }
+
+        public AuthenticationMode GetAuthMode()
+        {
+            return _state.AuthMode;
+        }
+
+        public Dictionary<string, int> GetPasswordPolicy()
+        {
+            return _state.PasswordPolicy;
+        }
+
+        public bool ValidatePassword(string password)
+        {
+            password = password ?? string.Empty;
+            var policy = _state.PasswordPolicy;
+            return password.Length >= policy["MinLength"]
+                && password.Count(char.IsLower) >= policy["MinNumOfLowercaseLetters"]
+                && password.Count(char.IsUpper) >= policy["MinNumOfUppercaseLetters"]
+                && password.Count(char.IsDigit) >= policy["MinNumOfDigits"]
+                && password.Count(c => !char.IsLetterOrDigit(c)) >= policy["MinNumOfSpecialCharacters"];
+        }
+
+        /// <summary>
+        /// Adds an entry under a new id; a user or group has at most one entry on a securable.
+        /// </summary>
+        public AccessControlListEntryDTO CreateAclEntry(Guid securableId, AccessControlListEntryDTO entry)
+        {
+            _state.RequireAdministrator();
+            CheckAclEntry(entry);
+            if (!_state.Acls.TryGetValue(securableId, out var entries))
+                _state.Acls[securableId] = entries = new List<AccessControlListEntryDTO>();
+            if (entries.Any(e => e.SecurityEntity.Id == entry.SecurityEntity.Id))
+                throw new InvalidOperationException($"'{entry.SecurityEntity.Name}' already has an entry on this securable.");
+            entry.Id = Guid.NewGuid();
+            entries.Add(entry);
+            return entry;
+        }
+
+        public AccessControlListEntryDTO UpdateAclEntry(Guid securableId, AccessControlListEntryDTO entry)
+        {
+            _state.RequireAdministrator();
+            CheckAclEntry(entry);
+            var entries = GetAclEntriesForSecurable(securableId).ToList();
+            var index = entries.FindIndex(e => e.Id == entry.Id);
+            if (index < 0)
+                throw new InvalidOperationException("The access control entry does not exist.");
+            _state.Acls[securableId][index] = entry;
+            return entry;
+        }
+
+        private void CheckAclEntry(AccessControlListEntryDTO entry)
+        {
+            if (entry.SecurityEntity == null || (_state.Users.All(u => u.Id != entry.SecurityEntity.Id) && _state.Groups.All(g => g.Id != entry.SecurityEntity.Id)))
+                throw new InvalidOperationException("The entry's user or group does not exist.");
+            var role = entry.Roles.FirstOrDefault(r => _state.Roles.All(s => s.Id != r.Id));
+            if (role != null)
+                throw new InvalidOperationException($"The role '{role.Name}' does not exist.");
+        }
+
         public IEnumerable<UserDTO> GetUsers()
         {
             _state.RequireUser();

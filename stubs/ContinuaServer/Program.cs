@@ -28,6 +28,7 @@ namespace ContinuaServer
                 [typeof(IMembershipService).FullName] = new MembershipService(state),
                 [typeof(IProjectService).FullName] = new ProjectService(state),
                 [typeof(IConfigurationService).FullName] = new ConfigurationService(state),
+                [typeof(IRepositoryService).FullName] = new RepositoryService(state),
                 [typeof(IBuildService).FullName] = new BuildService(state),
                 [typeof(IAgentRegistrationService).FullName] = new AgentRegistrationService(state),
                 [typeof(IRepositoryService).FullName] = new RepositoryService(state),

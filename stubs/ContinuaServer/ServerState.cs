@@ -5,11 +5,13 @@
 // "Category":"…","Properties":["RepositoryURL",…]}], "Repositories":[…], "RepositoryUserMaps":[…],
 // "Changesets":[{"RepositoryId":"…","UserId":"…","Revision":"…","Comment":"…"}], "IssueConnectors":[…],
 // "Acls":{"<securable id>":[…]}, "ApplicationVariables":[…], "EnvironmentVariables":[…],
-// "ServerProperties":[{"Name":"…","Scope":"Default","Value":"…"}], "CleanupPolicies":[…]}.
+// "ServerProperties":[{"Name":"…","Scope":"Default","Value":"…"}], "CleanupPolicies":[…],
+// "AuthMode":0, "PasswordPolicy":{"MinLength":6,…}}.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Continua.API.PlugIns;
+using Continua.Common.Enums;
 using Continua.Common.Services.DataTransferObjects;
 using Continua.Modules.Builds.Common.Services.DataTransferObjects;
 using Continua.Variables.Common.DataTransferObjects;
@@ -49,6 +51,14 @@ namespace ContinuaServer
         /// </summary>
         public List<BuildCleanupPolicyDTO> CleanupPolicies { get; set; } = new List<BuildCleanupPolicyDTO>();
 
+        public AuthenticationMode AuthMode { get; set; }
+
+        /// <summary>
+        /// Minimum counts a password must meet: MinLength, MinNumOfLowercaseLetters,
+        /// MinNumOfUppercaseLetters, MinNumOfDigits, MinNumOfSpecialCharacters.
+        /// </summary>
+        public Dictionary<string, int> PasswordPolicy { get; set; }
+
         /// <summary>
         /// The identity name the current call was made under.
         /// </summary>
@@ -67,6 +77,12 @@ namespace ContinuaServer
             Changesets.Where(c => c.Id == Guid.Empty).ToList().ForEach(c => c.Id = Guid.NewGuid());
             ApplicationVariables.Concat(EnvironmentVariables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
             Configurations.SelectMany(c => c.Triggers).Where(t => t.Id == Guid.Empty).ToList().ForEach(t => t.Id = Guid.NewGuid());
+            PasswordPolicy = PasswordPolicy ?? new Dictionary<string, int>();
+            foreach (var rule in new[] { "MinLength", "MinNumOfLowercaseLetters", "MinNumOfUppercaseLetters", "MinNumOfDigits", "MinNumOfSpecialCharacters" })
+            {
+                if (!PasswordPolicy.ContainsKey(rule))
+                    PasswordPolicy[rule] = rule == "MinLength" ? 6 : 0;
+            }
         }
 
         public UserDTO FindUser(string userName)
@@ -82,8 +98,13 @@ namespace ContinuaServer
 
         public void RequireAdministrator()
         {
-            if (Caller != SystemIdentity && !Administrators.Contains(FindUser(Caller)?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+            if (!CallerIsAdministrator())
                 throw new UnauthorizedAccessException("Only an administrator may do this.");
+        }
+
+        public bool CallerIsAdministrator()
+        {
+            return Caller == SystemIdentity || Administrators.Contains(FindUser(Caller)?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -63,8 +63,8 @@ namespace ImportFBS.Repositories
 
         /// <summary>
         /// The value is read as milliseconds and mapped to seconds in steps. For example, 4500
-        /// gives 30, 8000 gives 60, 20000 gives 300 and 45000 gives 1800. A value of 0 uses the
-        /// default interval. A negative value gives 30. A non-numeric value leaves Interval
+        /// gives 30, 8000 gives 60, 20000 gives 300 and 45000 gives 1800. A value of 0 maps the
+        /// default interval the same way. A negative value gives 30. A non-numeric value leaves Interval
         /// unchanged.
         /// </summary>
         protected void GetInterval(XPathNavigator xml)
@@ -73,8 +73,8 @@ namespace ImportFBS.Repositories
             if (int.TryParse(xml.SelectSingleNode("PollingInterval").Value, out poll))
             {
                 if (poll == 0)
-                    Interval = fbsDefaultPollingInterval;
-                else if (poll <= 4500)
+                    poll = fbsDefaultPollingInterval;
+                if (poll <= 4500)
                     Interval = 30;
                 else if (poll <= 10000)
                     Interval = 60;

@@ -55,9 +55,6 @@ namespace ImportFBS.Repositories
             return s;
         }
 
-        /// <summary>
-        /// The Vault instructions below pass "TFS" to GetPropertyCollectorHelp as well.
-        /// </summary>
         public override string GetHtmlInstructions()
         {
             return string.Format(@"<h2>{0} - TFS Repository Created</h2>

@@ -63,7 +63,7 @@ namespace ImportFBS.Repositories
             return string.Format(@"<h2>{0} - Vault Repository Created</h2>
                 <p>Continua could not import the password field from FinalBuilder Server to Continua. Please update this field to correctly connect to your Vault source.</p>
                 {1}
-            ",Name, GetPropertyCollectorHelp("TFS"));
+            ",Name, GetPropertyCollectorHelp("Vault"));
         }
     }
 }

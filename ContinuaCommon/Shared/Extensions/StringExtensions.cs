@@ -93,5 +93,16 @@ namespace Continua.Shared.Extensions
             }
             return true;
         }
+
+        /// <summary>
+        /// The part of the text from startIndex of at most length characters; never throws for a
+        /// range past the end.
+        /// </summary>
+        public static string SafeSubstring(this string text, int startIndex, int length)
+        {
+            if (text == null || startIndex >= text.Length)
+                return string.Empty;
+            return text.Substring(startIndex, Math.Min(length, text.Length - startIndex));
+        }
     }
 }

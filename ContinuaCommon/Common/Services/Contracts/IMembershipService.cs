@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Continua.Common.Enums;
 using Continua.Common.Membership;
 using Continua.Common.Services.DataTransferObjects;
 
@@ -12,9 +13,15 @@ namespace Continua.Common.Services.Contracts
     {
         AuthenticationResponse Authenticate(string userName, string password);
         bool GetAnyUsers();
+        bool LdapIsEnabled();
+        AuthenticationMode GetAuthMode();
+        bool IsAdministrator();
+        Dictionary<string, int> GetPasswordPolicy();
+        bool ValidatePassword(string password);
 
         IEnumerable<UserDTO> GetUsers();
         UserDTO GetUserByUserName(string userName);
+        UserDTO GetUserBySid(string sid);
         UserDTO CreateUser(UserDTO user);
         UserDTO UpdateUser(UserDTO user, string password = null);
 
@@ -40,5 +47,7 @@ namespace Continua.Common.Services.Contracts
         /// The server-wide permissions of the caller.
         /// </summary>
         IEnumerable<PermissionDTO> GetPermissionsForCurrentUser();
+        AccessControlListEntryDTO CreateAclEntry(Guid securableId, AccessControlListEntryDTO entry);
+        AccessControlListEntryDTO UpdateAclEntry(Guid securableId, AccessControlListEntryDTO entry);
     }
 }

@@ -16,6 +16,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
 
         RepositoryDTO AddRepository(RepositoryDTO repository);
         RepositoryDTO UpdateRepository(RepositoryDTO repository);
+
         void DeleteRepository(Guid repositoryId);
         IEnumerable<RepositoryUserMapDTO> GetRepositoryUserMaps();
         RepositoryUserMapDTO AddRepositoryUserMap(RepositoryUserMapDTO map);

@@ -21,6 +21,19 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public EntityDTO Configuration { get; set; }
         public List<DisabledTimeDTO> DisabledTimes { get; set; } = new List<DisabledTimeDTO>();
 
+        /// <summary>
+        /// How often the repository is polled, in seconds.
+        /// </summary>
+        public int Interval { get; set; }
+
+        /// <summary>
+        /// Ant patterns of files whose changes are ignored, one a line.
+        /// </summary>
+        public string ExcludePatterns { get; set; }
+
+        public bool SkipValidation { get; set; }
+        public bool Enabled { get; set; }
+
         public EntityDTO ToEntityDTO()
         {
             return new EntityDTO(Id, Name);

@@ -1,5 +1,6 @@
 using System;
 using Continua.Common.Services.DataTransferObjects;
+using System.Collections.Generic;
 using Continua.DTO;
 using Continua.Plugins.DTO;
 
@@ -32,5 +33,11 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public DateTime? LastModified { get; set; }
         public EntityDTO Configuration { get; set; }
         public SecurableEntityDTO Project { get; set; }
+        public BuildPriority Priority { get; set; }
+
+        /// <summary>
+        /// Variable values the builds this trigger starts are given; null when none.
+        /// </summary>
+        public Dictionary<string, string> OverriddenVariables { get; set; }
     }
 }

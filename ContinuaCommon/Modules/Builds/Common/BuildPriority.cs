@@ -1,0 +1,7 @@
+namespace Continua.Modules.Builds.Common
+{
+    public enum BuildPriority
+    {
+        Normal
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in (see File.cs): the Directory and DirectoryInfo members the code calls.
+namespace Alphaleonis.Win32.Filesystem
+{
+    public static class Directory
+    {
+        public static bool Exists(string path)
+        {
+            return System.IO.Directory.Exists(Path.Normalize(path));
+        }
+
+        public static void CreateDirectory(string path)
+        {
+            System.IO.Directory.CreateDirectory(Path.Normalize(path));
+        }
+    }
+
+    public class FileInfo
+    {
+        private readonly System.IO.FileInfo _info;
+
+        public FileInfo(string path)
+        {
+            _info = new System.IO.FileInfo(Path.Normalize(path));
+        }
+
+        public long Length => _info.Length;
+    }
+}
