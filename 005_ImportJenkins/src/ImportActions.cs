@@ -31,7 +31,7 @@ namespace ImportJenkins
         {
             try
             {
-                if (config != null && config.Stages == null)
+                if (config != null && (config.Stages == null || config.Stages.Count == 0))
                 {
                     var iterator = Common.GetXmlIterator(doc, "/project/builders");
                     Continua.Stepping.Common.Action baseAction = null;

@@ -118,13 +118,13 @@ namespace ImportJenkins
                 if (projIterator.Current.SelectSingleNode("disabled").Value == "true")
                     isEnabled = false;
 
-                var config = _configHelper.InitialiseConfiguration(proj.Name, proj.Description, VERSIONFORMAT, new EntityDTO(proj.Id, proj.Name, proj.Slug), isEnabled);
+                var config = _configHelper.InitialiseConfiguration(proj.Name, proj.Description, VERSIONFORMAT, new SecurableEntityDTO(proj.Id, proj.Name, proj.Slug), isEnabled);
                 config = _configHelper.CreateConfiguration(config);
                 // Variables are added after the configuration has been created, because they need
                 // its saved state.
                 ImportVariables(config);
 
-                var repos = _importRepositories.ImportRepositoriesFromXml(XmlDoc, config);
+                var repos = _importRepositories.ImportRepositoriesFromXml(XmlDoc, config) ?? new List<RepositoryDTO>();
                 foreach (var repo in repos)
                 {
                     if (repo != null)
@@ -183,11 +183,11 @@ namespace ImportJenkins
             {
                 case "hudson.model.BooleanParameterDefinition":
                     var.ElementType = ElementType.Boolean;
-                    var.PromptType = PlugInPropertyType.DropDown;
+                    var.PromptType = PlugInPropertyType.Boolean;
                     break;
                 case "hudson.model.ChoiceParameterDefinition":
-                    var.ElementType = ElementType.String;
-                    var.PromptType = PlugInPropertyType.Select;
+                    var.ElementType = ElementType.Text;
+                    var.PromptType = PlugInPropertyType.NameValue;
 
                     // The choices are read from the "a" list under "choices". A missing list
                     // throws an exception.
@@ -203,14 +203,14 @@ namespace ImportJenkins
                     if (valueOptions.Length > 2)
                         valueOptions = valueOptions.Remove(valueOptions.Length - 1);
 
-                    var.ValueOptions = valueOptions.Split('\n');
+                    var.OptionListLabels = valueOptions.Split('\n');
                     break;
                 case "hudson.model.FileParameterDefinition":
                     Log.WriteLine("Unable to Import File Variables into Continua");
                     return null;
                    
                 case "hudson.model.PasswordParameterDefinition":
-                    var.ElementType = ElementType.String;
+                    var.ElementType = ElementType.Text;
                     var.PromptType = PlugInPropertyType.Password;
                     // The real password default is never copied. The field is set to the default
                     // password for the run.
@@ -220,11 +220,11 @@ namespace ImportJenkins
                     Log.WriteLine("Unable to Import Run Variables into Continua");
                     return null;
                 case "hudson.model.StringParameterDefinition":
-                    var.ElementType = ElementType.String;
+                    var.ElementType = ElementType.Text;
                     var.PromptType = PlugInPropertyType.Text;
                     break;
                 case "hudson.model.TextParameterDefinition":
-                    var.ElementType = ElementType.String;
+                    var.ElementType = ElementType.Text;
                     var.PromptType = PlugInPropertyType.Text;
                     break;
                 default:

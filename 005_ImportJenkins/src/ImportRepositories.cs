@@ -273,7 +273,7 @@ namespace ImportJenkins
                     properties.Add(new PlugInPropertyDTO("BranchMonitorType", "AllBranches"));
 
                     //Default Branch
-                    string defaultBranch = iterator.Current.SelectSingleNode("branches").SelectSingleNode("hudson.plugins.git.BranchSpec").SelectSingleNode("name").Value;
+                    string defaultBranch = iterator.Current.SelectSingleNode("branches/hudson.plugins.git.BranchSpec/name")?.Value;
 
                     if (iterator.Current.SelectSingleNode("branches") != null &&
                         iterator.Current.SelectSingleNode("branches").SelectSingleNode("hudson.plugins.git.BranchSpec") != null &&

@@ -1,4 +1,4 @@
-// Stand-in (see File.cs): the Directory and DirectoryInfo members the code calls.
+// Stand-in (see File.cs): the Directory, FileInfo and DirectoryInfo members the code calls.
 namespace Alphaleonis.Win32.Filesystem
 {
     public static class Directory
@@ -24,5 +24,30 @@ namespace Alphaleonis.Win32.Filesystem
         }
 
         public long Length => _info.Length;
+    }
+}
+
+namespace Alphaleonis.Win32.Filesystem
+{
+    public class DirectoryInfo
+    {
+        private readonly System.IO.DirectoryInfo _info;
+
+        public DirectoryInfo(string path)
+            : this(new System.IO.DirectoryInfo(Path.Normalize(path)))
+        {
+        }
+
+        private DirectoryInfo(System.IO.DirectoryInfo info)
+        {
+            _info = info;
+        }
+
+        public string Name => _info.Name;
+
+        public DirectoryInfo[] GetDirectories()
+        {
+            return System.Array.ConvertAll(_info.GetDirectories(), d => new DirectoryInfo(d));
+        }
     }
 }

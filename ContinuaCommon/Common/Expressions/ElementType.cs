@@ -7,6 +7,7 @@ namespace Continua.Common.Expressions
     {
         Expression,
         Text,
+        Boolean,
         Numeric
     }
 }

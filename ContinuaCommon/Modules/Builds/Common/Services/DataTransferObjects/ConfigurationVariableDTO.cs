@@ -9,6 +9,7 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
     {
         public string Name { get; set; }
         public string Value { get; set; }
+        public string Description { get; set; }
         public ElementType ElementType { get; set; }
 
         /// <summary>

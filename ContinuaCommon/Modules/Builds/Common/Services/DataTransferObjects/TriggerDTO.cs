@@ -36,6 +36,11 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public BuildPriority Priority { get; set; }
 
         /// <summary>
+        /// Whether the repositories are checked for changes before a triggered build starts.
+        /// </summary>
+        public bool ForceRepositoryCheck { get; set; }
+
+        /// <summary>
         /// Variable values the builds this trigger starts are given; null when none.
         /// </summary>
         public Dictionary<string, string> OverriddenVariables { get; set; }
