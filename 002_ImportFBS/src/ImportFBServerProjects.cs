@@ -330,12 +330,13 @@ namespace ImportFBS {
                     // so the property is expected to be present here.
                     var fBsProjectIdProperty = currentTrigger.PlugIn.Properties.FirstOrDefault(x => x.Name == "FBSProjectID");
                     // The exported ProjectID is mapped back to the project's Name, because
-                    // configurations were created under that Name and are looked up by it below.
+                    // configurations were created under that Name, cleaned as InitialiseConfiguration
+                    // cleans it, and are looked up by it below.
                     var fbsProjectName = docNav.SelectSingleNode(string.Format("ArrayOfProjectDef/ProjectDef[ProjectID='{0}']/Name", fBsProjectIdProperty.Value));
 
                     if(fbsProjectName == null) continue;
 
-                    var name = fbsProjectName.Value;
+                    var name = Common.EnsureValidNameWithSpaces(fbsProjectName.Value).SafeSubstring(0, 128);
                     ConfigurationDTO config = null;
 
                     With<IConfigurationService>(x => {

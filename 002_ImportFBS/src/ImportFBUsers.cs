@@ -269,7 +269,7 @@ namespace ImportFBS
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLine("The following error occurred importing group '{0}' to Continua: '{1}'.", grp.Name,
+                    Log.WriteLine("The following error occurred importing group '{0}' to Continua: '{1}'.", grp?.Name,
                                   ex.Message);
                 }
             }

@@ -25,7 +25,7 @@ namespace Continua.Tests
         private const string Xsi = @"xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""";
 
         private const string Projects = @"<ArrayOfProjectDef " + Xsi + @">
- <ProjectDef><ProjectID>P1</ProjectID><Name>App</Name><Group>Products</Group><Description>The app</Description>
+ <ProjectDef><ProjectID>P1</ProjectID><Name>App/1</Name><Group>Products</Group><Description>The app</Description>
   <PollingInterval>60000</PollingInterval><ProjectFile>C:\fb\app.fbz7</ProjectFile><Triggers>
    <TriggerDef xsi:type=""GitTrigger""><Name>Git main</Name><Description/><Active>true</Active><PollingInterval>5000</PollingInterval>
     <TriggerDelay>30</TriggerDelay><RemoteRepository>https://example.org/app.git</RemoteRepository><RemoteBranch>main</RemoteBranch>
@@ -53,7 +53,7 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
 
         private const string Users = @"<ArrayOfUser " + Xsi + @">
  <User xsi:type=""StandardUser""><FullName>Jane Doe</FullName><Username>jdoe</Username><Email>j@example.org</Email>
-  <Roles><RoleForServers><RoleName>Dev</RoleName></RoleForServers></Roles></User>
+  <Roles><RoleForServers/><RoleForServers><RoleName>Dev</RoleName></RoleForServers></Roles></User>
  <User xsi:type=""ActiveDirectoryUser""><FullName>Bob Builder</FullName><Username>bob</Username><Email>b@example.org</Email><Domain>CORP</Domain>
   <Roles><RoleForServers><RoleName>Administrator</RoleName></RoleForServers></Roles></User></ArrayOfUser>";
 
@@ -97,7 +97,7 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
             Assert.Contains("User Import End", output);
             Assert.Equal(new[] { "Installer", "Products" }, ImportProgram.Query<IProjectService, string[]>(x => x.GetProjects().Select(p => p.Name).OrderBy(n => n).ToArray()));
             var configs = ImportProgram.Query<IConfigurationService, ConfigurationDTO[]>(x => x.GetConfigurations().ToArray());
-            var app = configs.Single(c => c.Name == "App");
+            var app = configs.Single(c => c.Name == "App_1");
             var installer = configs.Single(c => c.Name == "Installer");
             Assert.Equal("Products", app.Project.Name);
             Assert.Equal(new[] { "Git main", "Svn trunk", "Nightly" }, app.Triggers.Select(t => t.Name));
@@ -131,13 +131,13 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
             Import("/fbsprojectfolder=" + folder, "/username=admin", "/password=s3cret!");
             var output = Import("/fbsprojectfolder=" + folder + "/", "/username=admin", "/password=s3cret!");
 
-            Assert.Contains("Unable to create configuration 'App' as this configuration already exists.", output);
+            Assert.Contains("Unable to create configuration 'App_1' as this configuration already exists.", output);
             Assert.Contains("Unable to create new trigger 'After App' as this trigger already exists.", output);
             Assert.Contains("Updated the access control list entry for the group 'Dev'.", output);
             Assert.DoesNotContain("Created new", output);
             Assert.Equal(2, ImportProgram.Query<IRepositoryService, int>(x => x.GetRepositories(new RepositoryFetchOptions(), false).Count()));
             Assert.Equal(2, ImportProgram.Query<IConfigurationService, int>(x => x.GetConfigurations().Count()));
-            Assert.Single(ImportProgram.Query<IConfigurationService, ConfigurationDTO>(x => x.GetConfigurations().First(c => c.Name == "App")).Stages);
+            Assert.Single(ImportProgram.Query<IConfigurationService, ConfigurationDTO>(x => x.GetConfigurations().First(c => c.Name == "App_1")).Stages);
         }
 
         [Theory]
