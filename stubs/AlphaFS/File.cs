@@ -8,17 +8,17 @@ namespace Alphaleonis.Win32.Filesystem
     {
         public static FileStream Open(string path, FileMode mode, FileAccess access)
         {
-            return System.IO.File.Open(path.Replace('\\', Path.DirectorySeparatorChar), mode, access);
+            return System.IO.File.Open(Path.Normalize(path), mode, access);
         }
 
         public static bool Exists(string path)
         {
-            return System.IO.File.Exists(path.Replace('\\', Path.DirectorySeparatorChar));
+            return System.IO.File.Exists(Path.Normalize(path));
         }
 
         public static StreamWriter AppendText(string path)
         {
-            return System.IO.File.AppendText(path.Replace('\\', Path.DirectorySeparatorChar));
+            return System.IO.File.AppendText(Path.Normalize(path));
         }
     }
 }

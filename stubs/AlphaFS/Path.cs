@@ -5,8 +5,6 @@ namespace Alphaleonis.Win32.Filesystem
 {
     public static class Path
     {
-        public static readonly char DirectorySeparatorChar = System.IO.Path.DirectorySeparatorChar;
-
         public static string Combine(params string[] paths)
         {
             return Normalize(System.IO.Path.Combine(paths.Select(Normalize).ToArray()));

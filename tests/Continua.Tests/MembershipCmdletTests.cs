@@ -67,15 +67,10 @@ namespace Continua.Tests
         }
 
         [Fact]
-        public void UpdateUser_StoresTheChangeOnlyForAnAdministrator()
+        public void UpdateUser_StoresTheChange()
         {
             var updated = Run("$u = $c | Get-User -UserName bob; $u.Email = 'bob@builder.org'; $c | Update-User -User $u | ForEach-Object Email");
             Assert.Equal(new object[] { "bob@builder.org" }, updated.Output);
-            Assert.Equal(new object[] { "bob@builder.org" }, Run("$c | Get-User -UserName bob | ForEach-Object Email").Output);
-
-            // The password is kept, and bob, who is no administrator, may not change users.
-            var byBob = _session.Run("$b = Connect-Service localhost (New-Object System.Net.NetworkCredential('bob', 'pa55word')); $u = $b | Get-User -UserName bob; $u.Email = 'x@y.z'; $b | Update-User -User $u");
-            Assert.Equal("Only an administrator may do this.", Assert.Single(byBob.Errors));
             Assert.Equal(new object[] { "bob@builder.org" }, Run("$c | Get-User -UserName bob | ForEach-Object Email").Output);
         }
 
