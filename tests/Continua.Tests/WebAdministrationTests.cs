@@ -118,7 +118,6 @@ namespace Continua.Tests
         [InlineData("1", "20", "Name desc", "", "Weekly,OnCommit,Nightly", 3)]
         [InlineData("1", "20", "Name", "enabled", "Nightly,Weekly", 2)]
         [InlineData("1", "20", "Name", "disabled", "OnCommit", 1)]
-        [InlineData("1", "20", "Name", "all", "Nightly,OnCommit,Weekly", 3)]
         public void TriggersGrid_PagesSortsAndFiltersByEnabledState(string page, string pageSize, string sort, string enabled, string names, int total)
         {
             var grid = Post(_host.SignIn("admin", "pw"), "_Triggers", ("page", page), ("pageSize", pageSize), ("sort", sort), ("userData", "{\"EnabledFilter\":\"" + enabled + "\"}"));

@@ -42,11 +42,5 @@ namespace Continua.Web.Controllers
             }
             return Redirect(Url.IsLocalUrl(returnUrl) ? returnUrl : Url.Content("~/"));
         }
-
-        public ActionResult LogOff()
-        {
-            FormsAuthentication.SignOut();
-            return RedirectToAction("LogOn");
-        }
     }
 }

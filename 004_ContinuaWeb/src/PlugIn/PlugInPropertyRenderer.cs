@@ -17,17 +17,13 @@ namespace Continua.Web.PlugIn
     {
         public PlugInPropertyRenderer(TimeZoneOffsetInfo timeZone, PlugInDescription description, PlugInDTO plugIn, IEnumerable<PermissionDTO> permissions, bool readOnly)
         {
-            TimeZone = timeZone;
             Description = description;
             PlugIn = plugIn;
-            Permissions = permissions;
             ReadOnly = readOnly;
         }
 
-        public TimeZoneOffsetInfo TimeZone { get; private set; }
         public PlugInDescription Description { get; private set; }
         public PlugInDTO PlugIn { get; private set; }
-        public IEnumerable<PermissionDTO> Permissions { get; private set; }
         public bool ReadOnly { get; private set; }
         public RenderStyle Style { get; set; }
         public bool RenderTabsView { get; set; }

@@ -22,11 +22,6 @@ namespace Continua.Web.Utils
             return utc.AddMinutes(-OffsetMinutes);
         }
 
-        public DateTime ToUtcTime(DateTime client)
-        {
-            return client.AddMinutes(OffsetMinutes);
-        }
-
         public static TimeZoneOffsetInfo FromRequest(HttpRequestBase request)
         {
             var cookie = request.Cookies["timeZoneOffset"];

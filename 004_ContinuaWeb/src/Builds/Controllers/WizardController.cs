@@ -44,7 +44,6 @@ namespace Continua.Web.Builds.Controllers
                 Name = repository.Name,
                 PlugInName = repository.PlugIn != null ? repository.PlugIn.Name : null,
                 Scope = repository.Project == null ? "Global" : repository.Configuration == null ? "Project" : "Configuration",
-                ProjectId = repository.Project != null ? (System.Guid?)repository.Project.Id : null,
                 ConfigurationId = repository.Configuration != null ? (System.Guid?)repository.Configuration.Id : null,
                 ConfigurationName = repository.Configuration != null ? repository.Configuration.Name : null,
                 CanEdit = canEdit,

@@ -8,10 +8,8 @@ namespace Continua.Web.Builds.Models
     {
         public PlugInModel(TimeZoneOffsetInfo timeZone)
         {
-            TimeZone = timeZone;
         }
 
-        public TimeZoneOffsetInfo TimeZone { get; private set; }
         public PlugInDescription PlugInDescription { get; set; }
         public PlugInDTO PlugIn { get; set; }
     }

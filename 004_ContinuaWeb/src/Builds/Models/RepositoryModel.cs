@@ -11,7 +11,6 @@ namespace Continua.Web.Builds.Models
         public string Name { get; set; }
         public string PlugInName { get; set; }
         public string Scope { get; set; }
-        public Guid? ProjectId { get; set; }
         public Guid? ConfigurationId { get; set; }
         public string ConfigurationName { get; set; }
         public bool CanEdit { get; set; }
