@@ -27,10 +27,7 @@ namespace ContinuaServer
         public ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages, bool includeTriggers, bool includeRepositories)
         {
             _state.RequireUser();
-            var configuration = _state.Configurations.FirstOrDefault(c => c.Project.Id == projectId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (configuration == null)
-                throw new InvalidOperationException($"Configuration '{name}' does not exist.");
-            return ServerState.Copy(configuration);
+            return ServerState.Copy(_state.FindConfiguration(projectId, name));
         }
 
         public IEnumerable<ConfigurationDTO> GetConfigurationsForProject(Guid projectId, bool includeDetails)
@@ -84,9 +81,7 @@ namespace ContinuaServer
         public TriggerDTO SaveTrigger(Guid projectId, string configurationName, TriggerDTO trigger)
         {
             _state.RequireUser();
-            var configuration = _state.Configurations.FirstOrDefault(c => c.Project.Id == projectId && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase));
-            if (configuration == null)
-                throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            var configuration = _state.FindConfiguration(projectId, configurationName);
             if (string.IsNullOrWhiteSpace(trigger.Name))
                 throw new ArgumentException("A trigger name is required.");
             var index = configuration.Triggers.ToList().FindIndex(t => t.Id == trigger.Id);
@@ -189,15 +184,10 @@ namespace ContinuaServer
         public ConfigurationDTO CloneConfiguration(string projectSlug, string configurationName, string newConfigurationName, Guid projectId, IEnumerable<RepositoryCloneActionDTO> repositoryCloneActions, bool clonePermissions)
         {
             _state.RequirePermission(projectId, "Configurations.Create");
-            var source = _state.Configurations.FirstOrDefault(c => string.Equals(c.Project.Slug, projectSlug, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            var source = _state.FindConfiguration(projectSlug, configurationName);
             var project = _state.Projects.FirstOrDefault(p => p.Id == projectId) ?? throw new InvalidOperationException("The project does not exist.");
-            var clone = ServerState.Copy(source);
-            clone.Id = Guid.NewGuid();
+            var clone = ServerState.CopyConfiguration(source, project);
             clone.Name = newConfigurationName;
-            clone.Project = new SecurableEntityDTO(project.Id, project.Name, project.Slug);
-            clone.Triggers.ToList().ForEach(t => t.Id = Guid.NewGuid());
             Check(clone);
             _state.Configurations.Add(clone);
             _state.CloneRepositories(repositoryCloneActions, project, clone);

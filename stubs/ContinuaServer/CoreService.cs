@@ -101,10 +101,7 @@ namespace ContinuaServer
 
         private void CheckName(VariableDTO variable)
         {
-            if (string.IsNullOrWhiteSpace(variable.Name))
-                throw new ArgumentException("A variable name is required.");
-            if (_state.ApplicationVariables.Any(v => v.Id != variable.Id && string.Equals(v.Name, variable.Name, StringComparison.OrdinalIgnoreCase)))
-                throw new InvalidOperationException($"A variable named '{variable.Name}' already exists.");
+            ServerState.CheckName("variable", variable.Name, _state.ApplicationVariables.Any(v => v.Id != variable.Id && string.Equals(v.Name, variable.Name, StringComparison.OrdinalIgnoreCase)));
         }
     }
 }

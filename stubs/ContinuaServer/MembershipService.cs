@@ -58,7 +58,7 @@ namespace ContinuaServer
         public UserDTO CreateUser(UserDTO user)
         {
             _state.RequireAdministrator();
-            CheckName("user", user.UserName, _state.FindUser(user.UserName) != null);
+            ServerState.CheckName("user", user.UserName, _state.FindUser(user.UserName) != null);
             user.Id = Guid.NewGuid();
             if (_state.Users.Count == 0)
                 _state.Administrators.Add(user.UserName);
@@ -76,7 +76,7 @@ namespace ContinuaServer
             var index = _state.Users.FindIndex(u => u.Id == user.Id);
             if (index < 0)
                 throw new InvalidOperationException($"User '{user.UserName}' does not exist.");
-            CheckName("user", user.UserName, _state.Users.Any(u => u.Id != user.Id && Named(u.UserName, user.UserName)));
+            ServerState.CheckName("user", user.UserName, _state.Users.Any(u => u.Id != user.Id && Named(u.UserName, user.UserName)));
             user.Password = password ?? _state.Users[index].Password;
             _state.Users[index] = user;
             SetGroupsOf(user);
@@ -176,7 +176,7 @@ namespace ContinuaServer
         public GroupDTO CreateGroup(GroupDTO group)
         {
             _state.RequireAdministrator();
-            CheckName("group", group.Name, _state.Groups.Any(g => Named(g.Name, group.Name)));
+            ServerState.CheckName("group", group.Name, _state.Groups.Any(g => Named(g.Name, group.Name)));
             group.Id = Guid.NewGuid();
             _state.Groups.Add(group);
             return Present(group);
@@ -188,7 +188,7 @@ namespace ContinuaServer
             var index = _state.Groups.FindIndex(g => g.Id == group.Id);
             if (index < 0)
                 throw new InvalidOperationException($"Group '{group.Name}' does not exist.");
-            CheckName("group", group.Name, _state.Groups.Any(g => g.Id != group.Id && Named(g.Name, group.Name)));
+            ServerState.CheckName("group", group.Name, _state.Groups.Any(g => g.Id != group.Id && Named(g.Name, group.Name)));
             _state.Groups[index] = group;
             return Present(group);
         }
@@ -214,7 +214,7 @@ namespace ContinuaServer
         public RoleDTO CreateRole(RoleDTO role)
         {
             _state.RequireAdministrator();
-            CheckName("role", role.Name, _state.Roles.Any(r => Named(r.Name, role.Name)));
+            ServerState.CheckName("role", role.Name, _state.Roles.Any(r => Named(r.Name, role.Name)));
             role.Id = Guid.NewGuid();
             role.Permissions = role.Permissions.Distinct().ToList();
             _state.Roles.Add(role);
@@ -227,7 +227,7 @@ namespace ContinuaServer
             var index = _state.Roles.FindIndex(r => r.Id == role.Id);
             if (index < 0)
                 throw new InvalidOperationException($"Role '{role.Name}' does not exist.");
-            CheckName("role", role.Name, _state.Roles.Any(r => r.Id != role.Id && Named(r.Name, role.Name)));
+            ServerState.CheckName("role", role.Name, _state.Roles.Any(r => r.Id != role.Id && Named(r.Name, role.Name)));
             role.Permissions = role.Permissions.Distinct().ToList();
             _state.Roles[index] = role;
             return role;
@@ -314,14 +314,6 @@ namespace ContinuaServer
         private List<EntityDTO> GroupsHolding(Guid memberId)
         {
             return _state.Groups.Where(g => g.Members.Any(m => m.Id == memberId)).Select(g => new EntityDTO { Id = g.Id, Name = g.Name }).ToList();
-        }
-
-        private static void CheckName(string kind, string name, bool taken)
-        {
-            if (string.IsNullOrWhiteSpace(name))
-                throw new ArgumentException($"A {kind} name is required.");
-            if (taken)
-                throw new InvalidOperationException($"A {kind} named '{name}' already exists.");
         }
 
         private static bool Named(string name, string other)

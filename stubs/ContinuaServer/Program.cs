@@ -31,7 +31,6 @@ namespace ContinuaServer
                 [typeof(IRepositoryService).FullName] = new RepositoryService(state),
                 [typeof(IBuildService).FullName] = new BuildService(state),
                 [typeof(IAgentRegistrationService).FullName] = new AgentRegistrationService(state),
-                [typeof(IRepositoryService).FullName] = new RepositoryService(state),
                 [typeof(IIssueService).FullName] = new IssueService(state)
             };
             services[typeof(IVariablesService).FullName] = new VariablesService(state);

@@ -133,13 +133,7 @@ namespace ContinuaServer
             CheckName(clone);
             _state.Projects.Add(clone);
             foreach (var configuration in _state.Configurations.Where(c => c.Project.Id == projectId).ToList())
-            {
-                var copy = ServerState.Copy(configuration);
-                copy.Id = Guid.NewGuid();
-                copy.Project = new SecurableEntityDTO(clone.Id, clone.Name, clone.Slug);
-                copy.Triggers.ToList().ForEach(t => t.Id = Guid.NewGuid());
-                _state.Configurations.Add(copy);
-            }
+                _state.Configurations.Add(ServerState.CopyConfiguration(configuration, clone));
             _state.CloneRepositories(repositoryCloneActions, clone, null);
             if (clonePermissions && _state.Acls.TryGetValue(projectId, out var entries))
                 _state.Acls[clone.Id] = ServerState.Copy(entries);
@@ -148,10 +142,7 @@ namespace ContinuaServer
 
         private void CheckName(ProjectDTO project)
         {
-            if (string.IsNullOrWhiteSpace(project.Name))
-                throw new ArgumentException("A project name is required.");
-            if (_state.Projects.Any(p => p.Id != project.Id && string.Equals(p.Name, project.Name, StringComparison.OrdinalIgnoreCase)))
-                throw new InvalidOperationException($"A project named '{project.Name}' already exists.");
+            ServerState.CheckName("project", project.Name, _state.Projects.Any(p => p.Id != project.Id && string.Equals(p.Name, project.Name, StringComparison.OrdinalIgnoreCase)));
         }
     }
 }

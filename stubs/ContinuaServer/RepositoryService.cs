@@ -127,9 +127,7 @@ namespace ContinuaServer
         public IEnumerable<RepositoryDTO> GetAssociatedRepositoriesByConfigurationName(string projectSlug, string configurationName)
         {
             _state.RequireUser();
-            var configuration = _state.Configurations.FirstOrDefault(c => string.Equals(c.Project.Slug, projectSlug, StringComparison.OrdinalIgnoreCase)
-                && string.Equals(c.Name, configurationName, StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException($"Configuration '{configurationName}' does not exist.");
+            var configuration = _state.FindConfiguration(projectSlug, configurationName);
             return _state.Repositories.Where(r => r.Project?.Id == configuration.Project.Id && (r.Configuration == null || r.Configuration.Id == configuration.Id));
         }
 
@@ -162,12 +160,9 @@ namespace ContinuaServer
 
         private void Check(RepositoryDTO repository)
         {
-            if (string.IsNullOrWhiteSpace(repository.Name))
-                throw new ArgumentException("A repository name is required.");
+            ServerState.CheckName("repository", repository.Name, _state.Repositories.Any(r => r.Id != repository.Id && string.Equals(r.Name, repository.Name, StringComparison.OrdinalIgnoreCase)));
             if (_state.RepositoryPlugIns.All(p => p.Name != repository.PlugIn?.Name))
                 throw new InvalidOperationException($"There is no repository type '{repository.PlugIn?.Name}'.");
-            if (_state.Repositories.Any(r => r.Id != repository.Id && string.Equals(r.Name, repository.Name, StringComparison.OrdinalIgnoreCase)))
-                throw new InvalidOperationException($"A repository named '{repository.Name}' already exists.");
         }
     }
 }

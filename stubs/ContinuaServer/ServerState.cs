@@ -129,6 +129,38 @@ namespace ContinuaServer
         }
 
         /// <summary>
+        /// The project's configuration of that name.
+        /// </summary>
+        public ConfigurationDTO FindConfiguration(Guid projectId, string name)
+        {
+            return Configurations.FirstOrDefault(c => c.Project.Id == projectId && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException($"Configuration '{name}' does not exist.");
+        }
+
+        /// <summary>
+        /// The configuration of that name in the project with that slug.
+        /// </summary>
+        public ConfigurationDTO FindConfiguration(string projectSlug, string name)
+        {
+            return Configurations.FirstOrDefault(c => string.Equals(c.Project.Slug, projectSlug, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidOperationException($"Configuration '{name}' does not exist.");
+        }
+
+        /// <summary>
+        /// A copy of the configuration for the project, under a new id and with new ids for its
+        /// triggers; not yet stored.
+        /// </summary>
+        public static ConfigurationDTO CopyConfiguration(ConfigurationDTO source, ProjectDTO project)
+        {
+            var copy = Copy(source);
+            copy.Id = Guid.NewGuid();
+            copy.Project = new SecurableEntityDTO(project.Id, project.Name, project.Slug);
+            copy.Triggers.ToList().ForEach(t => t.Id = Guid.NewGuid());
+            return copy;
+        }
+
+        /// <summary>
         /// Copies the repositories that the clone actions mark, into the cloned project (and
         /// configuration).
         /// </summary>
@@ -143,6 +175,17 @@ namespace ContinuaServer
                 copy.Configuration = configuration == null ? null : new EntityDTO(configuration.Id, configuration.Name);
                 Repositories.Add(copy);
             }
+        }
+
+        /// <summary>
+        /// Throws for a missing name, and for a name another entity of the kind already has.
+        /// </summary>
+        public static void CheckName(string kind, string name, bool taken)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+                throw new ArgumentException($"A {kind} name is required.");
+            if (taken)
+                throw new InvalidOperationException($"A {kind} named '{name}' already exists.");
         }
 
         public void RequirePermission(Guid securableId, string permission)

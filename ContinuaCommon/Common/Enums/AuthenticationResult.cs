@@ -6,7 +6,6 @@ namespace Continua.Common.Enums
     public enum AuthenticationResult
     {
         Success,
-        InvalidCredentials,
-        UserDisabled
+        InvalidCredentials
     }
 }

@@ -3,8 +3,8 @@ using Continua.Stepping.Common;
 namespace Continua.Modules.Builds.Actions
 {
     /// <summary>
-    /// Runs a FinalBuilder project on the agent, with the FinalBuilder install found by the
-    /// property collector PropertyNamespace and the project variables set from Variables (Name=Value).
+    /// Runs a build project file on the agent, with the install found by the property collector
+    /// PropertyNamespace and the project variables set from Variables (Name=Value).
     /// </summary>
     public class FinalBuilderAction : Action
     {
