@@ -114,9 +114,9 @@ namespace ContinuaServer
         /// </summary>
         public List<PermissionDTO> PermissionsOf(Guid securableId)
         {
-            var user = FindUser(Caller);
-            if (Caller == SystemIdentity || Administrators.Contains(user?.UserName ?? string.Empty, StringComparer.OrdinalIgnoreCase))
+            if (CallerIsAdministrator())
                 return MembershipService.Permissions.ToList();
+            var user = FindUser(Caller);
             if (user == null)
                 return new List<PermissionDTO>();
             var entities = Groups.Where(g => g.Members.Any(m => m.Id == user.Id)).Select(g => g.Id).Append(user.Id).ToList();
