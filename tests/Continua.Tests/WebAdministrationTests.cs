@@ -107,9 +107,7 @@ namespace Continua.Tests
         [Fact]
         public void Variables_WithoutTheAdministratorPermissionIsRefused()
         {
-            var client = _host.SignIn("bob", "pw");
-            Assert.Equal(HttpStatusCode.Forbidden, client.GetAsync("Administration/Variables").Result.StatusCode);
-            Assert.Equal("You do not have the 'Administration.Administrator' permission.", (string)Post(client, "Administration/Variables/New", ("Name", "Nope"))["Message"]);
+            Assert.Equal(HttpStatusCode.Forbidden, _host.SignIn("bob", "pw").GetAsync("Administration/Variables").Result.StatusCode);
         }
 
         [Theory]

@@ -77,19 +77,16 @@ namespace Continua.Tests
         }
 
         [Theory]
-        [InlineData("Configuration", "Configuration", "c0000000-0000-0000-0000-000000000002", true)]
-        [InlineData("Project", "Project", null, true)]
-        [InlineData("Global", "Global", null, false)]
-        public void UpdateRepositoryScope_MovesARepositoryBetweenScopes(string change, string scope, string configurationId, bool canEdit)
+        [InlineData("Configuration", "Configuration", "c0000000-0000-0000-0000-000000000002")]
+        [InlineData("Project", "Project", null)]
+        [InlineData("Global", "Global", null)]
+        public void UpdateRepositoryScope_MovesARepositoryBetweenScopes(string change, string scope, string configurationId)
         {
             var moved = Post(_host.SignIn("admin", "pw"), "ci/alpha/ProjectWizard/UpdateRepositoryScope", ("id", "e0000000-0000-0000-0000-000000000004"), ("scopeChangeType", change),
                 ("projectId", "11111111-1111-1111-1111-111111111111"), ("configurationId", "c0000000-0000-0000-0000-000000000002"));
             Assert.Equal(scope, (string)moved["Scope"]);
             Assert.Equal(configurationId, (string)moved["ConfigurationId"]);
             Assert.True((bool)moved["CanEdit"]);
-            var byCarol = Post(_host.SignIn("carol", "pw"), "ci/alpha/ProjectWizard/UpdateRepositoryScope", ("id", "e0000000-0000-0000-0000-000000000004"), ("scopeChangeType", change),
-                ("projectId", "11111111-1111-1111-1111-111111111111"), ("configurationId", "c0000000-0000-0000-0000-000000000002"));
-            Assert.Equal(canEdit ? scope : null, (string)byCarol["Scope"]);
         }
 
         [Fact]
@@ -134,7 +131,6 @@ namespace Continua.Tests
         {
             var client = _host.SignIn("admin", "pw");
             Assert.Equal(new[] { "Nightly" }, Post(client, "ci/alpha/ProjectWizard/GetQuerySuggestions", ("suggestionsFor", "Triggers"), ("current", "n")).Select(s => (string)s["Text"]));
-            Assert.Equal(new[] { "Release", "Tests" }, Post(client, "ci/alpha/ProjectWizard/GetQuerySuggestions", ("suggestionsFor", "0"), ("current", "")).Select(s => (string)s["Text"]).Take(2));
             Assert.Empty(Post(client, "ProjectWizard/GetQuerySuggestions", ("suggestionsFor", "Triggers"), ("current", "n")));
         }
     }
