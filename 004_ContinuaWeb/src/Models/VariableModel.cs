@@ -6,7 +6,7 @@ using Continua.Web.Utils;
 namespace Continua.Web.Models
 {
     /// <summary>
-    /// A variable as the page shows it; a secret's value is not sent.
+    /// A variable as the page shows it.
     /// </summary>
     public class VariableModel
     {
@@ -19,9 +19,8 @@ namespace Continua.Web.Models
             Id = variable.Id;
             Name = variable.Name;
             Description = variable.Description;
-            Value = variable.IsSecret ? null : variable.Value;
+            Value = variable.Value;
             ElementType = variable.ElementType;
-            IsSecret = variable.IsSecret;
         }
 
         public VariableModel(TimeZoneOffsetInfo timeZone, VariableDTO variable)
@@ -34,7 +33,6 @@ namespace Continua.Web.Models
         public string Description { get; set; }
         public string Value { get; set; }
         public ElementType ElementType { get; set; }
-        public bool IsSecret { get; set; }
         public string GetUrl { get; set; }
         public string DeleteUrl { get; set; }
     }
