@@ -31,12 +31,5 @@ namespace Continua.Common.Services.DataTransferObjects
         /// The permissions the caller holds on this project.
         /// </summary>
         public List<PermissionDTO> Permissions { get; set; } = new List<PermissionDTO>();
-
-        public override object Clone()
-        {
-            var clone = (ProjectDTO)base.Clone();
-            clone.Variables = new List<VariableDTO>(Variables);
-            return clone;
-        }
     }
 }
