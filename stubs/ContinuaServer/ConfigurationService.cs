@@ -21,13 +21,13 @@ namespace ContinuaServer
         public ConfigurationDTO GetConfigurationById(Guid id, bool includeStages, bool includeTriggers, bool includeRepositories)
         {
             _state.RequireUser();
-            return ServerState.Copy(Find(id));
+            return Find(id);
         }
 
         public ConfigurationDTO GetConfigurationByName(Guid projectId, string name, bool includeStages, bool includeTriggers, bool includeRepositories)
         {
             _state.RequireUser();
-            return ServerState.Copy(_state.FindConfiguration(projectId, name));
+            return _state.FindConfiguration(projectId, name);
         }
 
         public IEnumerable<ConfigurationDTO> GetConfigurationsForProject(Guid projectId, bool includeDetails)
@@ -123,7 +123,7 @@ namespace ContinuaServer
                 {
                     var trigger = ServerState.Copy(t);
                     trigger.Configuration = new EntityDTO(c.Id, c.Name);
-                    trigger.Project = ServerState.Copy(c.Project);
+                    trigger.Project = c.Project;
                     return trigger;
                 }))
                 .Where(t => enabledOnly == null || t.Enabled == enabledOnly)

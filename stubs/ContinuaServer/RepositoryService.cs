@@ -117,7 +117,7 @@ namespace ContinuaServer
         public RepositoryDTO GetRepositoryById(Guid id, bool detailed)
         {
             _state.RequireUser();
-            return ServerState.Copy(Find(id));
+            return Find(id);
         }
 
         /// <summary>

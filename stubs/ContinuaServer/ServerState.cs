@@ -195,7 +195,7 @@ namespace ContinuaServer
         }
 
         /// <summary>
-        /// A detached copy, so that callers never hold the stored object.
+        /// A detached copy, to change without changing the stored object.
         /// </summary>
         public static T Copy<T>(T value)
         {
