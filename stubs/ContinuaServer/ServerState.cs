@@ -76,6 +76,7 @@ namespace ContinuaServer
             Repositories.Where(r => r.Id == Guid.Empty).ToList().ForEach(r => r.Id = Guid.NewGuid());
             Changesets.Where(c => c.Id == Guid.Empty).ToList().ForEach(c => c.Id = Guid.NewGuid());
             ApplicationVariables.Concat(EnvironmentVariables).Where(v => v.Id == Guid.Empty).ToList().ForEach(v => v.Id = Guid.NewGuid());
+            Configurations.Where(c => c.Id == Guid.Empty).ToList().ForEach(c => c.Id = Guid.NewGuid());
             Configurations.SelectMany(c => c.Triggers).Where(t => t.Id == Guid.Empty).ToList().ForEach(t => t.Id = Guid.NewGuid());
             PasswordPolicy = PasswordPolicy ?? new Dictionary<string, int>();
             foreach (var rule in new[] { "MinLength", "MinNumOfLowercaseLetters", "MinNumOfUppercaseLetters", "MinNumOfDigits", "MinNumOfSpecialCharacters" })
