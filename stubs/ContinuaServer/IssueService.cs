@@ -40,6 +40,8 @@ namespace ContinuaServer
                 throw new InvalidOperationException($"Issue connector '{connector.Name}' does not exist.");
             stored.ServerURL = connector.ServerURL;
             stored.Regex = connector.Regex;
+            if (!string.IsNullOrEmpty(connector.NewName))
+                stored.Name = connector.NewName;
             return stored;
         }
 

@@ -102,7 +102,7 @@ namespace Continua.Tests
         }
 
         [Fact]
-        public void IssueConnectors_NewGetUpdate()
+        public void IssueConnectors_NewGetUpdateRename()
         {
             Assert.Equal(new[] { "ServerUrl must contain the {id} tag." }, Run("$c | New-IssueConnector -Name Jira -ServerURL 'https://jira.example.org/browse/' -Regex 'APP-\\d+'").Warnings);
             var created = Run("$c | New-IssueConnector -Name Jira -ServerURL 'https://jira.example.org/browse/{id}' -Regex 'APP-\\d+' | ForEach-Object ServerURL");
@@ -112,7 +112,9 @@ namespace Continua.Tests
             Assert.Equal(new object[] { "Jira" }, Run("$c | Get-IssueConnector -Name 'j*' | ForEach-Object Name").Output);
             var updated = Run("$c | Update-IssueConnector -Name jira -ServerURL 'https://issues.example.org/{id}' -Regex 'APP-\\d+' | Out-Null; $c | Get-IssueConnector | ForEach-Object { \"$($_.Name)=$($_.ServerURL)\" }");
             Assert.Equal(new object[] { "Jira=https://issues.example.org/{id}", "Tracker=https://tracker.example.org/{id}" }, updated.Output);
-            Assert.Equal("Issue connector 'Nope' does not exist.", Assert.Single(Run("$c | Update-IssueConnector -Name Nope -ServerURL 'x/{id}' -Regex 'x'").Errors));
+            var renamed = Run("$c | Update-IssueConnector -OldName jira -NewName Bugs -ServerURL 'https://bugs.example.org/{id}' -Regex 'BUG-\\d+' | Out-Null; $c | Get-IssueConnector | ForEach-Object { \"$($_.Name)=$($_.ServerURL)=$($_.Regex)\" }");
+            Assert.Equal(new object[] { "Bugs=https://bugs.example.org/{id}=BUG-\\d+", "Tracker=https://tracker.example.org/{id}=#\\d+" }, renamed.Output);
+            Assert.Equal("Issue connector 'Nope' does not exist.", Assert.Single(Run("$c | Update-IssueConnector -OldName Nope -NewName X -ServerURL 'x/{id}' -Regex 'x'").Errors));
         }
 
         private const string GitTrigger = @"<TriggerDef xsi:type=""GitTrigger""><Name>Git main</Name><Description>app</Description><Active>true</Active><LocalRepository>/src/app</LocalRepository></TriggerDef>";
@@ -125,23 +127,25 @@ namespace Continua.Tests
                     + @"<TriggerDef xsi:type=""TimeTrigger""><Name>Nightly</Name><Description/><Active>true</Active><Properties><Property><PropertyName>Frequency</PropertyName><Value>0</Value></Property></Properties></TriggerDef>"
                     + @"<TriggerDef xsi:type=""ScriptBasedTrigger""><Name>Script</Name><Description/><Active>true</Active></TriggerDef>",
                     Variable("Version", "1.0", "<Prompt><PromptType>Text</PromptType></Prompt>") + Variable("Channel", "beta", ""))
-                + Project("Tools", "", GitTrigger, Variable("Version", "2.0", ""));
+                + Project("App", "Tools", GitTrigger, Variable("Version", "2.0", ""));
             var (result, log) = Import(export);
             Assert.Empty(result.Errors);
 
             Assert.Equal(new object[] { "Alpha", "Beta", "Web", "Tools" }, Run("$c | Get-Project | ForEach-Object Name").Output);
-            var configurations = Run("'Web', 'Tools' | ForEach-Object { $c | Get-Configuration -ProjectName $_ } | ForEach-Object { \"$($_.Name):$($_.Repositories.Name -join ',')\" }");
-            Assert.Equal(new object[] { "App:Gitmain,Svntrunk", "Tools:Gitmain" }, configurations.Output);
+            // Each project gets its own configuration of the same name; a second run reuses both.
+            const string listConfigurations = "'Web', 'Tools' | ForEach-Object { $c | Get-Configuration -ProjectName $_ } | ForEach-Object { \"$($_.Name):$($_.Repositories.Name -join ','):$(($_.Variables | ForEach-Object { \"$($_.Name)=$($_.Value):$($_.ElementType)\" }) -join ',')\" }";
+            var expected = new object[] { "App:Gitmain,Svntrunk:Version=1.0:Text,Channel=beta:Text", "App:Gitmain:Version=2.0:Text" };
+            Assert.Equal(expected, Run(listConfigurations).Output);
             Assert.Equal(new object[] { "Shared", "Gitmain", "Svntrunk" }, Run("$c | Get-SourceRepository | ForEach-Object Name").Output);
-            var variables = Run("$c | Get-Configuration -ProjectName Web | ForEach-Object Variables | ForEach-Object { \"$($_.Name)=$($_.Value):$($_.ElementType)\" }");
-            Assert.Equal(new object[] { "Version=1.0:Text", "Channel=beta:Text" }, variables.Output);
 
             Assert.Contains("Import Start: ", log);
             Assert.Contains("Created project 'Web'.", log);
             Assert.Contains("Created new source repository 'Gitmain' of repository type 'Git'", log);
             Assert.Contains("Unable to create new source repository 'Gitmain' as this repository already exists.", log);
-            Assert.Contains("Variable 'Version' was created for Config 'Tools'", log);
+            Assert.Contains("Variable 'Version' was created for Config 'App'", log);
             Assert.Contains("Import End: ", log);
+            Assert.Empty(Import(export).Result.Errors);
+            Assert.Equal(expected, Run(listConfigurations).Output);
         }
 
         [Theory]

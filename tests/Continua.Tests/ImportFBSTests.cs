@@ -103,6 +103,7 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
             Assert.Equal(new[] { "Git main", "Svn trunk", "Nightly" }, app.Triggers.Select(t => t.Name));
             Assert.Equal("CI", app.Triggers[0].OverriddenVariables["Mode"]);
             Assert.Equal(2, app.Repositories.Count);
+            Assert.All(ImportProgram.Query<IRepositoryService, RepositoryDTO[]>(x => x.GetRepositories(new RepositoryFetchOptions(), false).ToArray()), r => Assert.True(r.Enabled));
             Assert.Equal(new[] { "Version", "BuildType" }, app.Variables.Select(v => v.Name));
             Assert.Equal(new[] { "Debug", "Release" }, app.Variables[1].OptionListLabels);
             var stage = Assert.Single(app.Stages);

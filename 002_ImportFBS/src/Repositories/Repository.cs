@@ -44,7 +44,7 @@ namespace ImportFBS.Repositories
         }
 
         /// <summary>
-        /// Copies only the shared fields into a plain RepositoryDTO. Enabled is not carried over.
+        /// Copies only the shared fields into a plain RepositoryDTO.
         /// </summary>
         public RepositoryDTO ConvertToRepositoryDTO()
         {
@@ -55,7 +55,8 @@ namespace ImportFBS.Repositories
                                          Description = Description,
                                          Interval = Interval,
                                          ExcludePatterns = ExcludePatterns,
-                                         SkipValidation = SkipValidation
+                                         SkipValidation = SkipValidation,
+                                         Enabled = Enabled
                                      };
 
             return repo;

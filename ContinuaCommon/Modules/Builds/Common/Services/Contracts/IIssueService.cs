@@ -9,7 +9,7 @@ namespace Continua.Modules.Builds.Common.Services.Contracts
         IssueConnectorDTO CreateIssueConnector(IssueConnectorDTO connector);
 
         /// <summary>
-        /// Updates the connector of the same name.
+        /// Updates the connector of the same name, and renames it when NewName is set.
         /// </summary>
         IssueConnectorDTO UpdateIssueConnector(IssueConnectorDTO connector);
     }

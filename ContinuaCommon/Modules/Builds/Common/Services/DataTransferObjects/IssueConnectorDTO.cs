@@ -11,5 +11,10 @@ namespace Continua.Modules.Builds.Common.Services.DataTransferObjects
         public string Name { get; set; }
         public string ServerURL { get; set; }
         public string Regex { get; set; }
+
+        /// <summary>
+        /// Set on an update request only: the name the connector is renamed to.
+        /// </summary>
+        public string NewName { get; set; }
     }
 }

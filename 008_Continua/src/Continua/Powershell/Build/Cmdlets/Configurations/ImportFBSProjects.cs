@@ -168,7 +168,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                 try
                 {
                     // Retrieve the configuration if it already exists, otherwise create a new configuration from the xml.
-                    var existingConfig = service.GetConfigurations().FirstOrDefault(x => x.Name == config.Name);
+                    var existingConfig = service.GetConfigurations().FirstOrDefault(x => x.Name == config.Name && x.Project.Id == project.Id);
 
                     if (existingConfig != null)
                     {

@@ -54,12 +54,11 @@ namespace Continua.Powershell.Build.Cmdlets.Issues
         {
             try
             {
-                // Only Name, ServerURL and Regex are copied into the request; OldName and NewName
-                // are not set on it. Under the Rename set Name is not bound, so the request
-                // carries a null Name.
+                // Under the Rename set the request names the connector by OldName and carries NewName.
                 var issueConnector = new IssueConnectorDTO()
                 {
-                    Name = Name,
+                    Name = Name ?? OldName,
+                    NewName = NewName,
                     ServerURL = ServerURL,
                     Regex = Regex
                 };
@@ -67,7 +66,7 @@ namespace Continua.Powershell.Build.Cmdlets.Issues
                 // The returned object replaces the local one, so the output reflects what the
                 // service stored.
                 issueConnector = service.UpdateIssueConnector(issueConnector);
-                WriteVerbose(string.Format("Updated '{0}' issue connector", Name));
+                WriteVerbose(string.Format("Updated '{0}' issue connector", issueConnector.Name));
                 WriteObject(issueConnector);
             }
             catch (Exception ex)
