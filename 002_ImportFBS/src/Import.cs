@@ -38,9 +38,8 @@ namespace ImportFBS
 
                 foreach (var s in args)
                 {
-                    // Arguments take the form /name=value; a value containing '=' splits into more
-                    // than two parts and is ignored.
-                    var arg = s.Split('=');
+                    // Arguments take the form /name=value; the value runs to the end, '=' included.
+                    var arg = s.Split(new[] { '=' }, 2);
 
                     if (arg.Length == 2)
                     {

@@ -98,9 +98,9 @@ namespace ImportFBS
                     var newRole = SaveRole(role.ConvertToRoleDTO());
 
                     // Roles created here are added to the list so a later duplicate in the same
-                    // file is caught by SaveRole.
+                    // file is caught by SaveRole; a role that could not be saved is not.
                     if (roles == null) roles = new List<RoleDTO>();
-                    roles.Add(newRole);
+                    if (newRole != null) roles.Add(newRole);
                     return newRole;
                 }
             }
@@ -119,12 +119,13 @@ namespace ImportFBS
             {
                 if (roles != null)
                 {
-                    // The clash check ignores case, but the lookup below compares exactly, so a
-                    // name differing only in case returns null.
-                    if (roles.FirstOrDefault(x => x.Name.Equals(role.Name, StringComparison.InvariantCultureIgnoreCase)) != null)
+                    // The clash check ignores case, so a name differing only in case returns the
+                    // existing role.
+                    var existing = roles.FirstOrDefault(x => x.Name.Equals(role.Name, StringComparison.InvariantCultureIgnoreCase));
+                    if (existing != null)
                     {
                         Log.WriteLine("Unable to create new role '{0}' as this role already exists.", role.Name);
-                        return roles.FirstOrDefault(x => x.Name == role.Name);
+                        return existing;
                     }
                 }
 

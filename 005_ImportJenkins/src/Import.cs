@@ -28,10 +28,8 @@ namespace ImportJenkins
 
             foreach (var arg in args)
             {
-                // An argument that contains '=' more than once splits into more than two parts and
-                // is ignored. For example "/password=a=b" is dropped, so a value can never contain
-                // '='.
-                var argparts = arg.Split('=');
+                // The value runs to the end of the argument, so "/password=a=b" gives "a=b".
+                var argparts = arg.Split(new[] { '=' }, 2);
 
                 // The parameter names are compared without regard to case, and unknown names are
                 // silently ignored.

@@ -267,9 +267,9 @@ namespace ImportJenkins
                                         {
                                             subStr = GetSubString(part, ':');
                                             var val = 1;
-                                            // TryParse sets val to 0 on failure, so a value that
-                                            // is not a number gives a MaxCPUCount of 0, not 1.
-                                            int.TryParse(subStr, out val);
+                                            // A value that is not a number keeps the default of 1.
+                                            if (!int.TryParse(subStr, out val))
+                                                val = 1;
                                             action.MaxCPUCount = val;
                                         }
                                         else if (part.ToLower().StartsWith("/target:") || part.ToLower().StartsWith("/t:"))

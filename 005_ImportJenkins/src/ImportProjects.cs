@@ -111,6 +111,9 @@ namespace ImportJenkins
                 // The project is created or reused by name, so running the import twice reuses the
                 // same project.
                 var proj = _projHelper.CreateOrGetProject(projectName, projDescription);
+                // A project that could not be created has its error logged, and the job is skipped.
+                if (proj == null)
+                    continue;
 
                 var isEnabled = true;
                 // A job only counts as disabled when the value is exactly "true". A missing
@@ -197,10 +200,8 @@ namespace ImportJenkins
                     {
                         valueOptions += string.Format("{0}\n", category.Current.Value);
                     }
-                    // The trailing newline is removed only when the text is longer than two
-                    // characters. A single one-character choice such as "x\n" keeps its newline
-                    // and splits into "x" and an empty entry.
-                    if (valueOptions.Length > 2)
+                    // The trailing newline is removed, so "x\n" splits into the one choice "x".
+                    if (valueOptions.Length > 0)
                         valueOptions = valueOptions.Remove(valueOptions.Length - 1);
 
                     var.OptionListLabels = valueOptions.Split('\n');

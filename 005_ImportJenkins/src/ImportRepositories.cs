@@ -45,11 +45,10 @@ namespace ImportJenkins
                     switch (iterator.Current.GetAttribute("class", ""))
                     {
                         case "hudson.scm.SubversionSCM":
-                            // ImportSubversion returns null when it catches an error, so the
-                            // foreach below would throw and the outer catch would drop every
-                            // repository collected so far.
+                            // ImportSubversion returns null when it catches an error, which adds
+                            // nothing here and does not stop the loop.
                             newDTOs = ImportSubversion(iterator, configuration);
-                            foreach (RepositoryDTO dto in newDTOs)
+                            foreach (RepositoryDTO dto in newDTOs ?? new List<RepositoryDTO>())
                             {
                                 repositories.Add(dto);
                             }
@@ -195,12 +194,11 @@ namespace ImportJenkins
         private List<RepositoryDTO> ImportGit(XPathNodeIterator iterator, ConfigurationDTO configuration)
         {
             List<RepositoryDTO> repositories = new List<RepositoryDTO>();
-            // A missing userRemoteConfigs node throws here, outside any try, and that exception
-            // goes to the caller's catch.
-            XPathNodeIterator subIterator = iterator.Current.SelectSingleNode("userRemoteConfigs").SelectChildren(XPathNodeType.All);
+            // A missing userRemoteConfigs node gives no remotes and so no repositories.
+            XPathNodeIterator subIterator = iterator.Current.SelectSingleNode("userRemoteConfigs")?.SelectChildren(XPathNodeType.All);
             List<string> existingNames = new List<string>();
 
-            while (subIterator.MoveNext())
+            while (subIterator != null && subIterator.MoveNext())
             {
                 string importDetails = "";
                 try 

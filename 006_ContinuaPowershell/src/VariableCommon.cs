@@ -83,7 +83,19 @@ namespace Continua.Powershell
             List<VariableDTO> selectedVariables = new List<VariableDTO>();
             if (variable != null)
             {
-                selectedVariables.Add(variables.Find(vari => vari.Id == variable.Id));
+                VariableDTO vari = variables.Find(x => x.Id == variable.Id);
+                if (vari != null)
+                {
+                    selectedVariables.Add(vari);
+                }
+                else if (_ignoreFailures)
+                {
+                    cmdlet.WriteWarning(String.Format("Could not find variable '{0}'", variable.Name));
+                }
+                else
+                {
+                    throw new ContinuaCmdletException(String.Format("Could not find variable '{0}'", variable.Name));
+                }
             }
             if (!string.IsNullOrEmpty(variableName))
             {

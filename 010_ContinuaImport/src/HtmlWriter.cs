@@ -73,10 +73,10 @@ namespace Continua.Import
         public string SetHtmlPath(string htmlPath)
         {
             // A null or empty path keeps the previous path, and the missing directory is created
-            // before the path is stored.
+            // before the path is stored; a bare file name has none and goes in the working directory.
             if (!String.IsNullOrEmpty(htmlPath))
             {
-                if (!Alphaleonis.Win32.Filesystem.Directory.Exists(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(htmlPath)))
+                if (!String.IsNullOrEmpty(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(htmlPath)) && !Alphaleonis.Win32.Filesystem.Directory.Exists(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(htmlPath)))
                 {
                     Alphaleonis.Win32.Filesystem.Directory.CreateDirectory(Alphaleonis.Win32.Filesystem.Path.GetDirectoryName(htmlPath));
                 }

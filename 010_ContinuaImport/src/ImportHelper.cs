@@ -37,7 +37,7 @@ namespace Continua.Import
 					StartInfo =
 					{
 						FileName = browserPath,
-						Arguments = string.Format("file:///{0}" , _html.HtmlPath)
+						ArgumentList = { string.Format("file:///{0}" , _html.HtmlPath) }
 					}
 				};
 				process.Start();
@@ -55,7 +55,9 @@ namespace Continua.Import
 				// Reads the command registered for http URLs, lowercased with quotes stripped,
 				// e.g. "c:\app\browser.exe" -osint -url "%1" becomes c:\app\browser.exe -osint
 				// -url %1.
-				string browser = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false).GetValue(null).ToString().ToLower().Replace("\"", "");
+				string browser;
+				using (var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("HTTP\\shell\\open\\command", false))
+					browser = key.GetValue(null).ToString().ToLower().Replace("\"", "");
 				// A command with arguments after the executable is cut just past the last ".exe",
 				// keeping only the program path for Process.Start.
 				if (!browser.EndsWith("exe"))

@@ -42,7 +42,7 @@ namespace Continua.Import
                 project = new ProjectDTO(newProjectName, description);
                 project.Slug = slug;
                 
-                // On failure the locally built DTO, never saved, is what gets returned, not null.
+                // On failure the error is logged and null is returned.
                 this.With<IProjectService>(x => project = x.AddProject(project));
                 if (project != null)
                     Log.WriteLine("Created project '{0}'.", project.Name);
@@ -50,6 +50,7 @@ namespace Continua.Import
             catch (Exception e)
             {
                 Log.WriteLine("Unable to create project '{0}'. The following error occurred: {1}", newProjectName, e.Message);
+                return null;
             }
 
             return project;

@@ -10,6 +10,8 @@ namespace Continua.Import
 
         public RepositoryDTO SaveRepository(RepositoryDTO repo)
         {
+            // Kept for the error line, since repo may hold the service's null result there.
+            var name = repo?.Name;
             try
             {
                 // Every space is removed before saving, so "My Repo" is stored as "MyRepo"; a null
@@ -23,15 +25,15 @@ namespace Continua.Import
             }
             catch (Exception e)
             {
-                // repo may already hold the service's result here, and if that is null this log
-                // line throws out of the method.
-                Log.WriteLine("Unable to create new source repository '{0}': {1}", repo.Name, e.Message);
+                Log.WriteLine("Unable to create new source repository '{0}': {1}", name, e.Message);
                 return null;
             }
         }
 
         public RepositoryDTO UpdateRepositoryScope(RepositoryDTO repo, Guid? projectId)
         {
+            // Kept for the error line, since repo may hold the service's null result there.
+            var name = repo?.Name;
             try
             {
                 // The old repo object is replaced by the service's result; a null projectId is
@@ -42,7 +44,7 @@ namespace Continua.Import
             }
             catch (Exception e)
             {
-                Log.WriteLine("Unable to update scope of source repository '{0}': {1}",repo.Name, e.Message);
+                Log.WriteLine("Unable to update scope of source repository '{0}': {1}",name, e.Message);
                 return null;
             }
         }

@@ -63,7 +63,7 @@ namespace ContinuaServer
             if (_state.Users.Count == 0)
                 _state.Administrators.Add(user.UserName);
             _state.Users.Add(user);
-            SetGroupsOf(user);
+            user.Groups = SetGroupsOf(user.Id, user.UserName, user.Groups);
             return Present(user);
         }
 
@@ -79,7 +79,7 @@ namespace ContinuaServer
             ServerState.CheckName("user", user.UserName, _state.Users.Any(u => u.Id != user.Id && Named(u.UserName, user.UserName)));
             user.Password = password ?? _state.Users[index].Password;
             _state.Users[index] = user;
-            SetGroupsOf(user);
+            user.Groups = SetGroupsOf(user.Id, user.UserName, user.Groups);
             return Present(user);
         }
 
@@ -182,6 +182,9 @@ namespace ContinuaServer
             return Present(group);
         }
 
+        /// <summary>
+        /// The group's MemberOf becomes the groups it is a member of.
+        /// </summary>
         public GroupDTO UpdateGroup(GroupDTO group)
         {
             _state.RequireAdministrator();
@@ -190,6 +193,7 @@ namespace ContinuaServer
                 throw new InvalidOperationException($"Group '{group.Name}' does not exist.");
             ServerState.CheckName("group", group.Name, _state.Groups.Any(g => g.Id != group.Id && Named(g.Name, group.Name)));
             _state.Groups[index] = group;
+            group.MemberOf = SetGroupsOf(group.Id, group.Name, group.MemberOf);
             return Present(group);
         }
 
@@ -281,19 +285,20 @@ namespace ContinuaServer
         }
 
         /// <summary>
-        /// Puts the user into the groups its Groups name and takes it out of every other group.
+        /// Puts the user or group into the groups named and takes it out of every other group;
+        /// gives the empty list to store in place of the names.
         /// </summary>
-        private void SetGroupsOf(UserDTO user)
+        private List<EntityDTO> SetGroupsOf(Guid memberId, string memberName, List<EntityDTO> groups)
         {
-            var member = new EntityDTO { Id = user.Id, Name = user.UserName };
+            var member = new EntityDTO { Id = memberId, Name = memberName };
             foreach (var group in _state.Groups)
             {
-                if (!user.Groups.Any(g => g.Id == group.Id))
+                if (!groups.Any(g => g.Id == group.Id))
                     group.Members.Remove(member);
                 else if (!group.Members.Contains(member))
                     group.Members.Add(member);
             }
-            user.Groups = new List<EntityDTO>();
+            return new List<EntityDTO>();
         }
 
         private UserDTO Present(UserDTO user)

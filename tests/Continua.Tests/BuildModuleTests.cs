@@ -68,10 +68,10 @@ namespace Continua.Tests
         [Fact]
         public void NewStage_AddsTheStageWithItsGateCondition()
         {
-            var added = Run(Nightly + "$c | New-Stage Build $cfg 'compiles' | Out-Null; $cfg = $c | Get-Configuration -ProjectName Alpha; $c | New-Stage Test $cfg 'runs tests' | Out-Null; "
+            var added = Run(Nightly + "$c | New-Stage Build $cfg 'compiles' | Out-Null; $cfg = $c | Get-Configuration -ProjectName Alpha; $c | New-Stage Test $cfg 'runs tests' | Out-Null; $c | New-Stage Deploy -ConfigName Nightly -Description ships | Out-Null; "
                 + "$c | Get-Configuration -ProjectName Alpha | ForEach-Object Stages | ForEach-Object { \"$($_.StageOrder):$($_.Name):$($_.GateConditions[0].Left) $($_.GateConditions[0].Operator) $($_.GateConditions[0].Right)\" }");
             Assert.Empty(added.Errors);
-            Assert.Equal(new object[] { "0:Build:$Stage.Metrics.UnitTests.Failed$ Equal 0", "1:Test:$Stage.Metrics.UnitTests.Failed$ Equal 0" }, added.Output);
+            Assert.Equal(new object[] { "0:Build:$Stage.Metrics.UnitTests.Failed$ Equal 0", "1:Test:$Stage.Metrics.UnitTests.Failed$ Equal 0", "2:Deploy:$Stage.Metrics.UnitTests.Failed$ Equal 0" }, added.Output);
         }
 
         [Fact]

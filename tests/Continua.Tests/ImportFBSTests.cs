@@ -177,6 +177,17 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
             Assert.Equal(expected.Split(' '), role.Permissions);
         }
 
+        [Fact]
+        public void Roles_OneThatExistsInAnotherCaseIsKeptAndTheNextIsStillCreated()
+        {
+            var roles = "<ArrayOfRole><Role><Name>SYSTEM ADMINISTRATOR</Name><Description/><Permissions><Permission>CreateUsers</Permission></Permissions></Role>"
+                + "<Role><Name>QA</Name><Description/><Permissions><Permission>ViewProjects</Permission></Permissions></Role></ArrayOfRole>";
+            var output = Import("/fbsprojectfolder=" + ImportProgram.NewFolder(("FBRoles.xml", roles)), "/username=admin", "/password=s3cret!");
+
+            Assert.Contains("Unable to create new role 'SYSTEM ADMINISTRATOR' as this role already exists.", output);
+            Assert.Equal(new[] { "System Administrator", "QA" }, ImportProgram.Query<IMembershipService, string[]>(x => x.GetRoles().Select(r => r.Name).ToArray()));
+        }
+
         [Theory]
         [InlineData(0, "jdoe bob")]
         [InlineData(1, "bob@CORP")]

@@ -97,11 +97,13 @@ dist</targets><buildFile>build.xml</buildFile></hudson.tasks.Ant>
             var noRemote = "<project><description/><disabled>false</disabled><scm class='hudson.scm.SubversionSCM'><locations><l/></locations></scm>"
                 + "<triggers><hudson.triggers.SCMTrigger><spec>* * * * *</spec></hudson.triggers.SCMTrigger></triggers>"
                 + "<builders><hudson.tasks.BatchFile><command>make</command></hudson.tasks.BatchFile></builders></project>";
-            var output = ImportJobs(("A", "<project><description>broken"), ("B", noRemote), ("C", Old.Replace("Mercurial", "x")));
+            var noRemotes = "<project><description/><disabled>false</disabled><scm class='hudson.plugins.git.GitSCM'/></project>";
+            var output = ImportJobs(("A", "<project><description>broken"), ("B", noRemote), ("C", Old.Replace("Mercurial", "x")), ("D", noRemotes));
 
             Assert.Contains("jobs/A/config.xml: 'Unexpected end of file", output);
             Assert.Contains("The following error occurred adding a subversion repository to the configuration 'B'", output);
-            Assert.Equal(new[] { "B", "C" }, Configurations().Select(c => c.Name));
+            Assert.DoesNotContain("The following error occurred adding repositories", output);
+            Assert.Equal(new[] { "B", "C", "D" }, Configurations().Select(c => c.Name));
             // The job whose repository failed still gets its build actions.
             Assert.Contains("<Command>make</Command>", Configurations()[0].Stages.Single().Actions);
         }

@@ -89,14 +89,15 @@ namespace Continua.Tests
             Assert.Equal(new object[] { "Developers" }, Run("$c | Get-User -UserName carol | ForEach-Object { $_.Groups.Name }").Output);
             Assert.Equal(new[] { "User 'bob' is already a member of 'Developers' group" }, Run("$c | Add-Group -ToGroupName Developers -UserName bob").Warnings);
 
-            // The destination group becomes a member of the given group.
-            Assert.Empty(Run("$c | Add-Group -ToGroupName Developers -GroupName Everyone").Warnings);
+            // The given group becomes a member of the destination group.
+            Assert.Empty(Run("$c | Add-Group -ToGroupName Everyone -GroupName Developers").Warnings);
             Assert.Equal(new object[] { "Everyone" }, Run("$c | Get-Group -GroupName Developers | ForEach-Object { $_.MemberOf.Name }").Output);
             Assert.Equal(new object[] { "bob carol" }, Run("$c | Get-Group -GroupName Developers | ForEach-Object { \"$($_.Members.Name)\" }").Output);
+            Assert.Equal(new object[] { "Testers Developers" }, Run("$c | Get-Group -GroupName Everyone | ForEach-Object { \"$($_.Members.Name)\" }").Output);
 
-            Assert.Equal(new[] { "Group 'Testers' is already a member of 'Everyone' group" }, Run("$c | Add-Group -ToGroupName Testers -GroupName Everyone").Warnings);
+            Assert.Equal(new[] { "Group 'Testers' is already a member of 'Everyone' group" }, Run("$c | Add-Group -ToGroupName Everyone -GroupName Testers").Warnings);
             Assert.Equal(new[] { "Group 'Testers' is a member of 'Everyone' group. Adding group 'Everyone' as a member of 'Testers' would result in a circular reference" },
-                Run("$c | Add-Group -ToGroupName Everyone -GroupName Testers").Warnings);
+                Run("$c | Add-Group -ToGroupName Testers -GroupName Everyone").Warnings);
             Assert.Equal(new object[] { "" }, Run("$c | Get-Group -GroupName Testers | ForEach-Object { \"$($_.Members.Name)\" }").Output);
         }
 

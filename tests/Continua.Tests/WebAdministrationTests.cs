@@ -19,8 +19,10 @@ namespace Continua.Tests
         public class Host : WebHost
         {
             public Host() : base(@"{
-                ""Users"": [ { ""UserName"": ""admin"", ""Password"": ""pw"" }, { ""UserName"": ""bob"", ""Password"": ""pw"" } ],
+                ""Users"": [ { ""UserName"": ""admin"", ""Password"": ""pw"" }, { ""Id"": ""a0000000-0000-0000-0000-000000000002"", ""UserName"": ""bob"", ""Password"": ""pw"" } ],
                 ""Administrators"": [ ""admin"" ],
+                ""Roles"": [ { ""Id"": ""b0000000-0000-0000-0000-000000000001"", ""Name"": ""Editors"", ""Permissions"": [ ""Projects.Edit"" ] } ],
+                ""Acls"": { ""33333333-3333-3333-3333-333333333333"": [ { ""SecurityEntity"": { ""Id"": ""a0000000-0000-0000-0000-000000000002"" }, ""Roles"": [ { ""Id"": ""b0000000-0000-0000-0000-000000000001"" } ] } ] },
                 ""Projects"": [ { ""Id"": ""11111111-1111-1111-1111-111111111111"", ""Name"": ""Alpha"", ""Slug"": ""alpha"" }, { ""Id"": ""33333333-3333-3333-3333-333333333333"", ""Name"": ""Beta"", ""Slug"": ""beta"" } ],
                 ""ApplicationVariables"": [ { ""Id"": ""22222222-2222-2222-2222-222222222222"", ""Name"": ""Version"", ""Value"": ""1.0"" } ],
                 ""EnvironmentVariables"": [ { ""Name"": ""AGENT_OS"", ""Value"": ""Linux"", ""IsReadOnly"": true } ],
@@ -138,10 +140,16 @@ namespace Continua.Tests
         }
 
         [Fact]
-        public void TriggersPage_WithoutManageCIServerShowsTheRefusal()
+        public void TriggersPageAndSetEnabled_WithoutManageCIServerAreRefused()
         {
-            var page = Text(_host.SignIn("bob", "pw").GetAsync("_Triggers").Result);
+            var bob = _host.SignIn("bob", "pw");
+            var page = Text(bob.GetAsync("_Triggers").Result);
             Assert.Contains("<li>You do not have the &#39;Administration.ManageCIServer&#39; permission.</li>", page);
+
+            // Bob may edit Beta, whose Weekly trigger stays enabled all the same.
+            var weekly = (string)Post(_host.SignIn("admin", "pw"), "_Triggers", ("filter", "Weekly"))["rows"].Single()["Id"];
+            Assert.Equal("You do not have the 'Administration.ManageCIServer' permission.", (string)Post(bob, "_Triggers/SetEnabled", ("id", weekly), ("enabled", "false"))["Message"]);
+            Assert.True((bool)Post(_host.SignIn("admin", "pw"), "_Triggers", ("filter", "Weekly"))["rows"].Single()["Enabled"]);
         }
 
         [Fact]

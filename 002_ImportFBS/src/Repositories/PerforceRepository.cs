@@ -101,12 +101,10 @@ namespace ImportFBS.Repositories
             // "//depot/a/..." followed by a newline and "//depot/b/..." keeps "//depot/a/...".
             if (xml.SelectSingleNode("Filespec") != null)
             {
-                // Take only the first view map.
-                if (xml.SelectSingleNode("Filespec").Value.Contains(Environment.NewLine))
+                // Take only the first view map. The XML reader turns every line end into "\n".
+                if (xml.SelectSingleNode("Filespec").Value.Contains("\n"))
                 {
-                    // The split uses Environment.NewLine, so lines separated by a bare "\n" on
-                    // Windows are kept as one value.
-                    return new PlugInPropertyDTO("ViewMaps", xml.SelectSingleNode("Filespec").Value.Substring(0, xml.SelectSingleNode("Filespec").Value.IndexOf(Environment.NewLine)));
+                    return new PlugInPropertyDTO("ViewMaps", xml.SelectSingleNode("Filespec").Value.Substring(0, xml.SelectSingleNode("Filespec").Value.IndexOf("\n")));
                 }
                                        
                 return new PlugInPropertyDTO("ViewMaps", xml.SelectSingleNode("Filespec").Value);

@@ -78,7 +78,8 @@ namespace ImportFBS.Triggers
     {
       var result = new List<PlugInPropertyDTO>();
       result.Add(GetStartDateTime("Time", "{0:HH:mm:ss}"));
-      result.Add(GetfBSProperty("WeeklyFrequency", "RunEvery"));
+      var frequency = GetfBSProperty("WeeklyFrequency", "RunEvery");
+      if (frequency != null) result.Add(frequency);
       result.Add(GetSelectedDays());
       // Weeks are always taken to start on Sunday; the export carries no start day.
       result.Add(new PlugInPropertyDTO("StartsOn", "Sunday"));

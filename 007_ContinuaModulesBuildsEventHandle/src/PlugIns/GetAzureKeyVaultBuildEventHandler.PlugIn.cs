@@ -629,6 +629,11 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     $"Azure Key Vault request failed (HTTP {ex.Status}): {ex.Message}", true));
                 return FailBuildOnError ? Result.Failed : Result.Successful;
             }
+            catch (OperationCanceledException) when (context.CancellationToken.IsCancellationRequested)
+            {
+                // A stop that ends the request itself is a stop too.
+                return Result.Canceled;
+            }
             catch (Exception ex)
             {
                 // ValidationException from expansion or credential and certificate loading ends up

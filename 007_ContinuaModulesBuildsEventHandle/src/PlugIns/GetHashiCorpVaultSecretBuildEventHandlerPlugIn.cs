@@ -111,7 +111,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns {
 
         #region Authentication
 
-        [PlugInProperty("Authentication", "Authentication Type", Group = "Authentication", Default = "AppRole", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.NameValue, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
+        [PlugInProperty("Authentication", "Authentication Type", Group = "Authentication", Default = "Token", UseSmallInputBox = true, Order = 10, Type = PlugInPropertyType.NameValue, ValueOptionsGetterType = typeof(EnumPlugInPropertyValueOptionsGetter),
             Description = "Select the method used to authenticate with HashiCorp Vault.",
             HoverInformation = "<strong>Token</strong> — Authenticates with a Vault token.<br/><br/><strong>AppRole</strong> — Authenticates with Role ID and Secret ID. Recommended for automated systems and CI/CD pipelines.<br/><br/><strong>Username and Password</strong> — Authenticates with the Vault <code>userpass</code> backend.<br/><br/><strong>LDAP</strong> — Authenticates with LDAP or Active Directory credentials via Vault's LDAP backend.")]
         [DataMember(Order = 10)]

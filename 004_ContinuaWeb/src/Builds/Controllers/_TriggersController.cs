@@ -124,6 +124,8 @@ namespace Continua.Web.Builds.Controllers
         {
             try
             {
+                RequirePermission("Administration.ManageCIServer");
+
                 With<IConfigurationService>(x =>
                 {
                     x.SetTriggerEnabled(id, enabled);

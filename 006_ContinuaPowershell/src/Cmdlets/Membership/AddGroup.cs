@@ -194,8 +194,8 @@ namespace Continua.Powershell.Cmdlets.Membership
         }
 
         /// <summary>
-        /// For each group, each destination is put into group.Members. It is skipped if already
-        /// there, or if it appears in group.MemberOf.
+        /// For each group, each destination is put into group.MemberOf. It is skipped if already
+        /// there, or if it appears in group.Members.
         /// </summary>
         private void AddGroupsToGroups(IMembershipService service, IEnumerable<EntityDTO> destGroups, IEnumerable<GroupDTO> groups)
         {
@@ -205,20 +205,20 @@ namespace Continua.Powershell.Cmdlets.Membership
                 {
                     destGroups.Each(destGroup =>
                     {
-                        if (group.Members.Contains(destGroup))
+                        if (group.MemberOf.Contains(destGroup))
                         {
-                            WriteWarning(string.Format("Group '{0}' is already a member of '{1}' group", destGroup.Name, group.Name));
+                            WriteWarning(string.Format("Group '{1}' is already a member of '{0}' group", destGroup.Name, group.Name));
                         }
-                        else if (group.MemberOf.Contains(destGroup))
+                        else if (group.Members.Contains(destGroup))
                         {
-                            // For example, if A is in B's group list and B were added to A's
-                            // Members, each would contain the other.
-                            WriteWarning(string.Format("Group '{1}' is a member of '{0}' group. Adding group '{0}' as a member of '{1}' would result in a circular reference", destGroup.Name, group.Name));
+                            // For example, if A is in B's Members and B were added to A's group
+                            // list, each would contain the other.
+                            WriteWarning(string.Format("Group '{0}' is a member of '{1}' group. Adding group '{1}' as a member of '{0}' would result in a circular reference", destGroup.Name, group.Name));
                         }
                         else
                         {
-                            group.Members.Add(destGroup);
-                            WriteVerbose(string.Format("Added '{0}' group to '{1}' group", destGroup.Name, group.Name));
+                            group.MemberOf.Add(destGroup);
+                            WriteVerbose(string.Format("Added '{1}' group to '{0}' group", destGroup.Name, group.Name));
                         }
                     });
                     // Saved and written out even when no destination was added.

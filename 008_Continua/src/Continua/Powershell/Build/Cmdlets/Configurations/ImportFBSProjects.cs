@@ -35,8 +35,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
         private StreamWriter log;
 
         /// <summary>
-        /// Used when -LogPath is not given. LogPath is not declared as a cmdlet parameter, so it
-        /// cannot be bound from the command line.
+        /// Used when -LogPath is not given.
         /// </summary>
         private string _logPath = "C:/ProgramData/RentaRel/FBServer7/ImportLog.txt";
 
@@ -51,7 +50,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
         [Parameter(Mandatory = true), ValidateNotNullOrEmpty()]
         public XPathDocument Doc { get; set; }
 
-        [ValidateNotNullOrEmpty()]
+        [Parameter, ValidateNotNullOrEmpty()]
         public string LogPath
         {
             get

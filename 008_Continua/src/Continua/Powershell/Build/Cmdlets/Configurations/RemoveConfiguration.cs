@@ -59,8 +59,8 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                 }
                 else
                 {
-                    // If no project has this name, project may be null and the later project.Id or
-                    // project.Name access throws; the catch reports that as an error.
+                    // If no project has this name, project may be null, which is reported as an
+                    // error before anything is deleted.
                     project = projectService.GetProjectByName(ProjectName);
                 }
 
@@ -83,6 +83,12 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     // not an error, so $? stays true.
                     WriteWarning("No configuration specified");
                     return;
+                }
+
+                // The configuration must belong to the stated project.
+                if (project == null || configToRemove.Project.Id != project.Id)
+                {
+                    throw new ContinuaCmdletException($"Configuration '{configToRemove.Name}' is not in project '{ProjectName ?? Project.Name}'", CmdletName);
                 }
 
                 configService.DeleteConfiguration(configToRemove.Id);

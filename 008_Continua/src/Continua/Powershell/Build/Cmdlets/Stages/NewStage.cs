@@ -70,12 +70,16 @@ namespace Continua.Powershell.Build.Cmdlets.Stages
     {
       try
       {
-        // Config is not mandatory, yet it is read here without a check; when it is absent the
-        // resulting exception is reported as a cmdlet error. ConfigName is never read.
+        // Without the Config object the configuration is looked up by ConfigName.
+        var config = Config ?? service.GetConfigurations().FirstOrDefault( x => x.Name == ConfigName );
+        if ( config == null )
+        {
+          throw new ContinuaCmdletException( String.Format( "Configuration '{0}' does not exist", ConfigName ), CmdletName );
+        }
         var newStageDto = new StageDefinitionDTO( Name, Description, null );
         // The new stage is appended last: with three existing stages it gets StageOrder 3, after
         // orders 0 to 2.
-        newStageDto.StageOrder = Config.Stages.Count;
+        newStageDto.StageOrder = config.Stages.Count;
         // Actions stay at the constructor's value unless a non-empty string is given.
         if ( !String.IsNullOrEmpty( StageActions ) )
         {
@@ -101,7 +105,7 @@ namespace Continua.Powershell.Build.Cmdlets.Stages
         // The service takes the complete stage list, so every existing stage is sent back along
         // with the new one.
         var allStages = new List<StageDefinitionDTO>();
-        foreach ( var stage in Config.Stages )
+        foreach ( var stage in config.Stages )
         {
           allStages.Add( stage );
           if (String.IsNullOrEmpty(stage.Actions))
@@ -112,7 +116,7 @@ namespace Continua.Powershell.Build.Cmdlets.Stages
         }
         allStages.Add(newStageDto);
 
-        service.UpdateStagesForConfig(Config.Id, allStages.ToArray());
+        service.UpdateStagesForConfig(config.Id, allStages.ToArray());
 
         // The locally built DTO is written, not a value returned from the service.
         WriteObject( newStageDto );
