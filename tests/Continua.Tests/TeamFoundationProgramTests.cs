@@ -96,7 +96,8 @@ namespace Continua.Tests
         [InlineData("-s {0} -rp $/Proj -v 2012 -a GET", "Warning: Error : Invalid Arguments. Missing --workingDirectory argument.")]
         [InlineData("-s {0} -rp $/Proj -v 2012 -a check -r \"2\"", "Warning: Error : Invalid Arguments. Only arguments set by the Continua CI are accepted: Invalid argument r: \"2\"")]
         [InlineData("-s {0} -rp $/Proj -v 2012 -a check --includeBranchPath {{0}}", "Warning: Error : Invalid Arguments. Only arguments set by the Continua CI are accepted: Invalid argument includebranchpath: {0}")]
-        [InlineData("-s {0} -rp $/Proj -v 2010 -a check", "Warning: An unexpected error occurred: System.IO.FileNotFoundException: Could not load file or assembly '")]
+        // The program's folder is named after it, so the missing client's path holds "TeamFoundation".
+        [InlineData("-s {0} -rp $/Proj -v 2010 -a check", "Warning: Unable to access Team Foundation Source Control.")]
         public void InvalidArgumentsFailWithTheirOwnMessage(string arguments, string message)
         {
             var result = Run(string.Format(arguments, Server).Split(' '));
@@ -124,7 +125,7 @@ namespace Continua.Tests
         private static (int ExitCode, string[] Output) Run(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Paths.Output("009_ContinuaModulesBuildsTeamFoundat", "Continua.Modules.Builds.TeamFoundation.dll"));
+            start.ArgumentList.Add(Paths.Output("Continua.Modules.Builds.TeamFoundation", "Continua.Modules.Builds.TeamFoundation.dll"));
             foreach (var arg in args)
                 start.ArgumentList.Add(arg);
             using (var process = Process.Start(start))
