@@ -63,7 +63,7 @@ Release</Values></Prompt></VariableDef></VariablesToSet></ProjectDef>
 
         public void Dispose() => _server.Dispose();
 
-        private static string Import(params string[] args) => ImportProgram.Run("002_ImportFBS", "ImportFBS", args);
+        private static string Import(params string[] args) => ImportProgram.Run("ImportFBS", "ImportFBS", args);
 
         private static string FullFolder() => ImportProgram.NewFolder(("FBServerProjects.xml", Projects), ("FBRoles.xml", Roles), ("FBUsers.xml", Users));
 
