@@ -43,7 +43,7 @@ dist</targets><buildFile>build.xml</buildFile></hudson.tasks.Ant>
 
         public void Dispose() => _server.Dispose();
 
-        private static string Import(params string[] args) => ImportProgram.Run("005_ImportJenkins", "ImportJenkins", args);
+        private static string Import(params string[] args) => ImportProgram.Run("ImportJenkins", "ImportJenkins", args);
 
         private static string ImportJobs(params (string Job, string Config)[] jobs) =>
             Import("/jenkinsfolder=" + ImportProgram.NewFolder(jobs.Select(j => ("jobs/" + j.Job + "/config.xml", j.Config)).ToArray()), "/username=admin", "/password=s3cret!");
