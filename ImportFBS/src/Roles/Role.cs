@@ -76,7 +76,7 @@ namespace ImportFBS.Roles
         {
             // Unknown permission names fall to the default case and yield null, so they are
             // dropped silently.
-            var x = new List<string>();
+            var permissions = new List<string>();
             switch (permissionName)
             {
 
@@ -94,25 +94,25 @@ namespace ImportFBS.Roles
                 case "DeleteRoles":
                 case "ModifyRoles":
                 case "AssignRoles":
-                    x.Add("Administration.Administrator");
+                    permissions.Add("Administration.Administrator");
                     break;
                 // Viewing projects grants every Builds permission through the "Builds.*" wildcard.
                 case "ViewProjects": //8. ViewProjects
-                    x.Add("Projects.View");
-                    x.Add("Configurations.View");
-                    x.Add("Builds.*");
+                    permissions.Add("Projects.View");
+                    permissions.Add("Configurations.View");
+                    permissions.Add("Builds.*");
                     break;
                 case "CreateProjects": //9. CreateProjects
-                    x.Add("Projects.Create");
-                    x.Add("Configurations.Create");
+                    permissions.Add("Projects.Create");
+                    permissions.Add("Configurations.Create");
                     break;
                 case "DeleteProjects": //10. DeleteProjects
-                    x.Add("Projects.Delete");
-                    x.Add("Configurations.Delete");
+                    permissions.Add("Projects.Delete");
+                    permissions.Add("Configurations.Delete");
                     break;
                 case "ModifyProjects": //11. ModifyProjects
-                    x.Add("Projects.Edit");
-                    x.Add("Configurations.Edit");
+                    permissions.Add("Projects.Edit");
+                    permissions.Add("Configurations.Edit");
                     break;
 
                 // All these finer-grained project operations collapse to view plus configuration
@@ -152,16 +152,16 @@ namespace ImportFBS.Roles
                 case "DeleteProjectNotifications":
                 case "ModifyProjectNotifications":
                 case "ModifyProjectNotificationTemplates":
-                    x.Add("Projects.View");
-                    x.Add("Configurations.Edit");
+                    permissions.Add("Projects.View");
+                    permissions.Add("Configurations.Edit");
                     break;
                 default:
                     break;
             }
 
-            if (x != null && x.Count > 0)
+            if (permissions != null && permissions.Count > 0)
             {
-                return x;
+                return permissions;
             }
             return null;
         }
@@ -175,9 +175,9 @@ namespace ImportFBS.Roles
         public void CleanupPermissions(Dictionary<string, int> allPermsCatCount)
         {
             List<string> thisRolePermsCat = Permissions.Select(s => s.Substring(0, s.IndexOf('.'))).ToList();
-            Dictionary<string, int> thirRolePermsCatCount = Common.GetCount(thisRolePermsCat);
+            Dictionary<string, int> thisRolePermsCatCount = Common.GetCount(thisRolePermsCat);
 
-            foreach (var item in thirRolePermsCatCount)
+            foreach (var item in thisRolePermsCatCount)
             {
                 // A category absent from allPermsCatCount gives the default pair with Value 0,
                 // which a counted category never equals.

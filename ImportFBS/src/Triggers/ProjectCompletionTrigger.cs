@@ -43,10 +43,10 @@ namespace ImportFBS.Triggers
             }
 
             // ProjectID must exist or reading Value throws; an empty id is omitted.
-            string fbsIsProjectID = xml.SelectSingleNode("ProjectID").Value;
-            if (!string.IsNullOrEmpty(fbsIsProjectID))
+            string fbsProjectID = xml.SelectSingleNode("ProjectID").Value;
+            if (!string.IsNullOrEmpty(fbsProjectID))
             {
-                properties.Add(new PlugInPropertyDTO("FBSProjectID", fbsIsProjectID));
+                properties.Add(new PlugInPropertyDTO("FBSProjectID", fbsProjectID));
             }
 
             return properties;

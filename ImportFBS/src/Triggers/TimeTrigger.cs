@@ -223,16 +223,16 @@ namespace ImportFBS.Triggers
           if (fBSProperties.ContainsKey("WeekNumber"))
           {
             // An unrecognised week number falls back to the first week.
-            var re = "OnTheFirst";
+            var repeat = "OnTheFirst";
             switch (fBSProperties["WeekNumber"])
             {
-              case "1": re = "OnTheFirst"; break;
-              case "2": re = "OnTheSecond"; break;
-              case "3": re = "OnTheThird"; break;
-              case "4": re = "OnTheFourth"; break;
-              case "-1": re = "OnTheLast"; break;
+              case "1": repeat = "OnTheFirst"; break;
+              case "2": repeat = "OnTheSecond"; break;
+              case "3": repeat = "OnTheThird"; break;
+              case "4": repeat = "OnTheFourth"; break;
+              case "-1": repeat = "OnTheLast"; break;
             }
-            result.Add(new PlugInPropertyDTO("Repeat", re));
+            result.Add(new PlugInPropertyDTO("Repeat", repeat));
           }
           
           int day;
