@@ -146,8 +146,7 @@ namespace ImportFBS {
             // Each configuration variable is forwarded by name, for example
             // "Version=%Configuration.Version%" for a variable named Version.
             foreach(var variable in config.Variables){ collectedConfigVars.Add(string.Format("{0}=%Configuration.{0}%", variable.Name)); }
-            var action = new FinalBuilderAction(){Name = "FinalBuilder [${ProjectFile}]", ProjectFile = "Point this action to your FB project which should be located in a source control repository.", PropertyNamespace = "FinalBuilder.7", Variables = collectedConfigVars.ToArray()};
-            return action;
+            return new FinalBuilderAction(){Name = "FinalBuilder [${ProjectFile}]", ProjectFile = "Point this action to your FB project which should be located in a source control repository.", PropertyNamespace = "FinalBuilder.7", Variables = collectedConfigVars.ToArray()};
         }
 
         private ProjectDTO ImportProject(XPathNavigator xml) {
@@ -278,8 +277,8 @@ namespace ImportFBS {
                     if(repo != null) createdTrigger = new Triggers.RepositoryTrigger(xml, repo);
                     break;
 
-                case "TimeTrigger"             : var timeTrigger = new Triggers.TimeTrigger(xml); if(timeTrigger != null) createdTrigger = timeTrigger; break;
-                case "ProjectCompletionTrigger": var prjCompTrigger = new Triggers.ProjectCompletionTrigger(xml); if(prjCompTrigger != null) createdTrigger = prjCompTrigger; break;
+                case "TimeTrigger"             : createdTrigger = new Triggers.TimeTrigger(xml); break;
+                case "ProjectCompletionTrigger": createdTrigger = new Triggers.ProjectCompletionTrigger(xml); break;
 
                 default: return null;
             }
@@ -420,8 +419,7 @@ namespace ImportFBS {
                     variable = ConfigHelper.GetVariablePromptType(variable, promptType.Value, promptVarString);
                 }
 
-                var createdVar = _configHelper.CreateConfigVariable(variable, config);
-                return createdVar;
+                return _configHelper.CreateConfigVariable(variable, config);
 
             } catch(Exception ex){
                 // The name may still be unset if the failure happened before it was assigned.

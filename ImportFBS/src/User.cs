@@ -29,7 +29,7 @@ namespace ImportFBS
     /// </summary>
     public UserDTO ConvertToUserDTO()
     {
-      var result = new UserDTO
+      return new UserDTO
       {
         FirstName = FirstName,
         LastName = LastName,
@@ -39,7 +39,6 @@ namespace ImportFBS
         IsLdapUser = IsLdapUser,
         Enabled = true
       };
-      return result;
     }
 
     private void SetName(XPathNavigator xml)

@@ -50,11 +50,9 @@ namespace ImportFBS.Repositories
             // A match needs all three of Depot, Stream and Server, compared case-insensitively; a
             // candidate lacking any of them is skipped rather than throwing, and the first match
             // in enumeration order wins.
-            var binding = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Depot") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Depot").Value.ToLower() == depot.ToLower() &&
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Depot") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Depot").Value.ToLower() == depot.ToLower() &&
                                                     x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Stream") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Stream").Value.ToLower() == stream.ToLower() &&
                                                     x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Server") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Server").Value.ToLower() == server.ToLower());
-
-            return binding;
         }
 
         /// <summary>

@@ -49,10 +49,8 @@ namespace ImportFBS.Repositories
 
             string url = repositoryProperty.Value;
 
-            var binding = repos.FirstOrDefault(x => x.PlugIn.Properties.Any(y => y.Name == "RepositoryURL") &&
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.Any(y => y.Name == "RepositoryURL") &&
                                                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL").Value.ToLower() == url.ToLower());
-
-            return binding;
         }
 
         /// <summary>

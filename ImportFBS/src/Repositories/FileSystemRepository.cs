@@ -45,10 +45,8 @@ namespace ImportFBS.Repositories
 
             // The same directory with a different recursion setting is not a match; both path and
             // flag compare case-insensitively, so "True" equals "true".
-            var binding = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath").Value.ToLower() == path.ToLower() &&
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DirectoryPath").Value.ToLower() == path.ToLower() &&
                                                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Recursive") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Recursive").Value.ToLower() == recursive.ToLower());
-
-            return binding;
         }
 
         public override string GetHtmlInstructions()

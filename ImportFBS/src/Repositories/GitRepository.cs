@@ -60,11 +60,9 @@ namespace ImportFBS.Repositories
 
             // A match needs URL, branch mode and default branch all equal ignoring case, so the
             // same URL with AllBranches versus SingleBranch counts as different repositories.
-            var binding = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL").Value.ToLower() == url.ToLower() &&
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL").Value.ToLower() == url.ToLower() &&
                                                     x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Branch") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Branch").Value.ToLower() == branch.ToLower() &&
                                                     x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch").Value.ToLower() == defaultBranch.ToLower());
-
-            return binding;
         }
 
         /// <summary>

@@ -106,13 +106,11 @@ namespace ImportFBS.Repositories
 
             // A candidate matches only when all three properties exist on it and agree ignoring
             // case; candidates lacking any of them are skipped rather than throwing.
-            var found = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath").Value.ToLower() == sourceRepoPath.ToLower()
-                                             && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType").Value.ToLower() == branch.ToLower()
-                                             && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch").Value.ToLower() == defaultBranch.ToLower());
-
             // Null when nothing matches, so the caller creates a new repository instead of reusing
             // one.
-            return found;
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "SourcePath").Value.ToLower() == sourceRepoPath.ToLower()
+                                             && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "BranchMonitorType").Value.ToLower() == branch.ToLower()
+                                             && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "DefaultBranch").Value.ToLower() == defaultBranch.ToLower());
         }
 
         /// <summary>

@@ -136,10 +136,8 @@ namespace ImportFBS.Repositories
             var viewmap = viewMapProperty != null ? viewMapProperty.Value : string.Empty;
 
             // Server and ViewMaps must both be present on the candidate and equal ignoring case.
-            var found = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("Server")) != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("Server")).Value.ToLower() == server.ToLower() 
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("Server")) != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("Server")).Value.ToLower() == server.ToLower() 
                 && x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("ViewMaps")) != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name.Equals("ViewMaps")).Value.ToLower() == viewmap.ToLower());
-
-            return found;
         }
         
         /// <summary>

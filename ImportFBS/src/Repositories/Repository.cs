@@ -48,7 +48,7 @@ namespace ImportFBS.Repositories
         /// </summary>
         public RepositoryDTO ConvertToRepositoryDTO()
         {
-            RepositoryDTO repo = new RepositoryDTO()
+            return new RepositoryDTO()
                                      {
                                          Name = Name,
                                          PlugIn = PlugIn,
@@ -58,8 +58,6 @@ namespace ImportFBS.Repositories
                                          SkipValidation = SkipValidation,
                                          Enabled = Enabled
                                      };
-
-            return repo;
         }
 
         /// <summary>

@@ -123,9 +123,7 @@ namespace ImportFBS.Repositories
             var url = this.PlugIn.Properties.FirstOrDefault(x => x.Name == "RepositoryURL").Value;
 
             // Candidates without a RepositoryURL property are skipped instead of throwing.
-            var found = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL").Value.ToLower() == url.ToLower());
-
-            return found;
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepositoryURL").Value.ToLower() == url.ToLower());
         }
 
         /// <summary>

@@ -96,10 +96,8 @@ namespace ImportFBS.Repositories
 
             // A candidate matches only when both Repository and Branch exist on it and agree
             // ignoring case; server and port are not compared.
-            var found = repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository").Value.ToLower() == repository.ToLower()
+            return repos.FirstOrDefault(x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository").Value.ToLower() == repository.ToLower()
                                              && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Branch") != null && x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Branch").Value.ToLower() == branch.ToLower());
-
-            return found;
         }
 
         /// <summary>

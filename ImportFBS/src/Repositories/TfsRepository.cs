@@ -47,12 +47,11 @@ namespace ImportFBS.Repositories
 
             string server = PlugIn.Properties.FirstOrDefault(x => x.Name == "Server").Value;
             string path = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath").Value;
-            RepositoryDTO s = repos.FirstOrDefault(
+            return repos.FirstOrDefault(
                 x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Server") != null &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Server").Value.ToLower() == server.ToLower() &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepoPath") != null &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepoPath").Value.ToLower() == path.ToLower());
-            return s;
         }
 
         public override string GetHtmlInstructions()

@@ -46,7 +46,7 @@ namespace ImportFBS.Repositories
             string repoPath = PlugIn.Properties.FirstOrDefault(x => x.Name == "RepoPath").Value;
             // EnableSSL is compared as text, so "True" and "true" match but "1" and "true" do not.
             string enableSSL = PlugIn.Properties.FirstOrDefault(x => x.Name == "EnableSSL").Value;
-            RepositoryDTO s = repos.FirstOrDefault(
+            return repos.FirstOrDefault(
                 x => x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Host") != null &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Host").Value.ToLower() == host.ToLower() &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "Repository") != null &&
@@ -55,7 +55,6 @@ namespace ImportFBS.Repositories
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "RepoPath").Value.ToLower() == repoPath.ToLower() &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "EnableSSL") != null &&
                      x.PlugIn.Properties.FirstOrDefault(y => y.Name == "EnableSSL").Value.ToLower() == enableSSL.ToLower());
-            return s;
         }
 
         public override string GetHtmlInstructions()

@@ -165,8 +165,7 @@ namespace ImportFBS.Triggers
       {
         // Parsed as local time so the formatted clock time matches what the old server showed.
         var xmlDate = XmlConvert.ToDateTime(fBSProperties["StartDateTime"], XmlDateTimeSerializationMode.Local);
-        string timespan = string.Format(formatString, xmlDate);
-        return new PlugInPropertyDTO(pluginPropertyName, timespan);
+        return new PlugInPropertyDTO(pluginPropertyName, string.Format(formatString, xmlDate));
       }
       return null;
     }
