@@ -125,8 +125,7 @@ namespace ImportFBS.Triggers
           fBSProperties.ContainsKey("IntervalSchedule") &&
           fBSProperties.ContainsKey("IntervalScheduleValue"))
       {
-        string result = "";
-        result = fBSProperties["IntervalScheduleValue"];
+        string result = fBSProperties["IntervalScheduleValue"];
         // Codes 0, 1 and 2 stand for minutes, hours and days.
         switch (fBSProperties["IntervalSchedule"])
         {
