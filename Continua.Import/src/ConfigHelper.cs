@@ -28,21 +28,21 @@ namespace Continua.Import
             try
             {
                 HtmlWriter.WriteLine("<h1>{0}</h1>", config.Name);
-                ConfigurationDTO compConfig = null;
+                ConfigurationDTO existingConfig = null;
                 // Existence is checked by exact, case-sensitive name across every configuration
                 // the service returns.
                 With<IConfigurationService>(x =>
                 {
                     var configs = x.GetConfigurations();
-                    compConfig = configs.FirstOrDefault(y => y.Name == config.Name);
+                    existingConfig = configs.FirstOrDefault(y => y.Name == config.Name);
                 });
-                if (compConfig != null)
+                if (existingConfig != null)
                 {
                     HtmlWriter.WriteLine("<p>Attempts to create the configuration '{0}' were not successful as this configuration already exists. All imported actions, repositories and triggers for the current import configuration will be attached to this Continua configuration.</p>", config.Name);
                     Log.WriteLine("Unable to create configuration '{0}' as this configuration already exists.", config.Name);
                     // The existing configuration is returned instead of null so callers still
                     // attach imported actions, repositories and triggers to it.
-                    return compConfig;
+                    return existingConfig;
                 }
 
                 With<IConfigurationService>(x => { config = x.AddConfiguration(config); });

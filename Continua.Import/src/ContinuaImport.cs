@@ -29,14 +29,14 @@ namespace Continua.Import
         {
             // A new service client is created for each call with the connection's signed-in
             // identity and disposed even when the action throws.
-            var connection = ServiceClientFactory<TService>.CreateClient(_connection.Identity);
+            var client = ServiceClientFactory<TService>.CreateClient(_connection.Identity);
             try
             {
-                action(connection.Proxy);
+                action(client.Proxy);
             }
             finally
             {
-                connection.Dispose();
+                client.Dispose();
             }
         }
 
