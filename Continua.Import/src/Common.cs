@@ -44,9 +44,7 @@ namespace Continua.Import
         {
             // Maps each distinct string to how often it occurs, e.g. ["a","b","a"] gives {a:2,
             // b:1}.
-            var result = list.GroupBy(s => s).Select(g => new {Name = g.Key, Count = g.Count()}).ToDictionary(x => x.Name, y => y.Count);
-
-            return result;
+            return list.GroupBy(s => s).Select(g => new {Name = g.Key, Count = g.Count()}).ToDictionary(x => x.Name, y => y.Count);
         }
 
         public static string EnsureValidNameWithSpaces(string name)

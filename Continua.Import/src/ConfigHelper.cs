@@ -74,9 +74,7 @@ namespace Continua.Import
                 Log.WriteLine("Configuration with name '{0}' was renamed to '{1}' to fit required name format.", name, configurationName);
             }
 
-            var config = new ConfigurationDTO(configurationName, description) {Enabled = enabled, VersionFormat = versionFormat, Project = project};
-
-            return config;
+            return new ConfigurationDTO(configurationName, description) {Enabled = enabled, VersionFormat = versionFormat, Project = project};
         }
 
         public ConfigurationVariableDTO CreateConfigVariable(ConfigurationVariableDTO configVar, ConfigurationDTO config)
