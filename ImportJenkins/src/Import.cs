@@ -78,13 +78,13 @@ namespace ImportJenkins
                 // parser above does not read them.
                 var htmlPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RentaRel", "Continua", "Import", "JenkinsImportReport.html");
 
-                var impCommon = new ImportHelper(logPath, htmlPath);
-                if (impCommon.ValidateFolder(jenkinsFolder, "jenkinsFolder"))
+                var importHelper = new ImportHelper(logPath, htmlPath);
+                if (importHelper.ValidateFolder(jenkinsFolder, "jenkinsFolder"))
                 {
                     System.Net.NetworkCredential credentials = null;
                     // An empty username and password are passed through unchanged. The help text
                     // says credentials can be left out when the server uses LDAP.
-                    if (impCommon.CreateNetworkCredential(username, password, out credentials))
+                    if (importHelper.CreateNetworkCredential(username, password, out credentials))
                     {
                         var conn = new ContinuaConnection(logPath, credentials);
                         if (conn.Connect())
@@ -105,7 +105,7 @@ namespace ImportJenkins
                             imp.Import(jenkinsFolder, defaultPassword);
 
                             //Display the instructions if everything was OK.
-                            impCommon.DisplayHtmlInstructions();
+                            importHelper.DisplayHtmlInstructions();
                         }
                     }
                 }

@@ -15,12 +15,12 @@ namespace ImportJenkins
     /// </summary>
     class ImportActions : JenkinsImport
     {
-        private readonly ConfigHelper _ch;
+        private readonly ConfigHelper _configHelper;
         private string _actionHtmlToWrite = "";
 
         public ImportActions(ContinuaConnection conn, string logPath, string htmlPath) : base(conn, logPath, htmlPath)
         {
-            _ch = new ConfigHelper(conn, logPath, htmlPath);
+            _configHelper = new ConfigHelper(conn, logPath, htmlPath);
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace ImportJenkins
                             if (!string.IsNullOrEmpty(serialisedActions))
                             {
                                 //Create stage with this step.
-                                var stg = _ch.CreateStage(config, serialisedActions);
+                                var stg = _configHelper.CreateStage(config, serialisedActions);
 
                                 if (stg != null)
                                 {

@@ -171,68 +171,68 @@ namespace ImportJenkins
         }
         private ConfigurationVariableDTO GetConfigVar(XPathNavigator xml)
         {
-            var var = new ConfigurationVariableDTO();
+            var variable = new ConfigurationVariableDTO();
             // A parameter without a name or description element throws here, and the whole project
             // import fails.
-            var.Name = xml.SelectSingleNode("name").Value;
-            var.Description = xml.SelectSingleNode("description").Value;
+            variable.Name = xml.SelectSingleNode("name").Value;
+            variable.Description = xml.SelectSingleNode("description").Value;
             
             // All variables need a defined value. If none exist use empty
-            var.Value = "";
+            variable.Value = "";
             if (xml.SelectSingleNode("defaultValue") != null)
-                var.Value = xml.SelectSingleNode("defaultValue").Value;
+                variable.Value = xml.SelectSingleNode("defaultValue").Value;
 
             switch (xml.Name)
             {
                 case "hudson.model.BooleanParameterDefinition":
-                    var.ElementType = ElementType.Boolean;
-                    var.PromptType = PlugInPropertyType.Boolean;
+                    variable.ElementType = ElementType.Boolean;
+                    variable.PromptType = PlugInPropertyType.Boolean;
                     break;
                 case "hudson.model.ChoiceParameterDefinition":
-                    var.ElementType = ElementType.Text;
-                    var.PromptType = PlugInPropertyType.NameValue;
+                    variable.ElementType = ElementType.Text;
+                    variable.PromptType = PlugInPropertyType.NameValue;
 
                     // The choices are read from the "a" list under "choices". A missing list
                     // throws an exception.
-                    var category = xml.SelectSingleNode("choices").SelectSingleNode("a").SelectChildren(XPathNodeType.All);
+                    var choices = xml.SelectSingleNode("choices").SelectSingleNode("a").SelectChildren(XPathNodeType.All);
                     var valueOptions = "";
-                    while (category.MoveNext())
+                    while (choices.MoveNext())
                     {
-                        valueOptions += string.Format("{0}\n", category.Current.Value);
+                        valueOptions += string.Format("{0}\n", choices.Current.Value);
                     }
                     // The trailing newline is removed, so "x\n" splits into the one choice "x".
                     if (valueOptions.Length > 0)
                         valueOptions = valueOptions.Remove(valueOptions.Length - 1);
 
-                    var.OptionListLabels = valueOptions.Split('\n');
+                    variable.OptionListLabels = valueOptions.Split('\n');
                     break;
                 case "hudson.model.FileParameterDefinition":
                     Log.WriteLine("Unable to Import File Variables into Continua");
                     return null;
                    
                 case "hudson.model.PasswordParameterDefinition":
-                    var.ElementType = ElementType.Text;
-                    var.PromptType = PlugInPropertyType.Password;
+                    variable.ElementType = ElementType.Text;
+                    variable.PromptType = PlugInPropertyType.Password;
                     // The real password default is never copied. The field is set to the default
                     // password for the run.
-                    var.Value = _defaultPassword;
+                    variable.Value = _defaultPassword;
                     break;
                 case "hudson.model.RunParameterDefinition":
                     Log.WriteLine("Unable to Import Run Variables into Continua");
                     return null;
                 case "hudson.model.StringParameterDefinition":
-                    var.ElementType = ElementType.Text;
-                    var.PromptType = PlugInPropertyType.Text;
+                    variable.ElementType = ElementType.Text;
+                    variable.PromptType = PlugInPropertyType.Text;
                     break;
                 case "hudson.model.TextParameterDefinition":
-                    var.ElementType = ElementType.Text;
-                    var.PromptType = PlugInPropertyType.Text;
+                    variable.ElementType = ElementType.Text;
+                    variable.PromptType = PlugInPropertyType.Text;
                     break;
                 default:
                     return null;
             }
 
-            return var;
+            return variable;
         }
 
         #region Utility Functions
@@ -245,12 +245,12 @@ namespace ImportJenkins
             try
             {
                 var directory = new DirectoryInfo(jenkinsJobFolder);
-                var fileList = directory.GetDirectories().ToList();
+                var folders = directory.GetDirectories().ToList();
                 var projects = new List<string>();
 
-                foreach (var file in fileList)
+                foreach (var folder in folders)
                 {
-                    projects.Add(file.Name);
+                    projects.Add(folder.Name);
                 }
 
                 return projects;

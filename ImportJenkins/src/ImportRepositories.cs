@@ -17,11 +17,11 @@ namespace ImportJenkins
     /// </summary>
     internal class ImportRepositories : JenkinsImport
     {
-        private readonly RepositoryHelper _rh;
+        private readonly RepositoryHelper _repoHelper;
 
         public ImportRepositories(ContinuaConnection conn, string logPath, string htmlPath) : base(conn, logPath, htmlPath) 
         {
-            _rh = new RepositoryHelper(conn, logPath, htmlPath);
+            _repoHelper = new RepositoryHelper(conn, logPath, htmlPath);
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace ImportJenkins
                 while (subIterator.MoveNext())
                 {
                     string importDetails = "";
-                    XPathNavigator local = subIterator.Current;
+                    XPathNavigator location = subIterator.Current;
                     RepositoryDTO repo = new RepositoryDTO();
                     
                     //Name
@@ -147,7 +147,7 @@ namespace ImportJenkins
                     List<PlugInPropertyDTO> properties = new List<PlugInPropertyDTO>();
 
                     //RepositoryURL
-                    string url = local.SelectSingleNode("remote").Value;
+                    string url = location.SelectSingleNode("remote").Value;
                     properties.Add(new PlugInPropertyDTO("RepositoryURL", url));
 
                     repo.PlugIn = new PlugInDTO("Subversion", properties);
@@ -160,7 +160,7 @@ namespace ImportJenkins
 
                     // SaveRepository may return null; a null result is neither logged nor added,
                     // and the loop goes on.
-                    repo = _rh.SaveRepository(repo);
+                    repo = _repoHelper.SaveRepository(repo);
 
                     if (repo != null)
                     {
@@ -290,7 +290,7 @@ namespace ImportJenkins
                     repo.SkipValidation = true;
                     repo.Enabled = true;
                     repo.Configuration = new EntityDTO(configuration.Id, configuration.Name);
-                    repo = _rh.SaveRepository(repo);
+                    repo = _repoHelper.SaveRepository(repo);
 
                     if (repo != null)
                     {
@@ -391,7 +391,7 @@ namespace ImportJenkins
                 repo.SkipValidation = true;
                 repo.Enabled = true;
                 repo.Configuration = new EntityDTO(configuration.Id, configuration.Name);
-                repo = _rh.SaveRepository(repo);
+                repo = _repoHelper.SaveRepository(repo);
 
                 if (repo != null)
                 {
@@ -502,7 +502,7 @@ namespace ImportJenkins
                 repo.SkipValidation = true;
                 repo.Enabled = true;
                 repo.Configuration = new EntityDTO(configuration.Id, configuration.Name);
-                repo = _rh.SaveRepository(repo);
+                repo = _repoHelper.SaveRepository(repo);
 
                 if (repo != null)
                 {

@@ -14,11 +14,11 @@ namespace ImportJenkins
     /// </summary>
     internal class ImportTriggers : JenkinsImport
     {
-        private readonly ConfigHelper _ch;
+        private readonly ConfigHelper _configHelper;
 
         public ImportTriggers(ContinuaConnection conn, string logPath, string htmlPath) : base(conn, logPath, htmlPath) 
         {
-            _ch = new ConfigHelper(conn, logPath, htmlPath);
+            _configHelper = new ConfigHelper(conn, logPath, htmlPath);
         }
         
         /// <summary>
@@ -52,9 +52,9 @@ namespace ImportJenkins
                 List<TriggerDTO> repoTriggers = ImportRepositoryTrigger(node, configuration, repositories);
                 if (repoTriggers != null)
                 {
-                    foreach (TriggerDTO microformatTrigger in repoTriggers)
+                    foreach (TriggerDTO repoTrigger in repoTriggers)
                     {
-                        triggers.Add(microformatTrigger);
+                        triggers.Add(repoTrigger);
                     }    
                 }
             }
@@ -92,7 +92,7 @@ namespace ImportJenkins
                     triggerPlugIn.Properties.Add(new PlugInPropertyDTO("Time", "00:00:00Z"));
 
                     trigger.PlugIn = triggerPlugIn;
-                    trigger = _ch.SaveTrigger(trigger, configuration);
+                    trigger = _configHelper.SaveTrigger(trigger, configuration);
                     
                     if (trigger != null)
                     {
@@ -151,7 +151,7 @@ namespace ImportJenkins
                         triggerPlugIn.Properties.Add(new PlugInPropertyDTO("OnlyNotifyTriggeringUsers", "false"));
 
                         trigger.PlugIn = triggerPlugIn;
-                        trigger = _ch.SaveTrigger(trigger, configuration);
+                        trigger = _configHelper.SaveTrigger(trigger, configuration);
 
                         if (trigger != null)
                         {
