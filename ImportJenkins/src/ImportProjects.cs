@@ -89,8 +89,6 @@ namespace ImportJenkins
         /// </summary>
         private ProjectDTO ImportProject(string projectName)
         {
-            ProjectDTO retProj = null;
-
             // This replaces XmlDoc, which the variable, repository, action and trigger imports
             // read afterwards.
             if (!LoadXml(string.Format("{0}{1}/", _jenkinsJobFolder, projectName), "config.xml"))
@@ -99,7 +97,7 @@ namespace ImportJenkins
             var iterator = Common.GetXmlIterator(XmlDoc, "/project");
             ImportProjectFromIterator(iterator, projectName);
 
-            return retProj;
+            return null;
         }
         private void ImportProjectFromIterator(XPathNodeIterator projIterator, string projectName)
         {

@@ -147,8 +147,7 @@ namespace ImportJenkins
                     List<PlugInPropertyDTO> properties = new List<PlugInPropertyDTO>();
 
                     //RepositoryURL
-                    string url = location.SelectSingleNode("remote").Value;
-                    properties.Add(new PlugInPropertyDTO("RepositoryURL", url));
+                    properties.Add(new PlugInPropertyDTO("RepositoryURL", location.SelectSingleNode("remote").Value));
 
                     repo.PlugIn = new PlugInDTO("Subversion", properties);
 
