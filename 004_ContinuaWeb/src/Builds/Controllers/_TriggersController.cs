@@ -56,9 +56,7 @@ namespace Continua.Web.Builds.Controllers
             {
                 RequirePermission("Administration.ManageCIServer");
 
-                var p = page ?? 1;
-                var r = pageSize ?? 20;
-                Paging paging = new Paging(p, r, sort, filter);
+                Paging paging = new Paging(page ?? 1, pageSize ?? 20, sort, filter);
 
 
                 bool? enabledOnly;
