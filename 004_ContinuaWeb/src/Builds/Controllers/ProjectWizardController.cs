@@ -789,10 +789,10 @@ namespace Continua.Web.Builds.Controllers
                 if (string.IsNullOrEmpty(newProjectName))
                 {
                     IEnumerable<RepositoryDTO> repos = null;
-                    var fetchType = new RepositoryFetchOptions();
-                    fetchType.Type = RepositoryFetchOptions.FetchType.AssociatedWithProject;
-                    fetchType.ProjectId = id.Value;
-                    this.With<IRepositoryService>(x => repos = x.GetRepositories(fetchType, false));
+                    var fetchOptions = new RepositoryFetchOptions();
+                    fetchOptions.Type = RepositoryFetchOptions.FetchType.AssociatedWithProject;
+                    fetchOptions.ProjectId = id.Value;
+                    this.With<IRepositoryService>(x => repos = x.GetRepositories(fetchOptions, false));
 
                     var comp = new Continua.Shared.Utils.NaturalComparer();
                     var orderedRepos = repos.Select(r => new EntityDTO(r.Id, r.Name, (int)SecurableType.RepositoryConnector)).OrderBy(x => x.Name, comp).ToList();
