@@ -370,8 +370,6 @@ namespace Continua.Web.Builds.Controllers
         [HttpPost]
         public ActionResult NewRepository(string slug, RepositoryDTO repositoryDTO)
         {
-            RepositoryModel model;
-
             try
             {
                 repositoryDTO.DisabledTimesToUTCTime(TimeZoneOffsetInfo);
@@ -385,9 +383,7 @@ namespace Continua.Web.Builds.Controllers
                 return Json(HandleAjaxException(ex, false, sendToFlashMessage: true, logException: true));
             }
 
-            model = GenerateRepositoryModel(repositoryDTO, true, true);
-
-            return Json(model);
+            return Json(GenerateRepositoryModel(repositoryDTO, true, true));
         }
 
         [HttpPost]
@@ -481,9 +477,7 @@ namespace Continua.Web.Builds.Controllers
                 bool edit = scopeChangeType == ScopeChangeType.Global ? HasPermission("Administration.ManageCIServer") : true;
                 bool check = edit || (scopeChangeType == ScopeChangeType.Global ? HasPermission("Builds.CheckRepositories") : true);
 
-                var model = GenerateRepositoryModel(repositoryDto, edit, check);
-
-                return Json(model);
+                return Json(GenerateRepositoryModel(repositoryDto, edit, check));
             }
             catch (Exception ex)
             {
@@ -758,8 +752,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                var jsonError = HandleAjaxException(ex, false, false, false);
-                return Json(jsonError);
+                return Json(HandleAjaxException(ex, false, false, false));
             }
             return Json(new
             {
@@ -814,8 +807,7 @@ namespace Continua.Web.Builds.Controllers
             }
             catch (Exception ex)
             {
-                var jsonError = HandleAjaxException(ex, false, false, false);
-                return Json(jsonError);
+                return Json(HandleAjaxException(ex, false, false, false));
             }
             return Json(new
             {
