@@ -16,8 +16,7 @@ namespace Continua.Web
 				if (stringValue != null)
 				{
 					// Empty segments are dropped, so "a//b/" yields two segments, "a" and "b".
-					var split = stringValue.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-					return split;
+					return stringValue.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 				}
 			}
 			// A missing or non-string value binds to an empty array, never null.

@@ -48,8 +48,7 @@ namespace Continua.Web.Areas.Administration.Controllers
                 VariableModel variableModel = new VariableModel();
                 With<ICoreService>(x =>
                 {
-                    VariableDTO variableDTO = x.GetApplicationVariable(id);
-                    variableModel = ConvertVariableDTOToModel(variableDTO);
+                    variableModel = ConvertVariableDTOToModel(x.GetApplicationVariable(id));
                 });
 
                 return Json(variableModel);
@@ -121,8 +120,7 @@ namespace Continua.Web.Areas.Administration.Controllers
             {
                 foreach (var variableDTO in variables)
                 {
-                    VariableModel variableModel = ConvertVariableDTOToModel(variableDTO);
-                    models.Add(variableModel);
+                    models.Add(ConvertVariableDTOToModel(variableDTO));
                 }
             }
 
