@@ -82,13 +82,13 @@ namespace Continua.Powershell.Cmdlets.Core
 		protected override void ProcessRecord()
 		{
 			// Create the user and add it to the system.
-			var installUserDto = HostName;
+			var hostName = HostName;
 			// Port is read but never passed to the client, so only the host name affects where the
 			// request goes.
-			var installUserPort = Port;
+			var port = Port;
 			// An empty or unset HostName falls back to localhost.
-			if (String.IsNullOrEmpty(installUserDto))
-				installUserDto = @"localhost";
+			if (String.IsNullOrEmpty(hostName))
+				hostName = @"localhost";
 
 			try
 			{
@@ -98,7 +98,7 @@ namespace Continua.Powershell.Cmdlets.Core
 
 				// The client runs as the system identity, because before the first user exists
 				// there is no user to authenticate as.
-				using (var client = ServiceClientFactory<IMembershipService>.CreateClient(ContinuaPrincipal.System.Identity, installUserDto))
+				using (var client = ServiceClientFactory<IMembershipService>.CreateClient(ContinuaPrincipal.System.Identity, hostName))
 				{
 					// Guard: the cmdlet creates only the first user; if any user exists it reports
 					// ResourceBusy and creates nothing.
