@@ -78,7 +78,7 @@ namespace Continua.Powershell
         /// Builds the union of three selectors: the given object by Id, a wildcard name, then a
         /// comma list. Results keep that order and skip entries already selected.
         /// </summary>
-        public static List<VariableDTO> GetMatchingVariables(Cmdlet cmdlet, List<VariableDTO> variables, VariableDTO variable = null, string variableName = null, string variableList = null, bool _ignoreFailures = false)
+        public static List<VariableDTO> GetMatchingVariables(Cmdlet cmdlet, List<VariableDTO> variables, VariableDTO variable = null, string variableName = null, string variableList = null, bool ignoreFailures = false)
         {
             List<VariableDTO> selectedVariables = new List<VariableDTO>();
             if (variable != null)
@@ -88,7 +88,7 @@ namespace Continua.Powershell
                 {
                     selectedVariables.Add(vari);
                 }
-                else if (_ignoreFailures)
+                else if (ignoreFailures)
                 {
                     cmdlet.WriteWarning(String.Format("Could not find variable '{0}'", variable.Name));
                 }
@@ -127,11 +127,11 @@ namespace Continua.Powershell
                                               }
                                               if (vari == null)
                                               {
-                                                  // With _ignoreFailures a missing name becomes a
+                                                  // With ignoreFailures a missing name becomes a
                                                   // warning and the remaining names are still looked
                                                   // up. Otherwise the first missing name stops the
                                                   // whole list.
-                                                  if (_ignoreFailures)
+                                                  if (ignoreFailures)
                                                   {
                                                       cmdlet.WriteWarning(String.Format("Could not find variable '{0}'", name.Trim()));
                                                   }
@@ -147,7 +147,7 @@ namespace Continua.Powershell
                                           // Any exception from the lookup gets the same "could not
                                           // find" warning when ignoring failures. Otherwise it
                                           // propagates unchanged.
-                                          if (_ignoreFailures)
+                                          if (ignoreFailures)
                                           {
                                               cmdlet.WriteWarning(String.Format("Could not find variable '{0}'", name.Trim()));
                                           }
