@@ -41,13 +41,13 @@ namespace Continua.Powershell.Validation
 
         protected override void ValidateElement(object element)
         {
-            string _elem = element.ToString();
-            if (String.IsNullOrEmpty(_elem)) throw new MetadataException("Parameter is null or empty");
+            string elem = element.ToString();
+            if (String.IsNullOrEmpty(elem)) throw new MetadataException("Parameter is null or empty");
             // Only names are compared, so a numeric value such as "1" fails even if it is a valid
             // underlying value.
-            if (!Enum.GetNames(_enumType).Where(enumName => enumName.Equals(_elem, StringComparison.CurrentCultureIgnoreCase)).Count().Equals(0)) return;
+            if (!Enum.GetNames(_enumType).Where(enumName => enumName.Equals(elem, StringComparison.CurrentCultureIgnoreCase)).Count().Equals(0)) return;
             throw new MetadataException(String.Format("Parameter value '{0}' is not a valid member of the '{1}' enum type. Valid values are: '{2}'",
-                _elem, _enumType.Name, GetValidValues()));
+                elem, _enumType.Name, GetValidValues()));
         }
 
         /// <summary>

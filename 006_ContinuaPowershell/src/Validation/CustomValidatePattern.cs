@@ -65,11 +65,11 @@ namespace Continua.Powershell.Validation
                 throw new ValidationMetadataException(_message);
 
 
-            string _elem = element.ToString();
-            Regex _r = new Regex(_pattern, _regexOptions);
+            string elem = element.ToString();
+            Regex regex = new Regex(_pattern, _regexOptions);
             // Match succeeds anywhere in the string unless the pattern is anchored. For example,
             // "\d+" accepts "abc1", while "^\d+$" rejects it.
-            if (!_r.Match(_elem).Success)
+            if (!regex.Match(elem).Success)
                 throw new ValidationMetadataException(_message);
         }
 
