@@ -131,14 +131,14 @@ namespace Continua.Powershell.Cmdlets.Membership
                 {
                     // Works on a copy, so the role's list is replaced only after every name is
                     // appended. Duplicate names are not filtered here.
-                    List<string> perm = new List<string>(role.Permissions);
+                    List<string> permissionNames = new List<string>(role.Permissions);
                     permissions.Each(permission =>
                     {
                         // The role stores Name; the verbose message shows DisplayName.
-                        perm.Add(permission.Name);
+                        permissionNames.Add(permission.Name);
                         WriteVerbose(string.Format("Added '{0}' permission to '{1}' role", permission.DisplayName, role.Name));
                     });
-                    role.Permissions = perm;
+                    role.Permissions = permissionNames;
                     // Keeps the role returned by the service, not the local object.
                     addedRoles.Add(service.UpdateRole(role));
                 }
