@@ -169,8 +169,7 @@ namespace Continua.Powershell
         public static VariableDTO GetVariable(Cmdlet cmdlet, string name, string description, string value, string type)
         {
             ElementType elementType = GetElementType(cmdlet, type);
-            VariableDTO variable = new VariableDTO(name, description, value, elementType, isDynamic: false, isReadOnly: false, isSecret: false);
-            return variable;
+            return new VariableDTO(name, description, value, elementType, isDynamic: false, isReadOnly: false, isSecret: false);
         }
 
         /// <summary>

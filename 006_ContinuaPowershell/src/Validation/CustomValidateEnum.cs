@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 
@@ -56,8 +55,7 @@ namespace Continua.Powershell.Validation
         /// </summary>
         private String GetValidValues()
         {
-            IEnumerable<String> _enumNames = Enum.GetNames(EnumType);
-            return String.Join("', '", _enumNames);
+            return String.Join("', '", Enum.GetNames(EnumType));
         }
 
         #endregion
