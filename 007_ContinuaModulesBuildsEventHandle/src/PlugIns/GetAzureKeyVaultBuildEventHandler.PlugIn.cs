@@ -92,7 +92,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
             if (!BuildEvent.HasStatus)
                 return "Any build status";
 
-            // Every status other than Any and BuildFailure is described as success.
+            // Every status other than Any and Failed is described as success.
             return BuildStatus switch
             {
                 BuildEventStatusType.Any => "Any build status",
@@ -570,7 +570,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
 
                 // Stop requests are checked between each slow step: expansion, credential creation
                 // (which may read files or the certificate store) and the vault call. A stop then
-                // returns Canceled rather than Failure and never touches the build variable.
+                // returns Canceled rather than Failed and never touches the build variable.
                 if (context.IsStopRequested) return Result.Canceled;
 
                 // Build credential
@@ -607,7 +607,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                     context.SendLogMessage(new Message(MessageStatusType.Failed,
                         $"Failed to set build variable '{VariableName}'. Ensure the variable exists and is not an expression variable.", true));
                     // Every failure path applies the same rule: with FailBuildOnError off, an
-                    // error is logged but the handler still reports Success.
+                    // error is logged but the handler still reports Successful.
                     return FailBuildOnError ? Result.Failed : Result.Successful;
                 }
 
