@@ -565,7 +565,7 @@ namespace Continua.Modules.Builds.EventHandlers.PlugIns
                 string secretName = ExpandExpression(buildManager, buildId, SecretName, "Secret Name");
                 // A blank version is turned into null before expansion, so the unversioned
                 // overload is used. If a non-blank expression expands to an empty string, the
-                // null-or-empty test at 532 also falls back to the current version.
+                // null-or-empty test below also falls back to the current version.
                 string secretVersion = string.IsNullOrWhiteSpace(SecretVersion) ? null : ExpandExpression(buildManager, buildId, SecretVersion, "Secret Version");
 
                 // Stop requests are checked between each slow step: expansion, credential creation
