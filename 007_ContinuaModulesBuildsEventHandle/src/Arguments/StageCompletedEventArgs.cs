@@ -8,8 +8,8 @@ namespace Continua.Modules.Builds.EventHandlers.Arguments
         /// The stage id parameter fills StageDefinitionEditId; this is the only stage event that
         /// carries a result.
         /// </summary>
-        public StageCompletedEventArgs(int buildId, System.Guid stageDefinitionId, bool isFirstStage, bool isLastStage, string agentHostName, Result currentResult)
-            : base(buildId, stageDefinitionId, isFirstStage, isLastStage, agentHostName, currentResult)
+        public StageCompletedEventArgs(int buildId, System.Guid stageDefinitionEditId, bool isFirstStage, bool isLastStage, string agentHostName, Result currentResult)
+            : base(buildId, stageDefinitionEditId, isFirstStage, isLastStage, agentHostName, currentResult)
         {         
         }
     }
