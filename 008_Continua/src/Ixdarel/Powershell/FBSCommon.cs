@@ -25,12 +25,12 @@ namespace Continua.Powershell.Build.Common.Cmdlets.Shared.FBSUtils
         /// Prefers the Group element over Name, so a definition with a non-empty group always takes
         /// the group as its project name.
         /// </summary>
-        public static string GetProjectName(XPathNavigator it)
+        public static string GetProjectName(XPathNavigator projectNode)
         {
             // SelectSingleNode returns null when the element is absent, so a definition without
             // Group or Name throws here.
-            string group = it.SelectSingleNode("Group").Value;
-            string name = it.SelectSingleNode("Name").Value;
+            string group = projectNode.SelectSingleNode("Group").Value;
+            string name = projectNode.SelectSingleNode("Name").Value;
             return string.IsNullOrEmpty(group) ? name : group;
         }
 

@@ -88,7 +88,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                 }
 
                 // The second argument is passed as false. Its meaning belongs to the service.
-                var confgsToReturn = configService.GetConfigurationsForProject(project.Id, false);
+                var configsToReturn = configService.GetConfigurationsForProject(project.Id, false);
 
                 // filter based on parameters
                 if (!string.IsNullOrEmpty(ConfigurationName))
@@ -96,7 +96,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     WriteVerbose(string.Format("Filtering configurations by name '{0}'", ConfigurationName));
                     // The match ignores case, so "Config*" also matches "config1".
                     var namePattern = new WildcardPattern(ConfigurationName, WildcardOptions.IgnoreCase);
-                    confgsToReturn = confgsToReturn.Where(delegate (ConfigurationDTO config)
+                    configsToReturn = configsToReturn.Where(delegate (ConfigurationDTO config)
                     {
                         bool isMatch = namePattern.IsMatch(config.Name);
                         return isMatch;
@@ -105,7 +105,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                 }
                 // Enumerating here runs the deferred filter and writes each configuration to the
                 // pipeline separately.
-                WriteObject(confgsToReturn, true);
+                WriteObject(configsToReturn, true);
             }
             catch (Exception ex)
             {

@@ -38,7 +38,7 @@ namespace Continua.Powershell.Build.Cmdlets.Issues
                     var namePattern = new WildcardPattern(Name, WildcardOptions.IgnoreCase);
                     // Filtering is deferred; the pattern runs only when WriteObject enumerates the
                     // sequence.
-                    issueConnectors = issueConnectors.Where(issue => namePattern.IsMatch(issue.Name));
+                    issueConnectors = issueConnectors.Where(connector => namePattern.IsMatch(connector.Name));
                 }
                 // Passing true enumerates the collection so each connector goes down the pipeline
                 // separately.

@@ -61,10 +61,10 @@ namespace Continua.Powershell.Build.Cmdlets.Repositories
         if ( !string.IsNullOrEmpty( RepositoryName ) )
         {
           WriteVerbose( string.Format( "Filtering user mappings by repository name '{0}'", RepositoryName ) );
-          var repoName = new WildcardPattern( RepositoryName, WildcardOptions.IgnoreCase );
+          var repositoryPattern = new WildcardPattern( RepositoryName, WildcardOptions.IgnoreCase );
           // Each mapping's Repository is dereferenced here; the filter runs when the output is
           // enumerated.
-          repositoryUserMaps = repositoryUserMaps.Where( mapping => repoName.IsMatch( mapping.Repository.Name ) );
+          repositoryUserMaps = repositoryUserMaps.Where( mapping => repositoryPattern.IsMatch( mapping.Repository.Name ) );
         }
 
         // Enumeration writes each mapping separately.
