@@ -132,8 +132,7 @@ namespace Continua.Powershell.Build.Common.Cmdlets.Shared.FBSUtils
 
         public static IList<PlugInPropertyDTO> GetSubversionBranchAwareProperties(XPathNavigator curr)
         {
-            var props = new List<PlugInPropertyDTO>();
-            return props;
+            return new List<PlugInPropertyDTO>();
         }
 
 

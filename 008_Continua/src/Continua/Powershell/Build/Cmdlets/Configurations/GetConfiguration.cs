@@ -98,8 +98,7 @@ namespace Continua.Powershell.Build.Cmdlets.Configurations
                     var namePattern = new WildcardPattern(ConfigurationName, WildcardOptions.IgnoreCase);
                     configsToReturn = configsToReturn.Where(delegate (ConfigurationDTO config)
                     {
-                        bool isMatch = namePattern.IsMatch(config.Name);
-                        return isMatch;
+                        return namePattern.IsMatch(config.Name);
                     });
 
                 }
