@@ -11,14 +11,14 @@ using Newtonsoft.Json.Linq;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The web UI as its users reach it: the stand-in server, and 004_ContinuaWeb/web-host.sh
+    /// The web UI as its users reach it: the stand-in server, and Continua.Web/web-host.sh
     /// (fastcgi-mono-server4 behind nginx) on free loopback ports; stopped by the same script.
     /// </summary>
     public class WebHost : IDisposable
     {
         private readonly StandInServer _server;
         private readonly string _runDirectory = Path.Combine(Path.GetTempPath(), "continua-web-" + Guid.NewGuid().ToString("N"));
-        private readonly string _script = Path.Combine(Paths.Root, "004_ContinuaWeb", "web-host.sh");
+        private readonly string _script = Path.Combine(Paths.Root, "Continua.Web", "web-host.sh");
 
         public WebHost(string stateJson)
         {

@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Starts or stops the web UI: Mono's fastcgi-mono-server4 serving this folder, behind nginx on
 # 127.0.0.1:PORT. The services are reached at the stand-in server on CONTINUA_SERVICE_PORT.
-#   004_ContinuaWeb/web-host.sh start [PORT] [RUNDIR]    (default 8080, /tmp/continua-web)
-#   004_ContinuaWeb/web-host.sh stop [RUNDIR]
+#   Continua.Web/web-host.sh start [PORT] [RUNDIR]    (default 8080, /tmp/continua-web)
+#   Continua.Web/web-host.sh stop [RUNDIR]
 set -euo pipefail
 app="$(cd "$(dirname "$0")" && pwd)"
 case "${1:-}" in
