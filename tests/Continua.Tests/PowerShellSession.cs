@@ -19,7 +19,7 @@ namespace Continua.Tests
             _runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault2());
             _runspace.Open();
             var import = Run($"Import-Module '{Paths.Output("Continua.Powershell", "Continua.Powershell.dll")}'"
-                + (importBuildModule ? $"; Import-Module '{Paths.Output("008_Continua", "Continua.Powershell.Build.dll")}'" : ""));
+                + (importBuildModule ? $"; Import-Module '{Paths.Output("Continua.Powershell.Build", "Continua.Powershell.Build.dll")}'" : ""));
             if (import.Errors.Count > 0)
                 throw new InvalidOperationException(string.Join(Environment.NewLine, import.Errors));
         }
