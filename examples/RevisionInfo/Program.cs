@@ -1,4 +1,4 @@
-// Example host for the library class RevisionInfo (001), doing the caller's part: it reads the
+// Example host for the library class RevisionInfo (Continua.Modules.Builds.API.Repositories), doing the caller's part: it reads the
 // output of
 //   hg log -r tip --template "{rev},{node},{date|isodatesec}[[<<{author}>>]]{file_adds % 'A:{file}\n'}{file_mods % 'M:{file}\n'}{file_dels % 'D:{file}\n'}[[<<{desc}"
 // from standard input and prints the parsed fields.

@@ -5,8 +5,8 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The build cmdlets of 008 in a runspace with both modules imported, fed by Connect-Service
-    /// of 006, against the stand-in server.
+    /// The build cmdlets of Continua.Powershell.Build in a runspace with both modules imported, fed by Connect-Service
+    /// of Continua.Powershell, against the stand-in server.
     /// </summary>
     public class BuildModuleTests : IDisposable
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The repository, changeset, issue connector and import cmdlets of 008 in a runspace with both
+    /// The repository, changeset, issue connector and import cmdlets of Continua.Powershell.Build in a runspace with both
     /// modules imported, against the stand-in server.
     /// </summary>
     public class BuildRepositoryTests : IDisposable

@@ -12,7 +12,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// ImportFBS (002 on the 010 library) run on FBS data folders the tests write.
+    /// ImportFBS (on the Continua.Import library) run on FBS data folders the tests write.
     /// </summary>
     public class ImportFBSTests : IDisposable
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// ImportJenkins (005 on the 010 library) run on Jenkins home folders the tests write.
+    /// ImportJenkins (on the Continua.Import library) run on Jenkins home folders the tests write.
     /// </summary>
     public class ImportJenkinsTests : IDisposable
     {

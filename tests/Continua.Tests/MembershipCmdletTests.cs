@@ -5,7 +5,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The membership cmdlets of 006 in a runspace with the built module imported, against the
+    /// The membership cmdlets of Continua.Powershell in a runspace with the built module imported, against the
     /// stand-in server.
     /// </summary>
     public class MembershipCmdletTests : IDisposable

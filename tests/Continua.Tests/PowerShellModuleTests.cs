@@ -8,7 +8,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The cmdlets of 006 in a runspace with the built module imported, against the stand-in server.
+    /// The cmdlets of Continua.Powershell in a runspace with the built module imported, against the stand-in server.
     /// </summary>
     public class PowerShellModuleTests : IDisposable
     {

@@ -7,8 +7,8 @@ using System.Management.Automation.Runspaces;
 namespace Continua.Tests
 {
     /// <summary>
-    /// A PowerShell runspace with the built modules imported, as a user's session has it: the 006
-    /// module, and with importBuildModule the 008 build module beside it.
+    /// A PowerShell runspace with the built modules imported, as a user's session has it: the
+    /// Continua.Powershell module, and with importBuildModule the Continua.Powershell.Build module beside it.
     /// </summary>
     public sealed class PowerShellSession : IDisposable
     {

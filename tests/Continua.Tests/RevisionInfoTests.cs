@@ -5,7 +5,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// RevisionInfo (001) through examples/RevisionInfo, fed the output of a real hg log.
+    /// RevisionInfo through examples/RevisionInfo, fed the output of a real hg log.
     /// </summary>
     public class RevisionInfoTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The TFS helper program (009) run as the build server runs it, with the 2012 client (003),
+    /// The TFS helper program run as the build server runs it, with the 2012 client,
     /// on a history folder that stubs/TeamFoundation serves.
     /// </summary>
     public class TeamFoundationProgramTests

@@ -11,7 +11,7 @@ using static Continua.Tests.WebHost;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The web UI's sign-in, Administration pages, server-wide triggers and build stop (004), over
+    /// The web UI's sign-in, Administration pages, server-wide triggers and build stop, over
     /// HTTP against the running host and the stand-in server.
     /// </summary>
     public class WebAdministrationTests : IClassFixture<WebAdministrationTests.Host>

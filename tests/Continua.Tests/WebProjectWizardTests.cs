@@ -8,7 +8,7 @@ using static Continua.Tests.WebHost;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The project wizard's project, configuration, variable, security and cleanup pages (004),
+    /// The project wizard's project, configuration, variable, security and cleanup pages,
     /// over HTTP against the running host and the stand-in server.
     /// </summary>
     public class WebProjectWizardTests : IClassFixture<WebProjectWizardTests.Host>

@@ -7,7 +7,7 @@ using static Continua.Tests.WebHost;
 namespace Continua.Tests
 {
     /// <summary>
-    /// The project wizard's repository, trigger, cloning and query suggestion actions (004), over
+    /// The project wizard's repository, trigger, cloning and query suggestion actions, over
     /// HTTP against the running host and the stand-in server.
     /// </summary>
     public class WebRepositoryWizardTests : IClassFixture<WebRepositoryWizardTests.Host>
